@@ -164,13 +164,14 @@ namespace Brickwork {
             GUI.Label(new Rect(70, 245, 420, 70), "从第一块砖，到属于你的房子。", body);
             // ExitGUI stops the rest of this OnGUI pass, because the page has changed mid-layout.
             if (Button(new Rect(70, 355, 300, 60), "开始游戏     →", true)) { page = 1; message = ""; GUIUtility.ExitGUI(); }
-            if (Button(new Rect(70, 430, 300, 60), "六角亭 · 装配试玩")) {
+            if (Button(new Rect(70, 430, 300, 60), "继续已有工程")) { page = 2; message = ""; GUIUtility.ExitGUI(); }
+            if (Button(new Rect(70, 505, 300, 60), "六角亭 · 装配试玩")) {
                 // A positive destination keeps TryOpen from reopening the menu after the reload;
                 // only the pavilion flag is left on.
                 destination = 4; PavilionWorkshop.Selected = true; VillaWorkshop.Selected = false; FormworkWorkshop.Selected = false;
                 SceneManager.LoadScene(SceneManager.GetActiveScene().buildIndex); GUIUtility.ExitGUI();
             }
-            if (Button(new Rect(70, 505, 300, 60), "离开")) Application.Quit();
+            if (Button(new Rect(70, 580, 300, 60), "离开")) Application.Quit();
             GUI.Label(new Rect(850, 600, 360, 28), "砌砖 · 支模 · 浇筑 · 屋面 · 装饰", muted);
         }
         void DrawLevels() {

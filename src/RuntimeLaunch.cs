@@ -8,7 +8,10 @@ using UnityEngine.Rendering.Universal;
 namespace Brickwork {
 
 static class RuntimeLaunch {
-  public static string[] Arguments => Array.Empty<string>();
+  public static string[] Arguments => Environment.GetCommandLineArgs();
+  // Scene 0 holds the workshop object; every level change reloads it.
+  [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
+  static void Begin() { SceneManager.sceneLoaded += (scene, mode) => new GameObject("Workshop").AddComponent<Workshop>(); }
 }
 
 [Serializable] public class SiteDayState {

@@ -1881,7 +1881,7 @@ namespace Brickwork
                 CottageTools.DrawLintelProgress(view, carriedLintel.transform.position, lintelPress.progress);
             if (cottageTool == 9 || cottageTool == 10) DrawCottageUtility(cottageTool);
             if (cottageTool == 8) DrawCottageCheats();
-            if (cottageTool == 7 && siteDay) siteDay.DrawWorkerPanel(() => OpenCottageTool(-1));
+            if (cottageTool == 7 && siteDay) siteDay.DrawWorkerPanel(() => SetCottageTool(-1));
             if (cottageTool == 4) DrawCottageTasks();
             if (cottageTool == 0) DrawMasonryStatus();
             else if (cottageTool == 5)

@@ -10,7 +10,7 @@ using System.Collections.Generic;
 
 namespace Brickwork {
 public partial class VillaWorkshop : MonoBehaviour {
-    IEnumerator VerifyScene() {
+    IEnumerator ConstructionTest() {
         yield return null;
         string report=Path.Combine(Application.dataPath,"../villa-test-result.txt");
         SaveData slabPour=null,decorationBaseline=null,partialPour=null,entryBase=null,directTiling=null;
@@ -98,10 +98,10 @@ public partial class VillaWorkshop : MonoBehaviour {
             Require(parts.TrueForAll(Finished),"Complete preview lost layers in inspection mode");
             viewLayer=0;preview=false;bulkTesting=true;
 
-            Part brick=masonry.Find(p=>p.cell.max.y<=.81f), higher=masonry.Find(p=>p.cell.max.y>SlabTop+.02f);
+            Part brick=masonry.Find(p=>p.cell.max.y<=.81f), higher=masonry.Find(p=>p.cell.max.y>VillaRingForms.SlabTop+.02f);
             Require(!Complete(higher.id),"Floating brick accepted");
             Require(BeginMortar(brick.id),"Mortar begin");SpreadMortar(.5f);
-            Require(phase==Phase.Mortar&&!PlaceBrick(),"Incomplete mortar accepted");
+            Require(phase==BrickPhase.Mortar&&!PlaceBrick(),"Incomplete mortar accepted");
             SpreadMortar(0f);SpreadMortar(1f);Require(PlaceBrick(),"Place failed");PressBrick(.2f);
             Require(!brick.done&&Mathf.Abs(press-.5f)<.01f,"Press timing");
 
@@ -303,7 +303,7 @@ public partial class VillaWorkshop : MonoBehaviour {
             Part directTile=parts.Find(p=>p.go.name=="山墙陶土瓦");
             Require(directTile!=null&&!directTile.supports.Exists(Gate)&&directTile.supports.Exists(Fin),
                 "Tiles must unlock directly after concrete roof");
-            Require(WorkerTileCandidates().Exists(w=>w.tile.id==directTile.id),
+            Require(WorkerTileCandidates().Exists(w=>w.id==directTile.id),
                 "Worker tiles still require bedding");
             directTiling=Snapshot();
             Require(parts.TrueForAll(Fl),"Waterproof still gates construction");
@@ -311,7 +311,7 @@ public partial class VillaWorkshop : MonoBehaviour {
             Require(parts.FindAll(Omitted).TrueForAll(p=>!Finished(p)),"Waterproof still selectable");
 
             decorationWork=false;craftCategory=1;RebuildTaskCache();
-            Require(taskCandidates.Count>8&&taskCandidates.TrueForAll(p=>p.craftCategory==craftCategory),
+            Require(taskCandidates.Count>8&&taskCandidates.TrueForAll(p=>p.stage>=3&&p.stage<=4),
                 "Roof task pages missing or mixed");
             decorationWork=true;RebuildTaskCache();
             Require(!decorationWork&&!structureReady&&WorkerCoatCandidates().Count==0&&

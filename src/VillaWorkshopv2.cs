@@ -122,7 +122,7 @@ namespace Brickwork { public partial class VillaWorkshop:MonoBehaviour{
     Vector3 local=pos+(along?Vector3.right:Vector3.forward)*(-span/2+span/columns*(column+.5f));local.y=(y0+y1)/2;GameObject p=Box("二楼外墙抹灰饰面",local,scale,plaster,-1);Destroy(p.GetComponent<Collider>());upperFinish.Add(p);p.SetActive(false);}}
  void FinishMasonrySetup(){foreach(Part p in parts){p.centre=p.go.transform.position;p.size=p.go.transform.localScale;hitIds[p.go]=p.id;}
   foreach(Part p in parts)if(p.stage==1&&!p.brick&&!p.lintel&&p.supports.Count==0)foreach(Part q in masonry)if(q.stage==1)p.supports.Add(q);}
- bool Available(Part p,int stage){if(Decoration(p)&&!structureReady)return false;if(Omitted(p)||p.owner!=null||IsFinished(p)||!CastPrepared(p))return false;foreach(Part s in p.supports)if(!s.done)return false;return true;}
+ bool Available(Part p,int stage=0){if(Decoration(p)&&!structureReady)return false;if(Omitted(p)||p.owner!=null||IsFinished(p)||!CastPrepared(p))return false;foreach(Part s in p.supports)if(!s.done)return false;return true;}
  void EnsureBed(Part p){if(Omitted(p)||!p.brick||p.bed)return;Vector3 s=p.size;s.y=.01f;p.bed=WorkshopArt.Box("砖底灰缝",p.centre-Vector3.up*(p.cell.size.y/2),s,mortar,transform);Destroy(p.bed.GetComponent<Collider>());}
  /// <summary>
  /// The inverted range (min 1, max 0) lets the first SpreadMortar stroke set both ends. A brick
@@ -138,8 +138,8 @@ namespace Brickwork { public partial class VillaWorkshop:MonoBehaviour{
  /// wide so it stays visible after the first stroke.
  /// </summary>
  void SpreadMortar(float x){if(working<0||phase!=BrickPhase.Mortar)return;spreadMin=Mathf.Min(spreadMin,Mathf.Clamp01(x-.2875f));spreadMax=Mathf.Max(spreadMax,Mathf.Clamp01(x+.2875f));Part p=parts[working];bool along=p.alongX;float span=along?p.size.x:p.size.z;Vector3 local=p.size;local.y=.012f;if(along)local.x=span*Mathf.Max(.03f,spreadMax-spreadMin);else local.z=span*Mathf.Max(.03f,spreadMax-spreadMin);wetBed.SetActive(true);wetBed.transform.localScale=local;wetBed.transform.position=p.centre-Vector3.up*(p.cell.size.y/2-.006f)+(along?Vector3.right:Vector3.forward)*(((spreadMin+spreadMax)/2)-.5f)*span;if(spreadMax-spreadMin>=.95f){phase=BrickPhase.Place;notice="砂浆铺好了。松开鼠标，再单击放砖。";}}
- bool PlaceBrick(){if(working<0||phase!=BrickPhase.Place)return false;phase=BrickPhase.Press;press=0;Part p=parts[working];p.go.transform.position=p.centre+Vector3.up*.022f;Refresh();sound.Play();return true;}
- void PressBrick(float seconds){if(working<0||phase!=BrickPhase.Press)return;press=Mathf.Clamp01(press+seconds/BrickPressSeconds);Part p=parts[working];p.go.transform.position=p.centre+Vector3.up*.022f*(1-press);if(press>=1){int done=working;Complete(done);CancelMasonry();sound.Play();notice="已压实。可继续向上砌，也可以换一面墙。";}}
+ bool PlaceBrick(){if(working<0||phase!=BrickPhase.Place)return false;phase=BrickPhase.Press;press=0;Part p=parts[working];p.go.transform.position=p.centre+Vector3.up*.022f;Refresh();sound.Play(false,false);return true;}
+ void PressBrick(float seconds){if(working<0||phase!=BrickPhase.Press)return;press=Mathf.Clamp01(press+seconds/BrickPressSeconds);Part p=parts[working];p.go.transform.position=p.centre+Vector3.up*.022f*(1-press);if(press>=1){int done=working;Complete(done);CancelMasonry();sound.Play(false,!masonry.Exists(q=>!Omitted(q)&&q.brick&&!q.done));notice="已压实。可继续向上砌，也可以换一面墙。";}}
  /// <summary>
  /// The removal package grows until no more changes occur. Any finished small part resting on a
  /// part already in the package is added, so its supports are removed with it.
@@ -167,7 +167,7 @@ namespace Brickwork { public partial class VillaWorkshop:MonoBehaviour{
   if(Input.GetKeyDown(KeyCode.Delete)){CancelMasonry();RemovePart(hover);return;}
   if(instant){if(Input.GetMouseButtonDown(0))InstantPart(hover);return;}
   if(activeCraft!=null){TickCraftInput();return;}
-  if(working>=0){float x;if(!PointerAlongBrick(out x))return;if(phase==BrickPhase.Mortar&&Input.GetMouseButton(0)){SpreadMortar(x);scrape-=Time.deltaTime;if(scrape<=0){sound.Play(true);scrape=.22f;}}
+  if(working>=0){float x;if(!PointerAlongBrick(out x))return;if(phase==BrickPhase.Mortar&&Input.GetMouseButton(0)){SpreadMortar(x);scrape-=Time.deltaTime;if(scrape<=0){sound.Play(true,false);scrape=.22f;}}
    else if(phase==BrickPhase.Place&&Input.GetMouseButtonDown(0))PlaceBrick();
    else if(phase==BrickPhase.Press&&Input.GetMouseButton(0)&&!Input.GetMouseButtonDown(0))PressBrick(Time.deltaTime);return;}
   if(hover<0||!InWorkPackage(parts[hover])||!Available(parts[hover],0)){hold=0;return;}

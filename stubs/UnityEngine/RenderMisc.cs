@@ -126,5 +126,7 @@ namespace UnityEngine
         public TextAnchor anchor { get; set; }
         public TextAlignment alignment { get; set; }
         public Color color { get; set; } = Color.white;
+        // As in the engine, a text mesh is drawn by a mesh renderer on its object.
+        internal override void OnAdded() { if (GetComponent<Renderer>() == null) gameObject.AddComponent<MeshRenderer>(); }
     }
 }

@@ -6,8 +6,8 @@ namespace Brickwork
     public static class PavilionPlan
     {
         public const float LiftSeconds = 5.4f;
-        // The main lift crosses between 20% and 80% of its run (MemberPose).
-        public const float HorizontalLiftDuration = LiftSeconds * .6f;
+        // Seconds the main lift spends on its horizontal leg.
+        public const float HorizontalLiftDuration = 2.4f;
 
         /// <summary>
         /// Lift height is the largest of the work height, the mount height, and the height the

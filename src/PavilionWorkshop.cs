@@ -980,7 +980,7 @@ namespace Brickwork
             // for everything else. At 60 frames per second an ordinary joint gains about 1/120 per
             // frame, so the progress bar fills after about 120 frames of continuous holding.
             bool complete=press.Tick(held,selectedSlot,valid,Time.deltaTime/(
-                data.parts[this.held].action==2 && data.parts[this.held].group==0 ? PavilionPlan.LiftSeconds/.65f :
+                data.parts[this.held].action==2 && data.parts[this.held].group==0 ? 8.307693f :
                 data.parts[this.held].action>0 || (selectedSlot>=0 && (PavilionPlan.ClosingCorner(done,selectedSlot)>=0 || PavilionPlan.UpperConnector(selectedSlot)))? 5 : 2));
             if(complete) { Commit(); return; }
             // A click away from every target offers the piece to TryDrop for a new yard position.

@@ -55,7 +55,21 @@ namespace UnityEngine
     internal static class GuiLoop
     {
         internal sealed class Drawn { internal string kind, text, flags; internal Rect rect; }
-        internal sealed class Group { internal Rect rect; internal bool horizontal, started; internal float cursor, thickness; }
+        internal sealed class Group
+        {
+            internal Rect rect;
+            internal bool horizontal, started;
+            internal float cursor, thickness;
+            // Scroll views that fill the rest of this group: their ids and bottoms.
+            internal List<(int id, float bottom)> fills;
+
+            // At its end the group notes what came below each filling scroll view, so the next
+            // pass leaves room for it.
+            internal void End()
+            {
+                if (fills != null) foreach (var f in fills) Below[f.id] = cursor - f.bottom;
+            }
+        }
         sealed class Clip { internal Vector2 origin; internal Rect visible; }
         sealed class Scroll { internal int id; internal Rect visible; internal Vector2 position; internal float height, content; internal Group group; }
 
@@ -64,7 +78,7 @@ namespace UnityEngine
         static readonly Stack<Clip> clips = new Stack<Clip>();
         internal static readonly Stack<Group> Groups = new Stack<Group>();
         static readonly Stack<Scroll> scrolls = new Stack<Scroll>();
-        internal static readonly Dictionary<int, float> ContentHeights = new Dictionary<int, float>();
+        internal static readonly Dictionary<int, float> ContentHeights = new Dictionary<int, float>(), Below = new Dictionary<int, float>();
         static readonly Dictionary<int, Vector2> scrollTo = new Dictionary<int, Vector2>();
         static Dictionary<int, string> names = new Dictionary<int, string>(), naming = new Dictionary<int, string>();
         static List<Drawn> recording;
@@ -179,7 +193,7 @@ namespace UnityEngine
         internal static void EndArea()
         {
             if (clips.Count < 2 || Groups.Count < 2) return;
-            clips.Pop(); Groups.Pop();
+            clips.Pop(); Groups.Pop().End();
         }
 
         // A scroll view; group is the layout group of its content for GUILayout's, else null.
@@ -201,7 +215,7 @@ namespace UnityEngine
             if (scrolls.Count == 0) return;
             Scroll s = scrolls.Pop();
             clips.Pop();
-            if (s.group != null) { Groups.Pop(); s.content = ContentHeights[s.id] = s.group.cursor; }
+            if (s.group != null) { Groups.Pop().End(); s.content = ContentHeights[s.id] = s.group.cursor; }
             Event e = Event.current;
             if (e.type == ScrollWheel && s.content > s.height && s.visible.Contains(GuiPoint(e.screen)))
             {

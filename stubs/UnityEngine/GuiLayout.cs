@@ -2,6 +2,7 @@
 // in the current area or scroll view (left to right in a horizontal group), sized by the options
 // or by their style and text.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -48,18 +49,23 @@ namespace UnityEngine
             Vector2 at = GUILayoutUtility.Next(parent);
             float? height = GUILayoutUtility.Option(options, GUILayoutOption.Kind.Height), min = GUILayoutUtility.Option(options, GUILayoutOption.Kind.MinHeight),
                 max = GUILayoutUtility.Option(options, GUILayoutOption.Kind.MaxHeight);
+            int id = GuiLoop.PeekId();
             // The content height of the previous pass, for sizing and the scroll bar.
-            float content = GuiLoop.ContentHeights.TryGetValue(GuiLoop.PeekId(), out float known) ? known : -1;
+            float content = GuiLoop.ContentHeights.TryGetValue(id, out float known) ? known : -1;
             float h;
+            bool fill = false;
             if (height.HasValue) h = height.Value;
             else if (min.HasValue || max.HasValue) h = Mathf.Clamp(content >= 0 ? content : min ?? 0, min ?? 0, max ?? float.MaxValue);
             else
             {
-                // Without options a scroll view fills the rest of its area.
-                float rest = parent.horizontal ? parent.rect.height : parent.rect.yMax - at.y;
-                h = rest > 0 ? rest : content >= 0 ? content : 100;
+                // Without options a scroll view fills the rest of its area, less what the last
+                // pass put below it.
+                float rest = (parent.horizontal ? parent.rect.height : parent.rect.yMax - at.y) - (GuiLoop.Below.TryGetValue(id, out float below) ? below : 0);
+                h = rest > 20 ? rest : content >= 0 ? content : 100;
+                fill = !parent.horizontal;
             }
             Rect view = GUILayoutUtility.Place(parent, GUILayoutUtility.Available(parent, GUILayoutUtility.Option(options, GUILayoutOption.Kind.Width)), h);
+            if (fill) (parent.fills ?? (parent.fills = new List<(int, float)>())).Add((id, view.yMax));
             float bar = alwaysShowVertical || content > h ? 16 : 0;
             var inner = new GuiLoop.Group { rect = new Rect(0, 0, Math.Max(0, view.width - bar), h) };
             return GuiLoop.BeginScroll(view, scrollPosition, -1, inner);

@@ -55,7 +55,7 @@ namespace Brickwork
         {
             try
             {
-                SaveData data = UpgradeBeamSave(JsonUtility.FromJson<SaveData>(File.ReadAllText(SavePath)));
+                SaveData data = UpgradeBeamSave(JsonUtility.FromJson<SaveData>(File.ReadAllText(CampaignProgress.ExistingSave("villa"))));
                 UpgradeUpperGutterSave(data);
                 if (!Valid(data)) throw new Exception("存档与当前工地不符");
                 ApplySnapshot(data);

@@ -196,7 +196,7 @@ public partial class VillaWorkshop : MonoBehaviour {
             // A fresh start overwrites the save with the initial state; otherwise an existing save
             // is loaded. Refresh runs after either path, and also when there is no save.
             if (GameMenu.TakeFreshStart("villa")) Save();
-            else if (File.Exists(SavePath)) Load(); Refresh();
+            else if (CampaignProgress.ExistingSave("villa") != null) Load(); Refresh();
         }
         if (liveIntegrationTest) { InitializeLiveMaterials(); StartCoroutine(LiveMaterialsTest()); }
         else if (testing) StartCoroutine(Test());

@@ -66,7 +66,7 @@ namespace UnityEngine
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == parentT || (p != null && p.IsChildOf(this))) return;
-            Vector3 wp = position, ws = LossyScale(); Quaternion wr = rotation;
+            Vector3 wp = position, ws = LossyScale(); Quaternion wr = rotation; bool wasActive = go.activeInHierarchy;
             parentT?.children.Remove(this);
             parentT = p;
             p?.children.Add(this);
@@ -76,7 +76,7 @@ namespace UnityEngine
                 Vector3 ps = p == null ? Vector3.one : p.LossyScale();
                 localScale = new Vector3(ps.x == 0 ? 0 : ws.x / ps.x, ps.y == 0 ? 0 : ws.y / ps.y, ps.z == 0 ? 0 : ws.z / ps.z);
             }
-            EngineLoop.RefreshTree(go);
+            if (go.activeInHierarchy != wasActive) EngineLoop.RefreshTree(go);
         }
 
         public bool IsChildOf(Transform parent)

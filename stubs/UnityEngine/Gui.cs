@@ -88,6 +88,9 @@ namespace UnityEngine
         static int owned, owner, count, focus;
         // The wheel's event: the engine's ScrollWheel, a type the game never names.
         internal const EventType ScrollWheel = (EventType)6;
+        // The engine's Layout event, sent before the repaint: a pass that records nothing, so the
+        // repaint lays out with what this frame's events and updates changed.
+        const EventType Layout = (EventType)8;
         internal static string NextName;
         // The controls recorded by the last repaint pass, in drawing order.
         internal static List<Drawn> Last { get; private set; } = new List<Drawn>();
@@ -97,6 +100,7 @@ namespace UnityEngine
         internal static void Run(List<Action> onGuis)
         {
             var events = new List<Event>(queued); queued.Clear();
+            events.Add(new Event(Layout, Input.Pointer));
             events.Add(new Event(EventType.Repaint, Input.Pointer));
             foreach (Event e in events)
             {

@@ -333,6 +333,7 @@ namespace Brickwork
             var button = new GUIStyle(GUI.skin.button) { wordWrap = true, fontSize = 14, padding = new RectOffset(8, 8, 7, 7) };
             GUILayout.Label($"第 {state.day} 天 · 经验 {state.experience}", style);
             DrawTomorrowButton();
+            if (message.Length > 0) GUILayout.Label(message, style);
             GUILayout.Space(8);
             if (workers)
             {

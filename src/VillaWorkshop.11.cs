@@ -331,7 +331,8 @@ namespace Brickwork
         /// without its concrete; preview shows everything. A ready brick is drawn as its outline
         /// frame alone. A stone panel's top locks show as they are clicked. A cast part's works
         /// follow its steps: props as placed and until stripped, forms from their click until
-        /// stripping ends (none on a player-built floor), bars as tied until the pour covers them
+        /// stripping ends, though while steel is tied only a tied region's forms show (none on a
+        /// player-built floor), bars as tied until the pour covers them
         /// (always in the steel view), fills as poured, and starter bars on a finished slab until
         /// the pour above takes them in.
         /// </summary>
@@ -354,7 +355,7 @@ namespace Brickwork
             for (int i = 0; i < art.props.Count; i++)
                 art.props[i].SetActive(work && !manual && (p.step == 0 ? (p.mask & 1 << i) != 0 : p.step < 6 || (p.mask & 1 << i) == 0));
             for (int i = 0; i < art.forms.Count; i++)
-                art.forms[i].SetActive(work && !manual && (p.step == 1 ? (p.mask & 1 << art.formRegions[i]) != 0 : p.step > 1));
+                art.forms[i].SetActive(work && !manual && (p.step == 1 || p.step == 2 ? (p.mask & 1 << art.formRegions[i]) != 0 : p.step > 2));
             for (int i = 0; i < art.bars.Count; i++)
             {
                 bool tied = p.step > 2 || p.step == 2 && (p.mask & 1 << art.barRegions[i]) != 0;

@@ -75,7 +75,8 @@ public partial class VillaWorkshop : MonoBehaviour {
     /// <summary>
     /// Marks done, as a finished site holds them, every part the target rests on, directly or
     /// through others, leaving the target itself as it is. A group is built whole. The except part
-    /// is left unbuilt and not followed further down.
+    /// is left unbuilt and not followed further down. The floor formwork follows at once, as
+    /// Refresh does outside bulk testing: finished ground walls get their ring forms.
     /// </summary>
     void BuildPrerequisites(Part target, Part except = null) {
         if (target.owner != null) target = target.owner;
@@ -92,7 +93,7 @@ public partial class VillaWorkshop : MonoBehaviour {
             }
             if (!p.brick) { p.step = LastStep(p); p.mask = 0; }
         }
-        ReconcileSmall(); Refresh();
+        ReconcileSmall(); Refresh(); RefreshFloorFormwork();
     }
 
     /// <summary>

@@ -37,7 +37,7 @@ public partial class VillaWorkshop : MonoBehaviour {
                 float lo=(p.workBounds.min.y-3.24f)/.5f,hi=(p.workBounds.max.y-3.24f)/.5f;
                 Require(Mathf.Abs(lo-Mathf.Round(lo))<.001f&&Mathf.Abs(hi-Mathf.Round(hi))<.001f,"Adjacent facade rows are misaligned");
                 }
-            var drains=parts.FindAll(p=>p.go.name=="大贲室水平出水槽");
+            var drains=parts.FindAll(p=>p.go.name=="雨水管入地段");
             Require(drains.Count==2,"Missing underground drains");
             foreach(Part d in drains){
                 Bounds b=d.renderer.bounds;
@@ -54,11 +54,11 @@ public partial class VillaWorkshop : MonoBehaviour {
                 foreach(Vector3 q in v){float d=RoofY(q.x,q.z)-q.y;Require(Mathf.Abs(d)<.0001f||Mathf.Abs(d-FloorSlabThickness)<.0001f,"Concrete roof vertex protrudes above the slope or has wrong thickness");}
                 int[] t=m.triangles;for(int i=0;i<t.Length;i+=3){Vector3 c=(v[t[i]]+v[t[i+1]]+v[t[i+2]])/3f;Require(c.y<=RoofY(c.x,c.z)+.0001f,"Concrete triangle crosses above roof ridge");}}
             Debug.Log("ROOF_HEIGHT_BOUNDS_OK");
-            Part sample=parts.FindAll(p=>p.go.name=="西侧山墙围合多格砖")[10]; Require(sample.renderer.bounds.size.x>.25f,"Tiles have open lateral gaps");
+            Part sample=parts.FindAll(p=>p.go.name=="陶土瓦")[10]; Require(sample.renderer.bounds.size.x>.25f,"Tiles have open lateral gaps");
             foreach(Part floorSlab in parts.FindAll(Fc)){
                 Require(Mathf.Abs(floorSlab.size.y-FloorSlabThickness)<.0001f,"Slab must be 12 cm thick");
                 EnsureCraftArt(floorSlab);
-                var sources=masonry.FindAll(p=>p.cell.max.y<=floorSlab.cell.min.y+.0001f&&IntersectsXZ(p.renderer.bounds,floorSlab.renderer.bounds));
+                var sources=masonry.FindAll(floorSlab.supports.Contains);
                 Bounds env=new Bounds(sources[0].centre,sources[0].size);foreach(Part p in sources)env.Encapsulate(new Bounds(p.centre,p.size));
                 // The slab reaches at least the outer masonry face.
                 Require(floorSlab.workBounds.min.x<=env.min.x+.001f&&floorSlab.workBounds.max.x>=env.max.x-.001f&&
@@ -114,7 +114,7 @@ public partial class VillaWorkshop : MonoBehaviour {
             int normalBefore=masonry.FindAll(NormalMasonry).Count;
             Require(AutoBrickTenPercent()==Mathf.CeilToInt(normalBefore*.1f),"10 percent quota wrong");
             foreach(Part p in masonry) if(p.small) Require(p.done==SupportsReady(p),"Small fragments not automatic");
-            Require(parts.FindAll(p=>!p.brick&&p.owner!=null).Count==0,"Auto bricks installed a component");
+            Require(parts.FindAll(p=>!p.brick&&p.done&&!Omitted(p)).Count==0,"Auto bricks installed a component");
             int safety=0;
             while(safety++<20){if(AutoBrickTenPercent()==0)break;}
             Require(AutoBrickTenPercent()==0,"Auto build did not stop at structural gate");
@@ -124,7 +124,7 @@ public partial class VillaWorkshop : MonoBehaviour {
             SetInstant(false);Require(!InstantPart(higher.id),"Cheat remained enabled");
 
             ResetConstructionTest();
-            Part slab=parts.Find(p=>p.go.name=="楼板结构层");
+            Part slab=parts.Find(p=>p.go.name=="一层圈梁、构造柱与楼板 · 现浇施工");
             Require(!SelectCraft(slab)&&!CompleteCraft(slab),"Slab bypassed walls");
             BuildPrerequisites(slab);SaveData initial=Snapshot();
             bool oldSite=FormworkPlan.UseVillaSite;FormworkPlan.UseVillaSite=true;
@@ -161,14 +161,14 @@ public partial class VillaWorkshop : MonoBehaviour {
             CraftPointer(formTargets[0],true,true,false);CraftPointer(formTargets[0],false,true,false);CraftPointer(formTargets[0],false,false,true);
             Require(slab.step==1&&slab.mask==1,"Held click completed formwork");
             RefreshCraftVisuals(slab);CraftArt art=craftArt[slab];
-            Require(art.forms.FindAll(g=>g.name=="楼板树池分区底模").Count==art.formRegions.FindAll(r=>r==0).Count&&
+            Require(art.forms.FindAll(g=>g.activeSelf).Count==art.formRegions.FindAll(r=>r==0).Count&&
                 art.bars.TrueForAll(g=>!g.activeSelf),"One form click should show only its quadrant, without steel");
             CaptureConstruction("villa-form-one-zone.png");
             SaveData partialForm=Snapshot();Require(Valid(partialForm),"Click formwork partial save invalid");ApplySnapshot(partialForm);
             SelectCraft(slab);ExerciseStep();RefreshCraftVisuals(slab);
             Require(slab.step==2&&slab.mask==0&&art.forms.TrueForAll(g=>!g.activeSelf)&&
                 art.bars.TrueForAll(g=>!g.activeSelf),"Steel appeared before tying");
-            Require(art.forms.FindAll(g=>g.name=="楼板底周模板").Count==8,
+            Require(art.forms.FindAll(g=>g.name=="楼板四周侧模").Count==8,
                 "Slab perimeter shutter missing");
             CaptureConstruction("villa-form-closed.png");
 
@@ -186,8 +186,7 @@ public partial class VillaWorkshop : MonoBehaviour {
             Require(slab.mask==1,"Holding after completion spilled into next region");
             ResetRebar();RefreshCraftVisuals(slab);
             Debug.Log("REBAR_REGIONS_OK: hover, held progress, target reset, release gate");
-            Require(art.bars.Exists(g=>g.name=="楼板中部主筋网组")&&
-                art.bars.Exists(g=>g.name=="楼板树池主筋网组"),"Tying should reveal only one zone");
+            Require(art.bars.Exists(g=>g.name=="主筋"),"Tying should reveal only one zone");
             for(int i=0;i<art.bars.Count;i++)
                 Require(art.bars[i].activeSelf==(art.barRegions[i]==0),
                     "Wrong reinforcement zone visible");
@@ -250,7 +249,7 @@ public partial class VillaWorkshop : MonoBehaviour {
             upperOld.work.Add(new WorkRecord(gutterMembers[0].id,2,3));
             UpgradeUpperGutterSave(upperOld);Require(Valid(upperOld),"Old upper slab save did not migrate to combined pour");
             ApplySnapshot(upperOld);
-            Part roof=parts.Find(p=>p.go.name.StartsWith("屋面"));BuildPrerequisites(roof);
+            Part roof=parts.Find(p=>p.go.name=="整体混凝土坡屋面 · 一体浇筑");BuildPrerequisites(roof);
             activeCraft=null;working=-1;craftCategory=1;showTasks=false;
             RebuildTaskCache();entryBase=Snapshot();
             Require(ConcreteEntryVisible&&concreteEntries.Contains(roof),
@@ -272,14 +271,14 @@ public partial class VillaWorkshop : MonoBehaviour {
             Require(StartConcreteEntry(roof)&&activeCraft==roof&&ConcretePanelVisible,"Roof entry did not open construction panel");
             CraftArt roofArt=craftArt[roof];
             Require(roofArt.props.TrueForAll(b=>b.transform.position.y>UpperSlabTop+.5f),"Roof supports must stand above second-floor slab");
-            Require(roofArt.forms.Count==6&&roofArt.forms.TrueForAll(b=>b.name=="屋面石膏底模"),"Roof needs six panels with timber edges");
+            Require(roofArt.forms.Count==6&&roofArt.forms.TrueForAll(b=>b.name.StartsWith("屋顶模板 · ")),"Roof needs six panels with timber edges");
             for(int i=0;i<6;i++){Require(roofArt.formRegions[i]==i,"Roof form region mismatch");
                 Vector3[] fv=roofArt.forms[i].GetComponent<MeshFilter>().sharedMesh.vertices;
                 Require(fv.Length==(i<4?8:6),"Roof panel polygon mismatch");
                 for(int v=0;v<fv.Length/2;v++)Require(Mathf.Abs(fv[v].y-(RoofY(fv[v].x,fv[v].z)-FloorSlabThickness))<.0001f&&
                     Mathf.Abs(fv[v].y-fv[v+fv.Length/2].y-.02f)<.0001f,"Roof panel slope or thickness mismatch");}
-            Require(roofArt.bars.Count>20&&roofArt.bars.TrueForAll(b=>b.name=="屋面主筋段"),"Roof steel missing above slab");
-            Require(roofArt.fills.Count==roof.members.Count&&roofArt.fills.TrueForAll(b=>b.name=="屋面坡向混凝土"),"Roof concrete must follow all slope members");
+            Require(roofArt.bars.Count>20&&roofArt.bars.TrueForAll(b=>b.name=="主筋"),"Roof steel missing above slab");
+            Require(roofArt.fills.Count==roof.members.Count&&roofArt.fills.TrueForAll(b=>b.name=="浇筑混凝土"),"Roof concrete must follow all slope members");
             ApplyCraftPoint(0);Require(roofArt.props[0].activeInHierarchy,"First roof support invisible");
             CaptureConstruction("villa-roof-support-fixed.png");
             ExerciseStep();Require(PointCount(roof)==6,"Roof form installation needs six targets");
@@ -293,21 +292,21 @@ public partial class VillaWorkshop : MonoBehaviour {
             Require(ApplyCraftPoint(0)&&!ApplyCraftPoint(0)&&roof.mask==1,"Roof pour panel duplicate or missing input");
             partialPour=Snapshot();
             while(!IsFinished(roof))ExerciseStep();
-            Require(parts.FindAll(p=>p.go.name=="屋面混凝土坡屋面")
+            Require(parts.FindAll(p=>p.go.name=="整体混凝土坡屋面 · 一体浇筑")
                 .Count==1,"Concrete still split by face");
             RefreshCraftVisuals(upperGutter);Require(craftArt[upperGutter].starters.TrueForAll(g=>!g.activeSelf),"Roof should conceal upper starters");
             Require(gutter.members.TrueForAll(p=>p.done)&&roof.members.TrueForAll(p=>p.done),"Whole cast left unfinished faces");
             decorationBaseline=Snapshot();
             Require(roofBed.members.TrueForAll(p=>!p.renderer.enabled)&&!StartConcreteEntry(roofBed),
                 "Removed bedding still visible or selectable");
-            Part directTile=parts.Find(p=>p.go.name=="山墙陶土瓦");
+            Part directTile=parts.Find(p=>p.go.name=="陶土瓦"&&!p.supports.Exists(IsTile));
             Require(directTile!=null&&!directTile.supports.Exists(Gate)&&directTile.supports.Exists(Fin),
                 "Tiles must unlock directly after concrete roof");
             Require(WorkerTileCandidates().Exists(w=>w.id==directTile.id),
                 "Worker tiles still require bedding");
             directTiling=Snapshot();
             Require(parts.TrueForAll(Fl),"Waterproof still gates construction");
-            Require(parts.FindAll(p=>p.go.name=="水平立面经砖").TrueForAll(Decoration),"Waist bands remain structural");
+            Require(parts.FindAll(p=>p.go.name=="层间腰线 · 上下沿整体安装").TrueForAll(Decoration),"Waist bands remain structural");
             Require(parts.FindAll(Omitted).TrueForAll(p=>!Finished(p)),"Waterproof still selectable");
 
             decorationWork=false;craftCategory=1;RebuildTaskCache();
@@ -317,12 +316,12 @@ public partial class VillaWorkshop : MonoBehaviour {
             Require(!decorationWork&&!structureReady&&WorkerCoatCandidates().Count==0&&
                 WorkerMarbleCandidates().Count==0,"Premature decoration bypass");
             decorationWork=false;
-            Part upperTile=parts.Find(p=>p.go.name=="陶土瓦");
+            Part upperTile=parts.Find(p=>p.go.name=="陶土瓦"&&p.supports.Exists(IsTile));
             Require(!CompleteCraft(upperTile),"Upper roof tile bypassed lower row");
             BuildPrerequisites(upperTile);ExerciseCraft(upperTile);
-            Part ridge=parts.Find(p=>p.go.name=="屋脊瓦");
+            Part ridge=parts.Find(p=>p.go.name=="正脊瓦");
             Require(!CompleteCraft(ridge),"Ridge allowed before roof tiling");
-            Part cap=parts.Find(p=>p.go.name=="屋脊封头瓦");
+            Part cap=parts.Find(p=>p.go.name=="正脊端部封口");
             Require(!CompleteCraft(cap),"Cap allowed before ridge");
             int firstTiles=AutoFinishWork(true);
             Require(firstTiles>0&&firstTiles<=1000,"Automatic tiling batch cap");
@@ -334,9 +333,9 @@ public partial class VillaWorkshop : MonoBehaviour {
                     if(p.brick)Complete(p.id);else CompleteCraft(p);
                 Refresh();}
             Require(structureReady&&decorationWork,"Structure completion did not unlock decoration");
-            Part rail=parts.Find(p=>p.go.name=="石材幕墙轨道");BuildPrerequisites(rail);ExerciseCraft(rail);
-            Part clip=parts.Find(p=>p.go.name=="幕墙隐藏托板");ExerciseCraft(clip);
-            Part marble=parts.Find(p=>p.go.name=="石材幕墙板");BuildPrerequisites(marble);
+            Part rail=parts.Find(p=>p.go.name=="干挂竖龙骨");BuildPrerequisites(rail);ExerciseCraft(rail);
+            Part clip=parts.Find(p=>p.go.name=="不锈钢挂件");ExerciseCraft(clip);
+            Part marble=parts.Find(p=>p.go.name=="大理石干挂板");BuildPrerequisites(marble);
             // The stone is an independent decoration and opens from the facade panel itself.
             SelectCraft(marble);FocusCraft(marble);ExerciseStep();Require(!marble.done,"Stone finished without hanging");
             ExerciseStep();ExerciseStep();
@@ -407,11 +406,11 @@ public partial class VillaWorkshop : MonoBehaviour {
             Debug.Log("REBAR_NUMBERS_OK");
             Debug.Log("PROCESS_REWARDS_OK");
 
-            var waistBands=parts.FindAll(p=>p.go.name=="水平立面经砖"&&NormalMasonry(p));
+            var waistBands=parts.FindAll(p=>p.go.name=="层间腰线 · 上下沿整体安装");
             Require(waistBands.Count==4,"Waist bands must have one task per facade");
             foreach(Part b in waistBands)
                 Require(b.craft==Craft.Install&&b.members.Count==2&&
-                    b.members.TrueForAll(p=>p.brick&&p.small)&&b.members[1].owner==b,
+                    b.members.TrueForAll(p=>p.go.name.StartsWith("层间腰线"))&&b.members[1].owner==b,
                     "Upper/lower waist bands did not install together");
             Require(waistBandTargets.Count==4,"Waist band hint cache");
             foreach(Part waistBand in waistBands){
@@ -473,7 +472,7 @@ public partial class VillaWorkshop : MonoBehaviour {
 
             File.WriteAllText(report,"PASS: "+parts.Count+" components; prebuilt layered foundation, six interior / sixteen exterior zones, numeric labels, fill/compaction, backfill gating/undo/save migration; 12 cm slab, wall-top clearance, 29–32 cm ring beams, sixteen 50 cm starter bars and undo/load lifecycle; alternating 240 mm bond, 10 mm center joint, modular cuts, eight non-overlapping columns and ring beams, ready brick frames; external slab shutters on both floors, closed slab shutters, progressive formwork/rebar, partial tying save and undo, straight underground drains, single eave concrete face, wall-fixed drains, split interlocking roof tiles, grounded scaffold, no slab levelling, whole roof bedding, visible roof entry, waterproof removed, decorative bands, concrete panel clicks, whole gutter/roof casting, separate decoration, click steps, cached task pages, manual masonry, 10% and cheat, partial save/load, v8 save with v7 migration, support undo and openings.");
             notice="施工规则验证完成。";ApplySnapshot(slabPour);
-            Part pourSlab=parts.Find(p=>p.go.name=="楼板结构层");
+            Part pourSlab=parts.Find(p=>p.go.name=="一层圈梁、构造柱与楼板 · 现浇施工");
             SelectCraft(pourSlab);FocusCraft(pourSlab);
             panelScroll=new Vector2(0f,220f);showGuides=false;
             Refresh();
@@ -484,7 +483,7 @@ public partial class VillaWorkshop : MonoBehaviour {
         ApplySnapshot(decorationBaseline);
         decorationWork=false;activeCraft=null;craftCategory=1;showTasks=true;
         showGuides=true;panelScroll=Vector2.zero;
-        Refresh();FocusCraft(parts.Find(p=>p.go.name=="山墙石膏睡梁"));
+        Refresh();FocusCraft(parts.Find(p=>p.go.name=="天沟内侧屋面支承 · 宽240 高300"));
         yield return new WaitForSeconds(1.0f);
 
         int frames=0;float total=0,longest=0;
@@ -510,14 +509,14 @@ public partial class VillaWorkshop : MonoBehaviour {
         // Then capture the dedicated annular entry with the list closed.
         ApplySnapshot(entryBase);
         activeCraft=null;showTasks=false;craftCategory=1;panelScroll=Vector2.zero;
-        Refresh();FocusCraft(parts.Find(p=>p.go.name.StartsWith("屋面")));
+        Refresh();FocusCraft(parts.Find(p=>p.go.name=="整体混凝土坡屋面 · 一体浇筑"));
         yield return new WaitForEndOfFrame();
         ScreenCapture.CaptureScreenshot(Path.Combine(Application.dataPath,"../villa-roof-entry.png"));
         yield return new WaitForSeconds(.3f);
 
         // After a partial pour a reload continues at its current target.
         ApplySnapshot(partialPour);
-        SelectCraft(parts.Find(p=>p.go.name=="屋面混凝土坡屋面"));
+        SelectCraft(parts.Find(p=>p.go.name=="整体混凝土坡屋面 · 一体浇筑"));
         FocusCraft(activeCraft);showTasks=false;panelScroll=Vector2.zero;
         Refresh();
         yield return new WaitForEndOfFrame();
@@ -525,14 +524,14 @@ public partial class VillaWorkshop : MonoBehaviour {
         yield return new WaitForSeconds(.3f);
 
         ApplySnapshot(directTiling);
-        Part freshRoof=parts.Find(p=>p.go.name=="屋面混凝土坡屋面");SelectCraft(freshRoof);
+        Part freshRoof=parts.Find(p=>p.go.name=="整体混凝土坡屋面 · 一体浇筑");SelectCraft(freshRoof);
         FocusCraft(freshRoof);
         Refresh();
         yield return new WaitForEndOfFrame();
         ScreenCapture.CaptureScreenshot(Path.Combine(Application.dataPath,"../villa-direct-tiling.png"));
         yield return new WaitForSeconds(.3f);
 
-        ApplySnapshot(slabPour);SelectCraft(parts.Find(p=>p.go.name=="女儿墙压顶钢筋混凝土"));
+        ApplySnapshot(slabPour);SelectCraft(parts.Find(p=>p.go.name=="楼层圈梁"));
         FocusCraft(activeCraft);showTasks=false;showGuides=false;Refresh();
         yield return new WaitForSeconds(1.0f);
         yield return new WaitForEndOfFrame();

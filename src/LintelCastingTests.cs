@@ -1,4 +1,5 @@
 using System;
+using UnityEngine;
 namespace Brickwork
 {
     public static class LintelCastingTests
@@ -137,8 +138,20 @@ namespace Brickwork
     }
     public static class PanelColorControls
     {
+        // The panel tint is the tuning's RGB and brightness, each kept in Parse's 0.1–2 range.
         public static void Draw()
         {
+            var tuning = GameplayTuning.Current;
+            GUILayout.Label("模板颜色", new GUIStyle(GUI.skin.label) { fontStyle = FontStyle.Bold });
+            float red = Slider("红", tuning.panelRed), green = Slider("绿", tuning.panelGreen), blue = Slider("蓝", tuning.panelBlue), brightness = Slider("亮度", tuning.panelBrightness);
+            if (red == tuning.panelRed && green == tuning.panelGreen && blue == tuning.panelBlue && brightness == tuning.panelBrightness) return;
+            tuning.panelRed = red; tuning.panelGreen = green; tuning.panelBlue = blue; tuning.panelBrightness = brightness;
+            WorkshopArt.RefreshPanelColor();
+        }
+        static float Slider(string name, float value)
+        {
+            GUILayout.Label(name + " " + value.ToString("F2"));
+            return GUILayout.HorizontalSlider(value, .1f, 2f);
         }
     }
 }

@@ -22,7 +22,6 @@ namespace Brickwork.Tests
         const string LayFirstBrick = Mortar + "down 0\nup 0\ndown 0\nframes 30\nup 0\n";
 
         // The text of each `screen`, in order.
-        static string[] Screens(PlayerRun run) => run.Output.Split("--- screen ")[1..];
 
         static string DataFolder(PlayerRun run) => Path.Combine(run.Folder, ".config", "unity3d", "Brickwork", "Brickwork");
 
@@ -61,7 +60,7 @@ namespace Brickwork.Tests
                 // The next brick along is refused: today's 1000 are laid.
                 "mouse 556 561\ndown 0\nmouse 543 569\nmouse 569 559\nup 0\nscreen\n", "--cottage");
             Assert.True(run.ExitCode == 0, run.Output);
-            string[] screens = Screens(run);
+            string[] screens = run.Screens;
             Assert.Contains("铺砂浆 / ● 放砖 / 压平", screens[0]);
             Assert.Contains("砂浆铺好了。松开鼠标，再单击放砖。", screens[0]);
             Assert.Contains("铺砂浆 / 放砖 / ● 压平", screens[1]);
@@ -82,7 +81,7 @@ namespace Brickwork.Tests
                 // Row 0, slot 0 carries a brick; row 1, slot 0 above it carries none.
                 "mouse 540 573\nkey Delete\nscreen\nmouse 550 563\nkey Delete\nscreen\nkeydown LeftControl\nkey Z\nkeyup LeftControl\nscreen\n", "--cottage");
             Assert.True(run.ExitCode == 0, run.Output);
-            string[] screens = Screens(run);
+            string[] screens = run.Screens;
             Assert.Contains("上面还有砖块，请先从上往下拆除。", screens[0]);
             Assert.Contains("\"101/2105\"", screens[0]);
             Assert.Contains("已移除砖块。", screens[1]);
@@ -98,7 +97,7 @@ namespace Brickwork.Tests
                 "mouse 640 360\ndown 1\nmouse 700 300\nup 1\nscroll 10\nmouse 100 360\nkeydown LeftShift\ndown 1\nmouse 1200 360\nup 1\nkeyup LeftShift\n" +
                 Mortar + "screen\nkey Home\n" + Mortar + "screen\nkey G\nkey M\n" + System + "screen\n", "--cottage");
             Assert.True(run.ExitCode == 0, run.Output);
-            string[] screens = Screens(run);
+            string[] screens = run.Screens;
             Assert.Contains("● 铺砂浆 / 放砖 / 压平", screens[0]);
             Assert.Contains("铺砂浆 / ● 放砖 / 压平", screens[1]);
             Assert.Contains("轮廓 G：关", screens[2]);
@@ -110,7 +109,7 @@ namespace Brickwork.Tests
             var run = WithSave(2, true, new int[0], name: "house-v3.json");
             run.Run("frames 3\nclick 继续已有工程\nclick 继续建造\nframes 3\nscreen\nkey F5\nkeydown LeftControl\nkey Z\nkeyup LeftControl\nscreen\nkey F9\nscreen\n");
             Assert.True(run.ExitCode == 0, run.Output);
-            string[] screens = Screens(run);
+            string[] screens = run.Screens;
             Assert.Contains("LOAD_BEGIN: " + Path.Combine(DataFolder(run), "house-v3.json"), run.Output);
             Assert.Contains("已恢复 101 块砖、0 件木构件。", screens[0]);
             Assert.Contains("\"100/2105\"", screens[1]);
@@ -127,7 +126,7 @@ namespace Brickwork.Tests
                 // A batten before its rafters is refused; purlin 1 goes in with a click and a hold.
                 "mouse 600 200\nmouse 640 240\ndown 0\nup 0\nscreen\nmouse 486 246\ndown 0\nframes 60\nup 0\nscreen\nkey F5\n", "--cottage");
             Assert.True(run.ExitCode == 0, run.Output);
-            string[] screens = Screens(run);
+            string[] screens = run.Screens;
             Assert.Contains("木梁支承已就绪，安装亮色木梁后继续砌墙。", screens[0]);
             Assert.Contains("屋顶施工 · Esc 返回漫游", screens[0]);
             Assert.Contains("先安装：左坡 边椽 1", screens[1]);
@@ -144,7 +143,7 @@ namespace Brickwork.Tests
                 // Pick the finished lintel in the yard, aim at the door opening and hold.
                 "mouse 640 378\ndown 0\nup 0\nframes 2\nscreen\nmouse 721 319\ndown 0\nframes 80\nup 0\nscreen\n", "--cottage");
             Assert.True(run.ExitCode == 0, run.Output);
-            string[] screens = Screens(run);
+            string[] screens = run.Screens;
             Assert.Contains("尺寸框已放下", screens[0]);
             Assert.Contains("小屋门过梁 · 成品", screens[1]);
             Assert.Contains("\"300\"", screens[1]);
@@ -161,7 +160,7 @@ namespace Brickwork.Tests
         {
             var run = new PlayerRun().Run("frames 3\n" + Workers + "screen\nclick 请砌墙工人\nseconds 4\nscreen\nclick 明天再来\nseconds 2\nscreen\nclick ×\nscreen\n", "--cottage");
             Assert.True(run.ExitCode == 0, run.Output);
-            string[] screens = Screens(run);
+            string[] screens = run.Screens;
             Assert.Contains("第 1 天 · 经验 200", screens[0]);
             Assert.Contains("今日砌墙工人：2 / 1000", screens[1]);
             Assert.Contains("\"2/2105\"", screens[1]);
@@ -181,7 +180,7 @@ namespace Brickwork.Tests
                 System + "click 保存\nscreen\nclick 返回主菜单\nframes 3\nscreen\nclick 继续已有工程\nclick 继续建造\nframes 3\n" +
                 Tasks + "click 保存并返回关卡菜单\nframes 3\nscreen\n", "--cottage");
             Assert.True(run.ExitCode == 0, run.Output);
-            string[] screens = Screens(run);
+            string[] screens = run.Screens;
             Assert.Contains("砌墙进度：0 / 1796", screens[0]);
             Assert.Contains("门过梁：未制作", screens[0]);
             Assert.Contains("屋顶施工 · Esc 返回漫游", screens[1]);
@@ -202,7 +201,7 @@ namespace Brickwork.Tests
                 "mouse 300 400\ndown 1\nmouse 900 400\nup 1\nhold 脊瓦端头 1.2\nseconds 1.1\nscreen\n" +
                 System + "click 返回主菜单\nframes 3\nclick 开始游戏\nclick 02 / 两层宅邸\nscreen\n", "--cottage");
             Assert.True(run.ExitCode == 0, run.Output);
-            string[] screens = Screens(run);
+            string[] screens = run.Screens;
             Assert.Contains("已固定：脊瓦封头 1。", screens[0]);
             Assert.Contains("圆满竣工 · 简屋", screens[1]);
             Assert.Contains("\"2105/2105\"", screens[1]);

@@ -21,7 +21,6 @@ namespace Brickwork.Tests
             FormworkPlan.CottageSite = false; FormworkPlan.VillaLiveSite = false; FormworkPlan.UseVillaSite = true;
         }
 
-        static string[] Screens(PlayerRun run) => run.Output.Split("--- screen ")[1..];
 
         // A panel of the given size bought into the ledger, as a cut leaves one.
         static FormworkPlan.Piece Panel(FormworkPlan.State s, float length, float width)
@@ -37,7 +36,7 @@ namespace Brickwork.Tests
             var run = new PlayerRun().Run("frames 30\nclick 材料铺\nclick 购买 1 件\nclick #1\n" + ScaffoldGround + "frames 1\nscreen\n" +
                 "down 0\nframes 30\nup 0\nclick 保存\nscreen\n", "--formwork");
             Assert.True(run.ExitCode == 0, run.Output);
-            string[] screens = Screens(run);
+            string[] screens = run.Screens;
             Assert.Contains("手持 #1 · 脚手架", screens[0]);
             Assert.Contains("四脚落地，可以放置", screens[0]);
             Assert.Contains("第三关已保存", screens[1]);
@@ -51,7 +50,7 @@ namespace Brickwork.Tests
             // A new start loads the save; holding on the loaded scaffold takes it apart into the hand.
             run.Run("frames 2\nscreen\n" + ScaffoldBar + "down 0\nframes 30\nup 0\nscreen\n", "--formwork");
             Assert.True(run.ExitCode == 0, run.Output);
-            screens = Screens(run);
+            screens = run.Screens;
             Assert.Contains("已恢复第三关施工和材料库存。", screens[0]);
             Assert.Contains("库存 0 件 · 工地币 4820", screens[0]);
             Assert.Contains("手持 #1 · 脚手架", screens[1]);

@@ -10,7 +10,6 @@ namespace Brickwork.Tests
     public class MenuJobTests
     {
         // The text of each `screen`, in order.
-        static string[] Screens(PlayerRun run) => run.Output.Split("--- screen ")[1..];
 
         static string DataFolder(PlayerRun run) => Path.Combine(run.Folder, ".config", "unity3d", "Brickwork", "Brickwork");
 
@@ -19,7 +18,7 @@ namespace Brickwork.Tests
         {
             var run = new PlayerRun().Run("frames 3\nclick 开始游戏\nscreen\nclick ← 返回主菜单\nclick 离开\nframes 3\nscreen\n");
             Assert.True(run.ExitCode == 0, run.Output);
-            string[] screens = Screens(run);
+            string[] screens = run.Screens;
             // "离开" ends the run before the last `screen`.
             Assert.Single(screens);
             Assert.Contains("选择你的下一座房子", screens[0]);
@@ -28,7 +27,7 @@ namespace Brickwork.Tests
             run.Run("frames 3\nclick 六角亭 · 装配试玩\nframes 3\nscreen\n");
             Assert.True(run.ExitCode == 0, run.Output);
             Assert.Contains("PAVILION_READY", run.Output);
-            Assert.Contains("中国古建筑 / 六角亭", Screens(run)[0]);
+            Assert.Contains("中国古建筑 / 六角亭", run.Screens[0]);
         }
 
         [Fact]
@@ -44,7 +43,7 @@ namespace Brickwork.Tests
                 "mouse 42 300\ndown 0\nup 0\nclick 返回主菜单\nframes 3\nclick 开始游戏\nclick 重新开始\nscreen\nkey Escape\nscreen\n" +
                 "click 重新开始\nclick 取消\nclick 重新开始\nclick 确认重新开始\nframes 3\nscreen\n");
             Assert.True(run.ExitCode == 0, run.Output);
-            string[] screens = Screens(run);
+            string[] screens = run.Screens;
             Assert.Equal(8, screens.Length);
             Assert.Contains("\"未解锁\"", screens[0]);
             Assert.Contains("解锁条件  /  完成一次「简屋」", screens[0]);
@@ -70,7 +69,7 @@ namespace Brickwork.Tests
             File.WriteAllText(profile, "{\"version\":1,\"completed\":");
             run.Run("frames 3\nclick 开始游戏\nscreen\nclick 开始建造\nframes 3\nmouse 42 300\ndown 0\nup 0\nclick 返回主菜单\nframes 3\nclick 开始游戏\nscreen\n");
             Assert.True(run.ExitCode == 0, run.Output);
-            foreach (string screen in Screens(run))
+            foreach (string screen in run.Screens)
             {
                 Assert.Contains("玩家档案读取失败，原文件已保留", screen);
                 Assert.Contains("\"未解锁\"", screen);

@@ -10,7 +10,6 @@ namespace Brickwork.Tests
     public class PavilionJobTests
     {
         // The text of each `screen`, in order.
-        static string[] Screens(PlayerRun run) => run.Output.Split("--- screen ")[1..];
 
         static JsonElement Save(PlayerRun run, string name) => JsonDocument.Parse(File.ReadAllText(run.DataFile(name))).RootElement;
 
@@ -26,7 +25,7 @@ namespace Brickwork.Tests
                 "key Home\nkey Y\nmouse 640 602\ndown 0\nup 0\nkey H\nmouse 712.8 336.5\nframes 2\nscreen\nkey E\nscreen\n" +
                 "key Escape\nkey L\nscreen\nclick 系统 / Esc\nclick 保存进度\nscreen\nclick 保存并返回主菜单\nframes 3\nscreen\n", "--pavilion");
             Assert.True(run.ExitCode == 0, run.Output);
-            string[] screens = Screens(run);
+            string[] screens = run.Screens;
             Assert.Equal(7, screens.Length);
             Assert.Contains("构件已放到材料场。", screens[0]);
             Assert.Contains("装配步骤  1 / 65 步", screens[1]);
@@ -46,7 +45,7 @@ namespace Brickwork.Tests
             // A new start from Home loads the save; the system menu's restart asks first and keeps a backup.
             run.Run("frames 3\nclick 六角亭 · 装配试玩\nframes 3\nscreen\nclick 系统 / Esc\nclick 重新开始\nscreen\nclick 确认重新开始\nframes 2\nscreen\n");
             Assert.True(run.ExitCode == 0, run.Output);
-            screens = Screens(run);
+            screens = run.Screens;
             Assert.Contains("已恢复六角亭装配进度。", screens[0]);
             Assert.Contains("装配步骤  1 / 65 步", screens[0]);
             Assert.Contains("确认重新开始", screens[1]);

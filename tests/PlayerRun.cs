@@ -37,6 +37,9 @@ namespace Brickwork.Tests
             return this;
         }
 
+        // What each `screen` command printed, in order.
+        public string[] Screens => Output.Split("--- screen ")[1..];
+
         public string File(string name) => System.IO.File.ReadAllText(Path.Combine(Folder, name));
 
         // The save folder the stand-in uses for Application.persistentDataPath.

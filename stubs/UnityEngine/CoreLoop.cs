@@ -7,12 +7,14 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum RuntimeInitializeLoadType { AfterSceneLoad = 0, BeforeSceneLoad = 1 }
+    public enum RuntimeInitializeLoadType { BeforeSceneLoad = 1 }
 
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
-        public RuntimeInitializeOnLoadMethodAttribute() { }
+        internal const RuntimeInitializeLoadType AfterSceneLoad = 0;
+
+        internal RuntimeInitializeOnLoadMethodAttribute() { }
         public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { this.loadType = loadType; }
         internal RuntimeInitializeLoadType loadType;
     }
@@ -28,7 +30,7 @@ namespace UnityEngine
         public static int frameCount => frames;
     }
 
-    public class YieldInstruction { }
+    public class YieldInstruction { internal YieldInstruction() { } }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
     public sealed class WaitForSeconds : YieldInstruction
     {
@@ -50,6 +52,8 @@ namespace UnityEngine
         internal double readyTime;
         internal Coroutine waitingFor;
         internal readonly List<Coroutine> waiters = new List<Coroutine>();
+
+        internal Coroutine() { }
     }
 
     internal static class EngineLoop
@@ -68,7 +72,7 @@ namespace UnityEngine
         {
             RunInitializers(game, RuntimeInitializeLoadType.BeforeSceneLoad);
             SceneManager.RaiseLoaded();
-            RunInitializers(game, RuntimeInitializeLoadType.AfterSceneLoad);
+            RunInitializers(game, RuntimeInitializeOnLoadMethodAttribute.AfterSceneLoad);
         }
 
         static void RunInitializers(Assembly game, RuntimeInitializeLoadType when)

@@ -16,6 +16,8 @@ namespace UnityEngine
         string objName = "";
         internal bool destroyed;
 
+        internal Object() { }
+
         public string name
         {
             get => this is Component c && c.go != null ? c.go.name : objName;
@@ -127,6 +129,7 @@ namespace UnityEngine
 
     public class ScriptableObject : Object
     {
+        internal ScriptableObject() { }
         public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
     }
 

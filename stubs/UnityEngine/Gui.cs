@@ -108,7 +108,7 @@ namespace UnityEngine
                 if (repaint) recording = new List<Drawn>();
                 foreach (Action onGui in onGuis)
                 {
-                    if (!repaint && e.type == EventType.Used) break;
+                    if (!repaint && e.type == Event.Used) break;
                     if (repaint) e.type = EventType.Repaint;
                     Event.current = e; Reset();
                     owner = owners.GetValue(onGui.Target ?? onGui.Method, _ => new StrongBox<int>(++owned)).Value;

@@ -7,7 +7,7 @@ namespace UnityEngine
     public enum TextAnchor { MiddleLeft = 3, MiddleCenter = 4 }
     public enum TextAlignment { Center = 1 }
     public enum ScaleMode { StretchToFill = 0, ScaleToFit = 2 }
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, Repaint = 7, Used = 12 }
+    public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, Repaint = 7 }
 
     public static class Screen
     {
@@ -27,9 +27,11 @@ namespace UnityEngine
         internal float wheel;
         public Vector2 mousePosition => GuiLoop.ToLocal(screen);
 
+        internal const EventType Used = (EventType)12;
+
         internal Event(EventType type, Vector2 screen) { this.type = type; this.screen = screen; }
 
-        public void Use() { type = EventType.Used; }
+        public void Use() { type = Used; }
     }
 
     public sealed class GUIContent
@@ -42,6 +44,7 @@ namespace UnityEngine
     public sealed class GUIStyleState
     {
         public Color textColor = new Color(0, 0, 0);
+        internal GUIStyleState() { }
     }
 
     public sealed class GUIStyle
@@ -104,11 +107,14 @@ namespace UnityEngine
         public GUIStyle label = new GUIStyle { wordWrap = true, padding = new RectOffset(2, 2, 1, 2) };
         public GUIStyle toggle = new GUIStyle { padding = new RectOffset(15, 0, 3, 3) };
         internal GUIStyle textField = new GUIStyle { padding = new RectOffset(3, 3, 3, 3) };
+        internal GUISkin() { }
     }
 
     public sealed class Font : Object
     {
         Material atlas;
+
+        internal Font() { }
 
         public static event Action<Font> textureRebuilt;
 

@@ -40,11 +40,14 @@ namespace UnityEngine.Rendering
     // The settings a profile holds; each kind at most once.
     public class VolumeComponent : ScriptableObject
     {
+        internal VolumeComponent() { }
     }
 
     public sealed class VolumeProfile : ScriptableObject
     {
         internal readonly List<VolumeComponent> components = new List<VolumeComponent>();
+
+        internal VolumeProfile() { }
 
         public T Add<T>(bool overrides) where T : VolumeComponent
         {
@@ -76,12 +79,14 @@ namespace UnityEngine.Rendering.Universal
 
     public sealed class ColorAdjustments : VolumeComponent
     {
+        internal ColorAdjustments() { }
         public ClampedFloatParameter contrast = new ClampedFloatParameter(0, -100, 100);
         public ClampedFloatParameter saturation = new ClampedFloatParameter(0, -100, 100);
     }
 
     public sealed class Tonemapping : VolumeComponent
     {
+        internal Tonemapping() { }
         public TonemappingModeParameter mode = new TonemappingModeParameter();
     }
 

@@ -14,6 +14,7 @@ namespace UnityEngine
 
     public class Texture : Object
     {
+        internal Texture() { }
         public int width { get; internal set; }
         public int height { get; internal set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;

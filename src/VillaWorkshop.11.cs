@@ -9,9 +9,10 @@ namespace Brickwork
     {
         /// <summary>
         /// The ground-floor slab group, counterpart of upperGutter: the only ownerless stage-0
-        /// concrete part.
+        /// concrete part. Found once; the panels ask for it every frame.
         /// </summary>
-        Part FirstFloorConcrete => parts.Find(p => p.stage == 0 && p.craft == Craft.Concrete && p.owner == null);
+        Part FirstFloorConcrete => firstFloorConcrete ?? (firstFloorConcrete = parts.Find(p => p.stage == 0 && p.craft == Craft.Concrete && p.owner == null));
+        Part firstFloorConcrete;
         /// <summary>
         /// A slab whose forms the player builds in the material yard; while that assembly exists
         /// it stands in for the authored forms and props.

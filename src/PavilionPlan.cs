@@ -477,11 +477,12 @@ namespace Brickwork
         public static PavilionSave CarryFront(PavilionData data, PavilionSave old)
         {
             if (old == null || old.version != 2 || old.sourceSha256 != data.previousSha256 || old.installed == null) return null;
-            var seen = new HashSet<int>(); var carried = new PavilionSave { sourceSha256 = data.sourceSha256 };
+            var seen = new HashSet<int>(); var carried = new PavilionSave { version = data.version, sourceSha256 = data.sourceSha256 };
             foreach (int id in old.installed)
             {
                 if (id < 0 || id >= 130 || !seen.Add(id)) return null;
-                if (id < 62) carried.installed.Add(id);
+                // A version-2 part always sat in its own slot, unturned.
+                if (id < 62) { carried.installed.Add(id); carried.placements.Add(new PavilionPlacement { source = id, slot = id, rotation = Quaternion.identity }); }
             }
             return ValidSave(data, carried) ? carried : null;
         }

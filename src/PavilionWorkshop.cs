@@ -1838,12 +1838,12 @@ namespace Brickwork
         }
         /// <summary>
         /// New edge renderers read structureLines when created, so toggling only has to visit the
-        /// ones already in the scene.
+        /// ones already in the scene, hidden ones included.
         /// </summary>
         void ToggleEdges()
         {
             structureLines=!structureLines;
-            foreach(MeshRenderer renderer in FindObjectsOfType<MeshRenderer>())
+            foreach(MeshRenderer renderer in FindObjectsOfType<MeshRenderer>(true))
                 if(renderer.sharedMaterial==edgeMaterial)renderer.enabled=structureLines;
         }
 

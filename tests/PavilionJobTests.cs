@@ -55,6 +55,17 @@ namespace Brickwork.Tests
         }
 
         [Fact]
+        public void VersionTwoProgressIsCarriedForwardWithoutItsLaterParts()
+        {
+            PavilionData data = PavilionPlan.Load(); data.previousSha256 = "version-2 data";
+            var old = new PavilionSave { version = 2, sourceSha256 = "version-2 data", installed = { 0, 62 } };
+            PavilionSave carried = PavilionPlan.CarryFront(data, old);
+            Assert.NotNull(carried);
+            Assert.Equal(new[] { 0 }, carried.installed);
+            Assert.True(PavilionPlan.ValidSave(data, carried));
+        }
+
+        [Fact]
         public void RoofTrialStartsWithTheLowerHalfBuiltAndQaSavesToItsOwnFile()
         {
             var run = new PlayerRun().Run("frames 3\nscreen\n", "--pavilion", "--pavilion-roof");

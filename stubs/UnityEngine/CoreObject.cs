@@ -66,12 +66,13 @@ namespace UnityEngine
             }
             return null;
         }
-        public static T[] FindObjectsOfType<T>() where T : Object
+        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
+        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
         {
             var found = new List<T>();
             foreach (var g in EngineLoop.objects)
             {
-                if (g.destroyed || !g.activeInHierarchy) continue;
+                if (g.destroyed || !includeInactive && !g.activeInHierarchy) continue;
                 if (g is T gt) found.Add(gt);
                 foreach (var c in g.components) if (c is T t) found.Add(t);
             }

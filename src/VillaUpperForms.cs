@@ -3,7 +3,7 @@ using UnityEngine;
 namespace Brickwork {
 public static class VillaUpperForms {
  public static Transform Build(Transform parent,Material panel,Material wood,Material steel){
-  var root=new GameObject("二层自动圈梁与天沟模板 · formwork_3.dim").transform;root.SetParent(parent);
+  var root=new GameObject("二层自动圈梁与天沟模板 · formwork_3.dim").transform;root.SetParent(parent,false);
   for(int gi=0;gi<4;gi++){bool x=gi<2;float s=gi%2==0?-1:1;float inner=x?2.5f:3.5f;float cross=inner-.24f;
    Box("圈梁内侧模板 · 20mm",6.011f,s*(cross-.01f),x?6.52f:4.48f,.398f,.02f,x,panel,root);
    Box("圈梁外侧竖模 · 20mm",6.031f,s*(inner+.01f),x?7:5,.438f,.02f,x,panel,root);
@@ -16,7 +16,7 @@ public static class VillaUpperForms {
   Ring("天沟外模 · 上台阶",.71f,.11f,6.62f,.02f,panel,root);
   Ring("天沟外模 · 顶部收口",.71f,.02f,6.64f,.1f,panel,root);
   foreach(int a in new[]{-1,1})foreach(int b in new[]{-1,1}){Sheet("二层 L 形角柱外模",new Vector3(a*3.27f,4.571f,b*2.51f),new Vector3(.5f,2.482f,.02f),panel,root);Sheet("二层 L 形角柱外模",new Vector3(a*3.51f,4.571f,b*2.31f),new Vector3(.02f,2.482f,.4f),panel,root);}
-  foreach(float y in new[]{3.63f,5.3f}){Sheet("角柱模板加固横箍",new Vector3(3.3f,y,-2.56f),new Vector3(.64f,.06f,.04f),steel,root);Sheet("角柱模板加固侧箍",new Vector3(3.56f,y,-2.3f),new Vector3(.04f,.06f,.64f),steel,root);}
+  foreach(int a in new[]{-1,1})foreach(int b in new[]{-1,1})foreach(float y in new[]{3.63f,5.3f}){Sheet("角柱模板加固横箍",new Vector3(a*3.3f,y,b*2.56f),new Vector3(.64f,.06f,.04f),steel,root);Sheet("角柱模板加固侧箍",new Vector3(a*3.56f,y,b*2.3f),new Vector3(.04f,.06f,.64f),steel,root);}
   BuildGutterSupports(root,wood,steel);
   return root;
  }

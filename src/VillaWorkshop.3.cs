@@ -380,7 +380,7 @@ namespace Brickwork
         {
             const int size = 256;
             Texture2D texture = new Texture2D(size, size, TextureFormat.RGB24, true) { name = "道路泥土贴图 · 回填复用" };
-            texture.wrapMode = TextureWrapMode.Clamp;
+            texture.wrapMode = TextureWrapMode.Repeat;
             // The fixed seed makes the soil texture the same on every run.
             System.Random random = new System.Random(421);
             for (int row = 0; row < size; row++)

@@ -370,8 +370,10 @@ namespace Brickwork
             // Runs outside the try blocks because it yields. It must end on day 2 with no fade
             // still running.
             yield return StartCoroutine(siteDay.TestTomorrow());
-            Require(siteDay.state.day == 2 && !siteDay.Busy,
-                "Fade transition did not finish on next day");
+            try { Require(siteDay.state.day == 2 && !siteDay.Busy,
+                "Fade transition did not finish on next day"); }
+            catch (Exception exception)
+            { File.WriteAllText(resultPath, "FAIL: " + exception); UnityEngine.Debug.LogException(exception); Application.Quit(1); yield break; }
             yield return new WaitForEndOfFrame();
             UnityEngine.ScreenCapture.CaptureScreenshot(
                 Path.Combine(Application.dataPath, "../villa-live-tasks.png"));

@@ -138,7 +138,7 @@ public partial class VillaWorkshop : MonoBehaviour
         Part p=parts[id];
         if(!IsTile(p)||p==activeCraft||!CompleteCraft(p)) return false;
         // While fast-forwarding, the tile is completed but no animation or sound is played.
-        if(!siteDay.FastForwarding)
+        if(!siteDay||!siteDay.FastForwarding)
         {
             AnimateTile(p);
             sound.TileTap();

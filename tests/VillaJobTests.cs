@@ -240,6 +240,17 @@ namespace Brickwork.Tests
         }
 
         [Fact]
+        public void UpperRingFormsStandWhereTheVillaStands()
+        {
+            Transform villa = new GameObject("villa").transform;
+            villa.SetPositionAndRotation(new Vector3(20, 0, 10), Quaternion.Euler(0, 90, 0));
+            Material wood = WorkshopArt.Wood();
+            Transform forms = VillaUpperForms.Build(villa, wood, wood, wood);
+            Assert.True(Vector3.Distance(villa.position, forms.position) < 1e-4f);
+            Assert.True(Quaternion.Angle(villa.rotation, forms.rotation) < .01f);
+        }
+
+        [Fact]
         public void TasksSystemPanelUndoRemoveSaveLoadAndCompletion()
         {
             // A brick laid and undone (Ctrl+Z), laid and removed (Del), laid and saved (F5);

@@ -655,7 +655,6 @@ namespace Brickwork
         /// </summary>
         void ReadCottageSave(WallSave data, HashSet<int> bricks)
         {
-            if (siteDay) siteDay.Restore(data.siteDay);
             if (data.lintelCraftVersion == 0)
             {
                 craftState = new FormworkPlan.State { coins = 500 };
@@ -675,6 +674,7 @@ namespace Brickwork
                 lintelRewards = data.lintelRewards; workerBricks = data.workerBricks; legacyLintels = data.legacyLintels;
                 lintelOffer = true;
             }
+            if (siteDay) siteDay.Restore(data.siteDay);
             // Wall planning asks this callback whether a lintel is in place. Test mode leaves it
             // null.
             WallPlan.LintelAvailable = testMode ? null : (int wall) => CottageInstalled(wall);
@@ -994,7 +994,7 @@ namespace Brickwork
             if (!siteDay || roof == null) return;
             ProcessRewards rewards = new ProcessRewards();
             foreach (RoofPlan.Part part in RoofPlan.Parts)
-                if (RoofPlan.Enabled(part.id) && part.kind < 2)
+                if (RoofPlan.Enabled(part.id))
                 rewards.Add("cottage:roof:" + (part.kind < 2 ? "0" : "2"),
                     roof.Installed.Contains(part.id), 200, part.kind < 2 ? "屋顶木构安装" : "屋面铺瓦及收口");
             rewards.Lintels(craftState, "cottage");
@@ -1822,11 +1822,13 @@ namespace Brickwork
         /// <summary>
         /// Load order matters. LintelAvailable is cleared before Validate so old lintel state
         /// cannot affect which bricks are accepted. ReadCottageSave then rebuilds the lintel state
-        /// from the validated bricks before the roof is read against them.
+        /// from the validated bricks before the roof is read against them. A load that fails puts
+        /// the previous callback back.
         /// </summary>
         void Load()
         {
             string path = ReadPath; Debug.Log("LOAD_BEGIN: " + path);
+            System.Func<int, bool> lintelCheck = WallPlan.LintelAvailable;
             try
             {
                 WallSave data = JsonUtility.FromJson<WallSave>(File.ReadAllText(path));
@@ -1864,7 +1866,7 @@ namespace Brickwork
                 noticeUntil = Time.unscaledTime + 20;
                 Debug.Log("LOAD_OK: bricks=" + placed.Count + ", roof=" + roof.Installed.Count + ", visuals=" + visuals.Count);
             }
-            catch (System.Exception e) { Debug.LogException(e); Tell("读取失败：" + e.Message); noticeUntil = Time.unscaledTime + 60; }
+            catch (System.Exception e) { WallPlan.LintelAvailable = lintelCheck; Debug.LogException(e); Tell("读取失败：" + e.Message); noticeUntil = Time.unscaledTime + 60; }
         }
 
 

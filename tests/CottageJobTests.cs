@@ -168,6 +168,7 @@ namespace Brickwork.Tests
             Assert.Contains("昨日工人砌墙 1000 件", screens[2]);
             Assert.Contains("\"1000/2105\"", screens[2]);
             Assert.DoesNotContain("请砌墙工人", screens[3]);
+            Assert.Contains("Del：拆砖", screens[3]);
             JsonElement save = Save(run);
             Assert.Equal(2, save.GetProperty("siteDay").GetProperty("day").GetInt32());
             Assert.Equal(1000, save.GetProperty("bricks").GetArrayLength());
@@ -209,6 +210,10 @@ namespace Brickwork.Tests
             Assert.Contains("Button \"开始建造\"", screens[2]);
             Assert.Contains("\"cottage\"", File.ReadAllText(Path.Combine(DataFolder(run), "player-profile.json")));
             Assert.Equal(309, Save(run).GetProperty("roof").GetArrayLength());
+            // The day paid both roof stages: the timber frame and the tiling with its ridge finish.
+            var rewards = Save(run).GetProperty("siteDay").GetProperty("rewards").EnumerateArray().Select(r => r.GetString()).ToList();
+            Assert.Contains("process:cottage:roof:0", rewards);
+            Assert.Contains("process:cottage:roof:2", rewards);
         }
     }
 }

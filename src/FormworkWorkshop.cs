@@ -14,7 +14,7 @@ namespace Brickwork {
         public static string VillaBridgeKey;
 
         Camera view; WorkshopSound sound; Font font;
-        Material wood, lightWood, steel, panel, good, bad, ground, line, seam, overlapFill, overlapLine;
+        Material wood, lightWood, steel, panel, good, bad, ground, line, seam, overlapFill, overlapLine, binSign;
         Transform installed, stock, preview, marks;
         FormworkPlan.Piece candidate; FormworkPlan.Check check;
         int inventoryKind, tab; float angle, hold, coverageWithGaps;
@@ -708,7 +708,7 @@ namespace Brickwork {
             if (!FormworkPlan.Valid(disk)) throw new System.Exception("Disk roundtrip"); state = disk; Select(-1); tab = 0; Rebuild();
             } catch (System.Exception e) { FormworkPlan.UseVillaSite = true; File.WriteAllText(result, "FAIL: " + e); Debug.LogException(e); Application.Quit(1); yield break; }
             FormworkPlan.UseVillaSite = true; var completedVilla = FormworkTests.VillaExample();
-            if (!FormworkPlan.Valid(completedVilla)) throw new System.Exception("Villa full construction invalid"); Rebuild();
+            if (!FormworkPlan.Valid(completedVilla)) { File.WriteAllText(result, "FAIL: Villa full construction invalid"); Application.Quit(1); yield break; } Rebuild();
             yield return new WaitForSecondsRealtime(.3f); yield return new WaitForEndOfFrame();
             ScreenCapture.CaptureScreenshot(Path.Combine(Application.dataPath, "../formwork-supports.png")); yield return null;
             int board = state.pieces.Find(p => p.kind == FormworkPlan.Kind.Panel && !p.placed).id;
@@ -1430,9 +1430,9 @@ namespace Brickwork {
                 bin.AddComponent<FormworkBinView>();
                 PartBox("桶底", new Vector3(0, .025f, 0), new Vector3(.6f, .05f, .6f), steel, bin.transform, true);
                 foreach (float sx in new[] { -1f, 1f }) { PartBox("桶壁", new Vector3(sx * .28f, .3f, 0), new Vector3(.04f, .6f, .6f), steel, bin.transform, true); PartBox("桶壁", new Vector3(0, .3f, sx * .28f), new Vector3(.52f, .6f, .04f), steel, bin.transform, true); }
-                PartBox("垃圾箱标牌底", new Vector3(0, .38f, -.31f), new Vector3(.48f, .18f, .018f), WorkshopArt.Lit("垃圾箱标牌", new Color(.22f,.27f,.29f)), bin.transform, false);
+                PartBox("垃圾箱标牌底", new Vector3(0, .38f, -.31f), new Vector3(.48f, .18f, .018f), binSign ? binSign : (binSign = WorkshopArt.Lit("垃圾箱标牌", new Color(.22f,.27f,.29f))), bin.transform, false);
                 var sign = new GameObject("垃圾箱标牌"); sign.transform.SetParent(bin.transform, false); sign.transform.localPosition = new Vector3(0, .38f, -.325f);
-                var text = sign.AddComponent<TextMesh>(); text.text = "垃圾箱"; text.characterSize = .025f; text.anchor = TextAnchor.MiddleCenter; text.alignment = TextAlignment.Center; text.fontSize = 48; text.color = Color.white; text.font = Font.CreateDynamicFontFromOSFont(new[] { "Microsoft YaHei", "Arial" }, 48);
+                var text = sign.AddComponent<TextMesh>(); text.text = "垃圾箱"; text.characterSize = .025f; text.anchor = TextAnchor.MiddleCenter; text.alignment = TextAlignment.Center; text.fontSize = 48; text.color = Color.white; text.font = font;
                 WorldSignText.Attach(text);
                 if (state.wasteVolume > 0) CottageSawBench.CreateBinScraps(bin.transform, wood);
             }

@@ -83,14 +83,14 @@ namespace Brickwork
             Rect frame = new Rect((Screen.width - width) / 2f, Mathf.Max(80, Screen.height * 0.13f), width, height);
             GUI.color = new Color(0.06f, 0.09f, 0.08f, 0.94f * alpha); GUI.DrawTexture(frame, Texture2D.whiteTexture);
             GUI.color = new Color(1f, 0.77f, 0.32f, alpha); GUI.DrawTexture(new Rect(frame.x, frame.y, width, 3), Texture2D.whiteTexture);
-            GUIStyle title = new GUIStyle(GUI.skin.label){alignment=TextAnchor.MiddleCenter,wordWrap=true};
-            title.normal.textColor = new Color(1f, 0.84f, 0.47f); title.fontSize = 32; title.fontStyle = FontStyle.Bold;
+            GUIStyle style = new GUIStyle(GUI.skin.label){alignment=TextAnchor.MiddleCenter,wordWrap=true};
+            style.normal.textColor = new Color(1f, 0.84f, 0.47f); style.fontSize = 32; style.fontStyle = FontStyle.Bold;
             GUI.color = new Color(1, 1, 1, alpha);
-            GUI.Label(new Rect(frame.x + 16, frame.y + 17, width - 32, 50), "圆满竣工 · " + level, title);
-            title.fontStyle = FontStyle.Normal; title.fontSize = 19; title.normal.textColor = Color.white;
-            GUI.Label(new Rect(frame.x + 20, frame.y + 75, width - 40, 36), subtitle, title);
-            title.fontSize = 16; title.normal.textColor = new Color(0.85f, 0.87f, 0.8f);
-            GUI.Label(new Rect(frame.x + 20, frame.y + 118, width - 40, 56), detail, title);
+            GUI.Label(new Rect(frame.x + 16, frame.y + 17, width - 32, 50), "圆满竣工 · " + level, style);
+            style.fontStyle = FontStyle.Normal; style.fontSize = 19; style.normal.textColor = Color.white;
+            GUI.Label(new Rect(frame.x + 20, frame.y + 75, width - 40, 36), subtitle, style);
+            style.fontSize = 16; style.normal.textColor = new Color(0.85f, 0.87f, 0.8f);
+            GUI.Label(new Rect(frame.x + 20, frame.y + 118, width - 40, 56), detail, style);
             GUI.color = oldColour; GUI.depth = oldDepth;
         }
 

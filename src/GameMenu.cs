@@ -205,7 +205,7 @@ namespace Brickwork {
             CampaignLevel level = CampaignProgress.Levels[selected];
             // The save decides between continue and fresh start; the button label and the restart
             // button follow from it.
-            bool available = CampaignProgress.ExistingSave(level.id) != null;
+            bool hasSave = CampaignProgress.ExistingSave(level.id) != null;
             string locked = level.LockedReason(CampaignProgress.Profile);
             Fill(new Rect(520, 205, 700, 425), new Color32(27, 45, 38, 255));
             GUI.DrawTexture(new Rect(820, 202, 380, 220), pictures[selected], ScaleMode.ScaleToFit, true);
@@ -219,10 +219,10 @@ namespace Brickwork {
             GUI.enabled = GUI.enabled && locked.Length == 0;
             // With no save this starts fresh; otherwise it continues. A failed Enter shows its
             // reason in message.
-            if (Button(new Rect(550, 554, 390, 50), locked.Length > 0 ? locked + "后解锁" : (available ? (Status(selected) == "已完成" ? "进入工地 · 查看或继续" : "继续建造") : "开始建造"), true)) { Enter(selected, !available); GUIUtility.ExitGUI(); }
+            if (Button(new Rect(550, 554, 390, 50), locked.Length > 0 ? locked + "后解锁" : (hasSave ? (Status(selected) == "已完成" ? "进入工地 · 查看或继续" : "继续建造") : "开始建造"), true)) { Enter(selected, !hasSave); GUIUtility.ExitGUI(); }
             // Undoes the lock-based disabling for the restart button below.
             GUI.enabled = !confirmRestart;
-            if (available && locked.Length == 0 && Button(new Rect(956, 554, 235, 50), "重新开始")) { confirmRestart = true; GUIUtility.ExitGUI(); }
+            if (hasSave && locked.Length == 0 && Button(new Rect(956, 554, 235, 50), "重新开始")) { confirmRestart = true; GUIUtility.ExitGUI(); }
         }
         void DrawConfirmation() {
             Fill(new Rect(0, 0, 1280, 720), new Color(0, 0, 0, .78f));

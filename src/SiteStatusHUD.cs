@@ -57,10 +57,10 @@ namespace Brickwork
             measuredWidth = naturalWidth * textScale;
 
             Rect r = Bounds;
-            Color panel = GUI.color;
+            Color oldColour = GUI.color;
             GUI.color = new Color(0f, 0f, 0f, 0.55f);
             GUI.DrawTexture(r, Texture2D.whiteTexture);
-            GUI.color = panel;
+            GUI.color = oldColour;
 
             // The font shrinks by the same factor as the widths so the labels still fit their
             // scaled slots. The icon height and row height stay unscaled.
@@ -184,17 +184,17 @@ namespace Brickwork
                                 float tx = (x - cx - 0.045f) / 0.021f, ty = (y - 0.534f) / 0.018f;
                                 if (tx * tx + ty * ty < 1f) px = new Color(1, 1, 0.9f);
                                 float nx = (x - cx) / 0.21f;
-                                float frown = 0.79f + 0.035f * (1f - nx * nx) + (cx > 0f ? 0.009f : -0.003f);
-                                if (Mathf.Abs(nx) < 1f && Mathf.Abs(y - frown) < 0.018f)
+                                float browY = 0.79f + 0.035f * (1f - nx * nx) + (cx > 0f ? 0.009f : -0.003f);
+                                if (Mathf.Abs(nx) < 1f && Mathf.Abs(y - browY) < 0.018f)
                                     px = new Color(0.16f, 0.075f, 0.015f);
                             }
                             // 平稳小微笑：中间深、两端略高，厚线为深棕，内缘为粉白高光。
                             float mouthX = (x - 0.018f) / 0.45f;
                             if (Mathf.Abs(mouthX) < 1f)
                             {
-                                float sag = 0.028f * mouthX; // 左端微低、右端微高，避免“龇牙”的均匀弧线。
-                                float bottom = 0.335f + 0.047f * mouthX * mouthX + sag;
-                                float top = 0.18f + 0.205f * mouthX * mouthX + sag;
+                                float tilt = 0.028f * mouthX; // 左端微低、右端微高，避免“龇牙”的均匀弧线。
+                                float bottom = 0.335f + 0.047f * mouthX * mouthX + tilt;
+                                float top = 0.18f + 0.205f * mouthX * mouthX + tilt;
                                 if (y > top && y < bottom) px = new Color(0.08f, 0.04f, 0.008f);
                                 if (Mathf.Abs(mouthX) < 0.86f && y > bottom - (0.047f - 0.007f * mouthX) &&
                                     y < bottom - 0.017f && y > top + 0.025f)
@@ -216,7 +216,7 @@ namespace Brickwork
             List<Vector3> v = new List<Vector3>();
             List<Vector2> uv = new List<Vector2>();
             List<int> tris = new List<int>();
-            List<Color> noise = new List<Color>();
+            List<Color> colours = new List<Color>();
             const int columns = 32;
             for (int edge = 0; edge < 2; edge++)
                 for (int column = 0; column <= columns; column++)
@@ -229,7 +229,7 @@ namespace Brickwork
                     // does not z-fight with it.
                     v.Add(new Vector3(Mathf.Sin(a) * 0.191f, Mathf.Lerp(1.15f, 1.445f, edge), Mathf.Cos(a) * 0.191f));
                     uv.Add(new Vector2(u, edge));
-                    noise.Add(Color.white);
+                    colours.Add(Color.white);
                 }
             for (int quad = 0; quad < columns; quad++)
             {
@@ -241,7 +241,7 @@ namespace Brickwork
             Mesh mesh = new Mesh { name = "圆柱贴合表情" };
             mesh.SetVertices(v);
             mesh.SetUVs(0, uv);
-            mesh.SetColors(noise);
+            mesh.SetColors(colours);
             mesh.SetTriangles(tris, 0);
             mesh.RecalculateNormals();
             GameObject o = new GameObject("印刷笑脸");
@@ -284,8 +284,8 @@ namespace Brickwork
                 t.AddRange(new[] { 0, fan + 1, fan });
                 // 256 is the first vertex of the last ring (32 rings × 8 profile points). This
                 // offset must follow both the ring count and the profile length.
-                int outer = 256;
-                t.AddRange(new[] { outer, outer + fan, outer + fan + 1 });
+                int lastRingStart = 256;
+                t.AddRange(new[] { lastRingStart, lastRingStart + fan, lastRingStart + fan + 1 });
             }
             Mesh mesh = new Mesh { name = "厚壁积木夹爪" };
             mesh.SetVertices(v);
@@ -346,8 +346,8 @@ namespace Brickwork
                 t.AddRange(new[] { 0, fan + 1, fan });
                 // This is the first vertex of the last ring. Its fan is wound opposite to the
                 // start cap.
-                int outer = (path.Length - 1) * 16;
-                t.AddRange(new[] { outer, outer + fan, outer + fan + 1 });
+                int lastRingStart = (path.Length - 1) * 16;
+                t.AddRange(new[] { lastRingStart, lastRingStart + fan, lastRingStart + fan + 1 });
             }
             Mesh mesh = new Mesh { name = "一体式弯曲工装袖" };
             mesh.SetVertices(v);
@@ -371,7 +371,6 @@ namespace Brickwork
             Material darkClothes = WorkshopArt.Lit("深蓝工装裤", new Color(0.035f, 0.065f, 0.12f), 0.35f);
             Material print = WorkshopArt.Lit("工装印花与五官", new Color(0.045f, 0.035f, 0.025f), 0.60f);
             Material highlight = WorkshopArt.Lit("反光条", new Color(0.85f, 0.90f, 0.78f), 0.38f);
-            _ = WorkshopArt.Lit("笑脸牙齿", Color.white, 0.50f);
 
             // Two boxy legs make bending visible. The torso is a central frustum:
             // wider at the shoulders and narrower at the waist, with back thickness.
@@ -472,9 +471,9 @@ namespace Brickwork
                 }
             return root;
         }
-        static void Box(string name, float a, float y, float cross, float length, float height, float depth, bool alongX, Material mat, Transform parent)
+        static void Box(string name, float along, float y, float cross, float length, float height, float depth, bool alongX, Material mat, Transform parent)
         {
-            WorkshopArt.Box(name, alongX ? new Vector3(a, y, cross) : new Vector3(cross, y, a),
+            WorkshopArt.Box(name, alongX ? new Vector3(along, y, cross) : new Vector3(cross, y, along),
                 alongX ? new Vector3(length, height, depth) : new Vector3(depth, height, length), mat, parent);
         }
     }

@@ -76,7 +76,7 @@ public static class WorkshopArt {
 		for (int y = 0; y < 256; y++) for (int x = 0; x < 128; x++) {
 			// The wobble is up to 5 texels and shifts the sample row, so the fibres bend instead
 			// of running straight.
-			float wobble = (Mathf.PerlinNoise(y * .025f, x * .018f) * 5f);
+			float wobble = Mathf.PerlinNoise(y * .025f, x * .018f) * 5f;
 			float fibre = Mathf.PerlinNoise((y + wobble) * .22f, x * .012f);
 			var c = Color.Lerp(new Color(.65f, .46f, .25f), new Color(.94f, .83f, .62f), .35f + .65f * fibre);
 			t.SetPixel(x, y, c);
@@ -169,9 +169,8 @@ public static class WorkshopArt {
 				vertices.Add(core + normal * rim); normals.Add(normal); uvs.Add(new Vector2(u / 4f, v / 4f));
 			}
 			for (int v = 0; v < 4; v++) for (int u = 0; u < 4; u++) {
-				// Each face has a 5×5 vertex grid, so the row above is +5; up is written as i + 4
-				// + 1.
-				int i = start + v * 5 + u, right = i + 1, up = i + 4 + 1, upRight = up + 1;
+				// Each face has a 5×5 vertex grid, so the row above is +5.
+				int i = start + v * 5 + u, right = i + 1, up = i + 5, upRight = up + 1;
 				triangles.AddRange(new[] { i, right, up, right, upRight, up });
 			}
 		}

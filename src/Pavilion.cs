@@ -51,15 +51,15 @@ namespace Brickwork
 
     public sealed class PavilionPress
     {
-        private int key = -1;
+        private int heldTarget = -1;
         public float progress;
         public bool needsRelease;
         /// <summary>
         /// After a confirm, the key must be fully released before another hold can start, so one
         /// long press never fires twice.
         /// </summary>
-        public void Block() { progress = 0; key = -1; needsRelease = true; }
-        public void Cancel() { progress = 0; key = -1; }
+        public void Block() { progress = 0; heldTarget = -1; needsRelease = true; }
+        public void Cancel() { progress = 0; heldTarget = -1; }
         /// <summary>
         /// Returns true once when a valid hold on the same target reaches 0.65 s. Releasing resets
         /// progress, an invalid target resets it, and switching targets mid-hold restarts it.
@@ -69,7 +69,7 @@ namespace Brickwork
             if (!down) { needsRelease = false; Cancel(); return false; }
             if (needsRelease || !valid) { Cancel(); return false; }
             // Moving to another target restarts the hold instead of carrying progress over.
-            if (key != target) { progress = 0; key = target; }
+            if (heldTarget != target) { progress = 0; heldTarget = target; }
             // Holding takes 0.65 s to fill. At dt = 1/60 that is about 39 frames.
             progress += dt / .65f;
             if (progress < 1) return false;

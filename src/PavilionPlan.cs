@@ -521,8 +521,8 @@ namespace Brickwork
             // axis narrows that window; once it closes, one axis separates the pair for the whole
             // motion.
             double first = 0, last = 1;
-            foreach (var axis in a.normals) if (!Axis(a, b, delta, axis, ref first, ref last)) return false;
-            foreach (var axis in b.normals) if (!Axis(a, b, delta, axis, ref first, ref last)) return false;
+            foreach (var axis in a.normals) if (!SweptOverlapOnAxis(a, b, delta, axis, ref first, ref last)) return false;
+            foreach (var axis in b.normals) if (!SweptOverlapOnAxis(a, b, delta, axis, ref first, ref last)) return false;
             foreach (var ea in a.edges) foreach (var eb in b.edges)
             {
                 var axis = Vector3.Cross(ea, eb);
@@ -530,7 +530,7 @@ namespace Brickwork
                 // pair is skipped instead of being normalized.
                 if (axis.sqrMagnitude <= .0000000001f) continue;
                 axis.Normalize();
-                if (!Axis(a, b, delta, axis, ref first, ref last)) return false;
+                if (!SweptOverlapOnAxis(a, b, delta, axis, ref first, ref last)) return false;
             }
             return true;
         }
@@ -540,7 +540,7 @@ namespace Brickwork
         /// along the axis; t1 = (2.00015-1)/2 ≈ 0.5, t2 = (3-0.00015-0)/2 ≈ 1.5, so the overlap
         /// window becomes [0.5, 1].
         /// </summary>
-        private static bool Axis(PavilionCell a, PavilionCell b, Vector3 delta, Vector3 axis, ref double first, ref double last)
+        private static bool SweptOverlapOnAxis(PavilionCell a, PavilionCell b, Vector3 delta, Vector3 axis, ref double first, ref double last)
         {
             double a0 = double.PositiveInfinity, a1 = double.NegativeInfinity, b0 = double.PositiveInfinity, b1 = double.NegativeInfinity;
             foreach (var p in a.points) { double v = Dot(p, axis); a0 = System.Math.Min(a0, v); a1 = System.Math.Max(a1, v); }
@@ -636,10 +636,10 @@ namespace Brickwork
                         bool ready = UpperReady(next, id);
                         if (finalContinuity)
                         {
-                            int pair = id - 17, done = 0; for (int i = 17; i <= 27; i += 2) if (next.Contains(i)) done++;
-                            bool previous = next.Contains(17 + (pair + 11) % 12), following = next.Contains(17 + (pair + 1) % 12);
-                            ready = done == 0 ? id == 17 : pair % 2 == 1 ? next.Contains(id - 1) != next.Contains(17 + (pair + 1) % 12)
-                                : done == 5 ? previous && following : previous || following;
+                            int offset = id - 17, posts = 0; for (int i = 17; i <= 27; i += 2) if (next.Contains(i)) posts++;
+                            bool previous = next.Contains(17 + (offset + 11) % 12), following = next.Contains(17 + (offset + 1) % 12);
+                            ready = posts == 0 ? id == 17 : offset % 2 == 1 ? next.Contains(id - 1) != next.Contains(17 + (offset + 1) % 12)
+                                : posts == 5 ? previous && following : previous || following;
                         }
                         if (!ready) continue;
                         next.Add(id); left.Remove(id); changed = true;

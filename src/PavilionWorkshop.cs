@@ -466,7 +466,7 @@ namespace Brickwork
         /// Installs the first ring in seven orders, checking saves and positions and yielding
         /// between commits so screenshots can be taken.
         /// </summary>
-        System.Collections.Generic.IEnumerable<object> ExerciseLooseFrame()
+        IEnumerable<object> ExerciseLooseFrame()
         {
             for(int scenario=1;scenario<=7;scenario++)
             {
@@ -503,9 +503,8 @@ namespace Brickwork
                         Require(PavilionPlan.ClosingCorner(done,id)<0,"last beam still opens the frame");
                         foreach(int installed in done)
                         {
-                            float[] alignment={0,.2f,.5f,1};
-                            foreach(float percent in alignment)
-                                Require(PavilionPlan.InsertionPosition(data,done,id,installed,percent)==PavilionPlan.Position(data,done,installed),"last beam moves installed members");
+                            foreach(float progress in new[] {0,.2f,.5f,1})
+                                Require(PavilionPlan.InsertionPosition(data,done,id,installed,progress)==PavilionPlan.Position(data,done,installed),"last beam moves installed members");
                         }
                     }
                     if(final)
@@ -562,7 +561,7 @@ namespace Brickwork
                 }
                 Require(batch==1 && done.Count==12,"main frame did not advance to tightening");
                 int conflict; Require(PavilionPlan.AssemblyPath(data,done,12,out conflict),"70 percent frame cannot tighten");
-                UnityEngine.Debug.Log("PAVILION_HORIZONTAL_LAST_POST_OK "+(last*2)+" scenario="+scenario);
+                Debug.Log("PAVILION_HORIZONTAL_LAST_POST_OK "+(last*2)+" scenario="+scenario);
             }
             Home(); Debug.Log("PAVILION_LOOSE_70_PERCENT_OK: two branches, five last-post choices, horizontal paths, engaged joints during opening, cancellation and saves");
         }
@@ -809,8 +808,7 @@ namespace Brickwork
             const float endLength=.45f;
             for(int t=0;t<part.triangles.Length;t+=3)
             {
-                var facePolygon=new List<Vector3>{part.vertices[part.triangles[t]],part.vertices[part.triangles[t+1]],part.vertices[part.triangles[t+2]]};
-                List<Vector3> polygon=facePolygon;
+                List<Vector3> polygon=new List<Vector3>{part.vertices[part.triangles[t]],part.vertices[part.triangles[t+1]],part.vertices[part.triangles[t+2]]};
                 for(int axis=0;axis<3;axis++)
                 {
                     polygon=ClipJointPolygon(polygon,axis,center[axis]-endLength,true);
@@ -898,17 +896,15 @@ namespace Brickwork
         }
         void UpdateInsertion(Ray ray,bool cameraMove,bool rotated=false,bool? heldButton=null)
         {
-            // The local held is the mouse button state and shadows the field, so every part
-            // reference in this method goes through this.held. While a press has progressed and
-            // the button is down, the target search below is skipped, which keeps the target fixed
+            // While a press has progressed and the button is down, the target search below is skipped, which keeps the target fixed
             // even when the pointer leaves it.
-            bool held=heldButton ?? Input.GetMouseButton(0),animating=press.progress>0 && held;
+            bool buttonDown=heldButton ?? Input.GetMouseButton(0),animating=press.progress>0 && buttonDown;
             // Reset crossing members between frames; the last post sets its own positions below.
             AnimateLooseFrame(-1,0);
             aiming=animating; HideMarker();
             if(!animating && !OverUI()&&!cameraMove)
             {
-                if(data.parts[this.held].action==2)
+                if(data.parts[held].action==2)
                 {
                     aiming=selectedSlot>=0 && LiftTargetHit(ray,selectedSlot); // pickup-time hit selects the frame
                 }
@@ -919,7 +915,7 @@ namespace Brickwork
                         // Switching targets re-snaps the rotation onto the new slot's 45-degree
                         // grid, forgets the cached path check and cancels any partial press, so
                         // progress never carries over from one slot to another.
-                        if(selectedSlot!=nextTarget) {selectedSlot=nextTarget;checkedSlot=-1;rotation=RotationOnGrid(this.held,selectedSlot,rotation);press.Cancel();RefreshHints();}
+                        if(selectedSlot!=nextTarget) {selectedSlot=nextTarget;checkedSlot=-1;rotation=RotationOnGrid(held,selectedSlot,rotation);press.Cancel();RefreshHints();}
                         aiming=true;
                     }
                 }
@@ -927,9 +923,8 @@ namespace Brickwork
                 if(!aiming && helpOutline && selectedSlot>=0 && ghosts.TryGetValue(selectedSlot,out GameObject target)) if(Physics.Raycast(ray,out RaycastHit targetHit,100) && targetHit.collider==target.GetComponent<Collider>()) aiming=true;
             }
             UpdateRotationFeedback(rotated);
-            bool shapeMatches=selectedSlot>=0 && PavilionPlan.ShapeMatches(data,this.held,selectedSlot);
-            bool fits=shapeMatches && PavilionPlan.Fits(data,this.held,selectedSlot,rotation), valid=aiming && fits && PavilionPlan.Ready(data,done,selectedSlot);
-            PavilionPart pickedPartForFeedback=data.parts[this.held];
+            bool shapeMatches=selectedSlot>=0 && PavilionPlan.ShapeMatches(data,held,selectedSlot);
+            bool fits=shapeMatches && PavilionPlan.Fits(data,held,selectedSlot,rotation), valid=aiming && fits && PavilionPlan.Ready(data,done,selectedSlot);
             // The path check is cached per slot through checkedSlot and rerun only when not
             // animating, so a long hold does not repeat the collision sweep every frame.
             if(!animating && valid && checkedSlot!=selectedSlot)
@@ -941,7 +936,7 @@ namespace Brickwork
                 if(!fits) SetMarker(JointWorld(selectedSlot),valid,shapeMatches);
                 // Progress moves the piece only when the whole insertion is valid. Otherwise it
                 // waits at the approach start, shifted by the match offset for the chosen source.
-                carried.transform.SetPositionAndRotation(PavilionPlan.InsertionPosition(data,done,selectedSlot,selectedSlot,valid?press.progress:0)+PavilionPlan.MatchOffset(data,this.held,selectedSlot,rotation),rotation);
+                carried.transform.SetPositionAndRotation(PavilionPlan.InsertionPosition(data,done,selectedSlot,selectedSlot,valid?press.progress:0)+PavilionPlan.MatchOffset(data,held,selectedSlot,rotation),rotation);
                 if(valid) AnimateLooseFrame(selectedSlot,press.progress);
                 direction.enabled=fits && selectedSlot!=73 && !PavilionPlan.EavesTie(selectedSlot) &&
                     slot.action!=1 && PavilionPlan.ClosingCorner(done,selectedSlot)<0 && PavilionPlan.Approach(data,done,selectedSlot).sqrMagnitude>0;
@@ -957,8 +952,8 @@ namespace Brickwork
                 if(inspectJoint)
                 {
                     // Manual inspection: show the actual direction a tenon must slide instead of snapping it home.
-                    int matched=CurrentSlot(this.held);
-                    carried.transform.position=matched>=0 ? PavilionPlan.InsertionPosition(data,done,matched,matched,0)+PavilionPlan.MatchOffset(data,this.held,matched,rotation) : poses[this.held].position;
+                    int matched=CurrentSlot(held);
+                    carried.transform.position=matched>=0 ? PavilionPlan.InsertionPosition(data,done,matched,matched,0)+PavilionPlan.MatchOffset(data,held,matched,rotation) : poses[held].position;
                 }
                 else
                 {
@@ -972,26 +967,26 @@ namespace Brickwork
                 }
                 carried.transform.rotation=rotation;
             }
-            string lockReason=BlockedPickReason(this.held); if(lockReason!=null)notice=lockReason;
-            carried.GetComponent<Renderer>().sharedMaterial=Wood(this.held);
-            if(data.parts[this.held].action>0)AnimateAssembly(carried,this.held,valid?press.progress:0,woods[0]);
+            string lockReason=BlockedPickReason(held); if(lockReason!=null)notice=lockReason;
+            carried.GetComponent<Renderer>().sharedMaterial=Wood(held);
+            if(data.parts[held].action>0)AnimateAssembly(carried,held,valid?press.progress:0,woods[0]);
             // Tick receives frame time divided by a duration in seconds: 8.307693 for the main
             // group's lift, 5 for other group actions, closing corners and upper connectors, and 2
             // for everything else. At 60 frames per second an ordinary joint gains about 1/120 per
             // frame, so the progress bar fills after about 120 frames of continuous holding.
-            bool complete=press.Tick(held,selectedSlot,valid,Time.deltaTime/(
-                data.parts[this.held].action==2 && data.parts[this.held].group==0 ? 8.307693f :
-                data.parts[this.held].action>0 || (selectedSlot>=0 && (PavilionPlan.ClosingCorner(done,selectedSlot)>=0 || PavilionPlan.UpperConnector(selectedSlot)))? 5 : 2));
+            bool complete=press.Tick(buttonDown,selectedSlot,valid,Time.deltaTime/(
+                data.parts[held].action==2 && data.parts[held].group==0 ? 8.307693f :
+                data.parts[held].action>0 || (selectedSlot>=0 && (PavilionPlan.ClosingCorner(done,selectedSlot)>=0 || PavilionPlan.UpperConnector(selectedSlot)))? 5 : 2));
             if(complete) { Commit(); return; }
             // A click away from every target offers the piece to TryDrop for a new yard position.
-            if(!aiming && !OverUI() && !cameraMove && Input.GetMouseButtonDown(0) && !press.needsRelease && !TryDrop(ray)) {}
+            if(!aiming && !OverUI() && !cameraMove && Input.GetMouseButtonDown(0) && !press.needsRelease) TryDrop(ray);
         }
 
         /// <summary>
         /// Builds the upper frame directly on the main frame from interchangeable pieces, then
         /// checks that it survives upgrade and reload.
         /// </summary>
-        System.Collections.Generic.IEnumerable<object> ExerciseUpperOnFrame()
+        IEnumerable<object> ExerciseUpperOnFrame()
         {
             PavilionAssemblyGroup main=data.groups[0],upper=data.groups[1];
             Require(Mathf.Abs(main.workOffset.x-upper.workOffset.x)<.001f && Mathf.Abs(main.workOffset.z-upper.workOffset.z)<.001f,"upper frame still in a separate yard");
@@ -1005,9 +1000,9 @@ namespace Brickwork
                 // from 17, 18 from 20, 28 from 18. Cantilevers pair 29 with 34 and 30 with 33.
                 int source=slot<=28?(slot%2==1?(slot<25?slot+4:slot-8):(slot==28?18:slot+2)):63-slot;
                 Require(data.parts[source].matches.Length==(slot%2==1&&slot<=27?3:6),"upper identical pieces not interchangeable");
-                PavilionMatch pose=System.Array.Find(data.parts[source].matches,m=>m.target==slot);
-                Require(pose!=null,"missing upper interchange pair");
-                Pick(source);selectedSlot=slot;rotation=Quaternion.Euler(0,pose.angle,0);
+                PavilionMatch match=System.Array.Find(data.parts[source].matches,m=>m.target==slot);
+                Require(match!=null,"missing upper interchange pair");
+                Pick(source);selectedSlot=slot;rotation=Quaternion.Euler(0,match.angle,0);
                 int blocker; Require(PavilionPlan.PathClear(data,done,slot,data.parts[slot].approach,out blocker),"upper-on-main path blocked "+slot+" by "+blocker);
                 Require(Commit(),"upper interchangeable member rejected "+slot);
                 if(slot==17)
@@ -1038,7 +1033,7 @@ namespace Brickwork
         /// columns must save as source/slot pairs. The help outline must stay hidden until asked
         /// for.
         /// </summary>
-        System.Collections.Generic.IEnumerable<object> ExerciseMatching()
+        IEnumerable<object> ExerciseMatching()
         {
             Require(stock.Count==12,"main frame not delivered together");
             Require(data.parts[0].edgeVertices.Length>40,"mortise edges missing");
@@ -1049,10 +1044,10 @@ namespace Brickwork
             rotation=Quaternion.identity; Require(!Commit(),"wrong shape accepted");
             ReturnHeld();Require(stock.Count==12&&stock[3].activeSelf,"wrong trial consumed material");
             Pick(2);selectedSlot=0;
-            PavilionMatch wrongInterchange=System.Array.Find(data.parts[2].matches,m=>m.target==0);
-            Require(wrongInterchange!=null,"identical columns cannot interchange");
-            rotation=Quaternion.Euler(0,wrongInterchange.angle+15,0);Require(!Commit(),"wrong interchange orientation accepted");
-            rotation=Quaternion.Euler(0,wrongInterchange.angle,0);Require(Commit(),"correct interchangeable column rejected");
+            PavilionMatch interchange=System.Array.Find(data.parts[2].matches,m=>m.target==0);
+            Require(interchange!=null,"identical columns cannot interchange");
+            rotation=Quaternion.Euler(0,interchange.angle+15,0);Require(!Commit(),"wrong interchange orientation accepted");
+            rotation=Quaternion.Euler(0,interchange.angle,0);Require(Commit(),"correct interchangeable column rejected");
             Require(done.Contains(0)&&consumed.Contains(2)&&!consumed.Contains(0)&&stock.ContainsKey(0)&&!stock.ContainsKey(2),"interchange inventory duplicated or lost");
             done.Clear();consumed.Clear();placements.Clear();poses.Clear();LoadProgress();Rebuild();
             Require(done.Contains(0)&&consumed.Contains(2)&&placements.Count==1&&placements[0].slot==0&&placements[0].source==2,"interchange lost after reload");
@@ -1156,10 +1151,8 @@ namespace Brickwork
             scroll=GUI.BeginScrollView(new Rect(404,160,490,284),scroll,new Rect(0,0,465,PavilionPlan.Batches.Length*29));
             for(int i=0;i<PavilionPlan.Batches.Length;i++)
             {
-                // The local done counts this batch's installed parts and shadows the field, hence
-                // this.done.
-                int total=0,done=0;foreach(PavilionPart p in data.parts)if(p.batch==i){total++;if(this.done.Contains(p.id))done++;}
-                GUI.Label(new Rect(0,i*29,460,28),(i<batch?"✓ ":i==batch?"→ ":"· ")+(i+1)+"  "+PavilionPlan.Batches[i]+"   "+done+" / "+total,text);
+                int total=0,installed=0;foreach(PavilionPart p in data.parts)if(p.batch==i){total++;if(done.Contains(p.id))installed++;}
+                GUI.Label(new Rect(0,i*29,460,28),(i<batch?"✓ ":i==batch?"→ ":"· ")+(i+1)+"  "+PavilionPlan.Batches[i]+"   "+installed+" / "+total,text);
             }
             GUI.EndScrollView();
             if(confirmReset)
@@ -1251,11 +1244,11 @@ namespace Brickwork
             PavilionSave cheat=new PavilionSave{sourceSha256=data.sourceSha256};cheat.installed.Add(73);
             Require(!PavilionPlan.ValidSave(data,cheat),"out-of-order save accepted");
             // Hold-to-commit must need one continuous press for its target type, then require release/re-aim.
-            var press=new PavilionPress();
-            Require(!press.Tick(true,1,true,.2f),"short press committed");press.Tick(false,1,true,0);
-            Require(press.progress==0,"release retained progress");press.Tick(true,1,true,.3f);press.Tick(true,2,true,.05f);
-            Require(press.progress<.1f,"target switch retained progress");Require(press.Tick(true,2,true,.7f),"long press rejected");
-            Require(!press.Tick(true,3,true,1),"continuous hold committed next part");press.Tick(false,3,true,0);Require(press.Tick(true,3,true,.7f),"release did not rearm");
+            var testPress=new PavilionPress();
+            Require(!testPress.Tick(true,1,true,.2f),"short press committed");testPress.Tick(false,1,true,0);
+            Require(testPress.progress==0,"release retained progress");testPress.Tick(true,1,true,.3f);testPress.Tick(true,2,true,.05f);
+            Require(testPress.progress<.1f,"target switch retained progress");Require(testPress.Tick(true,2,true,.7f),"long press rejected");
+            Require(!testPress.Tick(true,3,true,1),"continuous hold committed next part");testPress.Tick(false,3,true,0);Require(testPress.Tick(true,3,true,.7f),"release did not rearm");
             foreach(object step in ExerciseMatching())yield return step;
             foreach(object step in ExerciseV08())yield return step;
             foreach(object step in ExerciseUpperOnFrame())yield return step;foreach(object step in ExerciseLooseFrame()) yield return step;
@@ -1277,7 +1270,7 @@ namespace Brickwork
                         for(int i=0;i<triangles.Length;i+=3){Vector3 cross=Vector3.Cross(sourceVertices[triangles[i+1]]-sourceVertices[triangles[i]],sourceVertices[triangles[i+2]]-sourceVertices[triangles[i]]);float area=cross.sqrMagnitude;if(area>largest){largest=area;faceStart=i;}}
                         Transform pickedTransform=kv.Value.transform;
                         Vector3 a=pickedTransform.TransformPoint(sourceVertices[triangles[faceStart]]),b=pickedTransform.TransformPoint(sourceVertices[triangles[faceStart+1]]),c=pickedTransform.TransformPoint(sourceVertices[triangles[faceStart+2]]);
-                        Vector3 face=Vector3.Cross(b-a,c-a);Vector3 normal=face.normalized,faceCenter=(a+b+c)/3;
+                        Vector3 normal=Vector3.Cross(b-a,c-a).normalized,faceCenter=(a+b+c)/3;
                         Require(kv.Value.GetComponent<Collider>().Raycast(new Ray(faceCenter+normal*.1f,-normal),out RaycastHit hit,.2f),"stock mesh is not pickable: "+kv.Key);
                         foreach(var other in stock) if(other.Key>kv.Key) Require(!bounds.Intersects(RotatedBounds(other.Key,other.Value.transform.rotation,other.Value.transform.position)),"yard materials overlap");
                     }
@@ -1302,16 +1295,16 @@ namespace Brickwork
                     if(id==12)
                     {
                         // Negative path: a misaligned closure cannot pass through the ring.
-                        Vector3 good=data.parts[0].fitOffset;data.parts[0].fitOffset+=Vector3.forward*.3f;
+                        Vector3 savedFitOffset=data.parts[0].fitOffset;data.parts[0].fitOffset+=Vector3.forward*.3f;
                         Require(!PavilionPlan.AssemblyPath(data,done,id,out int badConflict),"misaligned coordinated closure accepted");
-                        data.parts[0].fitOffset=good;
+                        data.parts[0].fitOffset=savedFitOffset;
                     }
                     if(id==16)
                     {
                         bool blockedLift=false;foreach(int member in data.parts[id].members)foreach(PavilionPart f in data.fixedParts)blockedLift|=PavilionPlan.Collides(data.parts[member],Vector3.zero,f,Vector3.zero,data.groups[0].workOffset);
                         Require(blockedLift,"direct unraised transfer was not blocked by plinth");
                     }
-                    int blocks=done.Count; Pick(id); selectedSlot=id;
+                    int installedBefore=done.Count; Pick(id); selectedSlot=id;
                     if(UprightPost(id)) Require(Quaternion.Angle(rotation,Quaternion.identity)<.001f,"post picked sideways");
                     if(ShortPost(id))
                     {
@@ -1321,7 +1314,7 @@ namespace Brickwork
                         if(id==17){yield return null;RenderEvidence("short-post-location.png");}
                     }
                     Require(held==id && !stock[id].activeSelf,"pick duplicates material");
-                    rotation=Quaternion.Euler(0,45,0); Require(!Commit()&&done.Count==blocks,"wrong rotation accepted"); ReturnHeld();
+                    rotation=Quaternion.Euler(0,45,0); Require(!Commit()&&done.Count==installedBefore,"wrong rotation accepted"); ReturnHeld();
                     Require(held==-1&&stock[id].activeSelf,"cancel lost stock");
                     Pick(id); selectedSlot=id; rotation=Quaternion.identity;
                     if(data.parts[id].action>0)
@@ -1329,7 +1322,7 @@ namespace Brickwork
                         AnimateAssembly(carried,id,.5f,woods[0]);yield return null;RenderEvidence("group-motion-"+id+".png");
                     }
                     Require(Commit(),"valid install rejected");
-                    Require(done.Count==blocks+1 && held==-1,"commit did not clear held state");
+                    Require(done.Count==installedBefore+1 && held==-1,"commit did not clear held state");
                     var save=JsonUtility.FromJson<PavilionSave>(File.ReadAllText(SavePath));
                     Require(PavilionPlan.ValidSave(data,save)&&save.installed.Count==done.Count,"save roundtrip");
                     if(data.parts[id].action>0)
@@ -1422,7 +1415,7 @@ namespace Brickwork
             }
             Debug.Log("PAVILION_UPPER_SIDES_OK");
         }
-        System.Collections.Generic.IEnumerable<object> ExerciseV08()
+        IEnumerable<object> ExerciseV08()
         {
             // Interchangeable ring beams share geometry once their match transform is applied.
             foreach(int target in new int[] {1,3,5,7,9,11})
@@ -1523,7 +1516,6 @@ namespace Brickwork
             var sequence=new List<int>{0,1,11,2,3,4,5,6,7,8,9,10,13,14,15,17,18,19,23,22,21,25,26,27,20,24,28,29,30,31,32,33,34,16};
             // Roof members follow; the six backing supplies install together with their roof modules.
             for(int id=37;id<74;id++) {
-                // Roof beams 43-48 go in a mixed order.
                 if(id==43) sequence.AddRange(new[] {48,45,43,47,44,46});
                 // Roof beams 43–48 are added above in a mixed order, and backings 55–60 arrive
                 // with their tiles, so the list holds 34 + 31 = 65 manual steps.
@@ -2090,12 +2082,12 @@ namespace Brickwork
         bool Commit()
         {
             if(held<0||selectedSlot<0||consumed.Contains(held)||!PavilionPlan.Ready(data,done,selectedSlot)||!PavilionPlan.Fits(data,held,selectedSlot,rotation)||!PavilionPlan.PathClear(data,done,selectedSlot,PavilionPlan.Approach(data,done,selectedSlot),out int blocker))return false;
-            int placedBatch=data.parts[held].delivery;
+            int placedDelivery=data.parts[held].delivery;
             done.Add(selectedSlot);consumed.Add(held);placements.Add(new PavilionPlacement{source=held,slot=selectedSlot,rotation=rotation});
             // ReturnHeld reactivates the source in stock, but Rebuild then recreates the stock,
             // and a consumed source is no longer available.
             CompleteAutomatic();CompleteRoofModules();ReturnHeld();Rebuild();sound.WoodTap();if(SaveProgress(false))
-            notice=batch==PavilionPlan.Batches.Length?"六角亭完成！可以自由环绕查看。":data.parts[CurrentFirstSlot()].delivery!=placedBatch ?
+            notice=batch==PavilionPlan.Batches.Length?"六角亭完成！可以自由环绕查看。":data.parts[CurrentFirstSlot()].delivery!=placedDelivery ?
                 "进入下一组装配："+PavilionPlan.Batches[batch]:"已安装到位。本批剩余构件仍在材料场，可以继续选件。";return true;
         }
         /// <summary>
@@ -2175,9 +2167,9 @@ namespace Brickwork
             // While the menu is open, the press is fed a release every frame so no hold survives
             // into play.
             if(menu) {press.Tick(false,-1,false,0);return;}
-            bool rotate=Input.GetMouseButton(1)||Input.GetMouseButton(2),rotated=false;
+            bool cameraMove=Input.GetMouseButton(1)||Input.GetMouseButton(2),rotated=false;
             // In-world drag: no separate orbit keys.  Shift reuses the same pointer for pan/move.
-            if(rotate)
+            if(cameraMove)
             {
                 float mx=Input.GetAxisRaw("Mouse X"), my=Input.GetAxisRaw("Mouse Y");
                 if(Input.GetKey(KeyCode.LeftShift))
@@ -2212,7 +2204,7 @@ namespace Brickwork
             {
                 press.Tick(Input.GetMouseButton(0),-1,false,0);
                 // Direct-manipulation pickup: click a part lying in the materials yard.
-                if(!OverUI()&&!rotate&&Input.GetMouseButtonDown(0)&&!press.needsRelease&&Physics.Raycast(ray,out RaycastHit hit,100))
+                if(!OverUI()&&!cameraMove&&Input.GetMouseButtonDown(0)&&!press.needsRelease&&Physics.Raycast(ray,out RaycastHit hit,100))
                 {
                     // Only a non-ghost piece under the stock root that is still in stock can be
                     // picked. The click must be fresh, outside the UI, and not part of a camera
@@ -2225,7 +2217,7 @@ namespace Brickwork
                 }
             }
             else
-                UpdateInsertion(ray,rotate,rotated);
+                UpdateInsertion(ray,cameraMove,rotated);
         }
         /// <summary>
         /// Group actions cannot be dropped. A dropped piece sits 2.5 cm above the ground, must lie
@@ -2236,8 +2228,8 @@ namespace Brickwork
         {
             // No ordinary shortcut bypasses the aligned joint slide or launch motion.
             if(data.parts[held].action>0){notice="整组框架只能按导向合拢或上台；Esc放回工装。";return false;}
-            Plane floor=new Plane(Vector3.up,Vector3.zero); if(!floor.Raycast(ray,out float distance))return false;
-            Vector3 position=ray.GetPoint(distance); Bounds b=RotatedBounds(held,rotation,position);
+            Plane floor=new Plane(Vector3.up,Vector3.zero); if(!floor.Raycast(ray,out float enter))return false;
+            Vector3 position=ray.GetPoint(enter); Bounds b=RotatedBounds(held,rotation,position);
             position.y+=.025f-b.min.y;b=RotatedBounds(held,rotation,position);
             if(b.min.x<-4.8f||b.max.x>4.8f||b.min.z<-16.8f||b.max.z>-5.2f)return false;
             foreach(KeyValuePair<int,GameObject> kv in stock) if(kv.Key!=held&&kv.Value.activeSelf)

@@ -93,7 +93,7 @@ public static class CottageSawBench
             disc.GetComponent<Renderer>().sharedMaterial=saw;Object.Destroy(disc.GetComponent<Collider>());
             // Twenty teeth sit every 18 degrees on radius 0.147, a bit past the 0.145 disc radius,
             // each turned to face outward.
-            for(int i=0;i<20;++i){float a=i*Mathf.PI/10;var z=Box("锯齿",new Vector3(0,.80f+Mathf.Sin(a)*.147f,Mathf.Cos(a)*.147f),new Vector3(.008f,.022f,.022f),saw);z.transform.SetParent(blade,false);z.transform.localRotation=Quaternion.Euler(-a*Mathf.Rad2Deg,0,0);Object.Destroy(z.GetComponent<Collider>());}
+            for(int i=0;i<20;++i){float a=i*Mathf.PI/10;var tooth=Box("锯齿",new Vector3(0,.80f+Mathf.Sin(a)*.147f,Mathf.Cos(a)*.147f),new Vector3(.008f,.022f,.022f),saw);tooth.transform.SetParent(blade,false);tooth.transform.localRotation=Quaternion.Euler(-a*Mathf.Rad2Deg,0,0);Object.Destroy(tooth.GetComponent<Collider>());}
             // Turns the whole blade group 90 degrees so the disc and kerf run across the bench.
             blade.localRotation=Quaternion.Euler(0,90,0);
             Box("标牌底",new Vector3(0,.62f,-.415f),new Vector3(.42f,.18f,.018f),steel);
@@ -168,7 +168,7 @@ public static class CottageToolIcons
         case 3:
             // 64 outline points alternate radius 27 and 23 every two points, giving 16 teeth of
             // the gear.
-            var gear=new float[128];for(int a=0;a<64;a++){float r=a*Mathf.PI/32;float R=a%4<2?27:23;gear[a*2]=32+Mathf.Cos(r)*R;gear[a*2+1]=32+Mathf.Sin(r)*R;}c.Poly(Ink,gear);
+            var gear=new float[128];for(int a=0;a<64;a++){float angle=a*Mathf.PI/32;float radius=a%4<2?27:23;gear[a*2]=32+Mathf.Cos(angle)*radius;gear[a*2+1]=32+Mathf.Sin(angle)*radius;}c.Poly(Ink,gear);
             c.Circle(32,32,22,Steel);for(int k=0;k<16;k++){float a=k*Mathf.PI/8;c.Poly(Steel,32+Mathf.Cos(a)*21,32+Mathf.Sin(a)*21,32+Mathf.Cos(a+.1f)*26,32+Mathf.Sin(a+.1f)*26,32+Mathf.Cos(a+.24f)*22,32+Mathf.Sin(a+.24f)*22);}c.Circle(32,32,10,Wood);c.Circle(32,32,5,Ink);
             for(int k=0;k<4;k++){float a=k*Mathf.PI/2;c.Circle(32+Mathf.Cos(a)*15,32+Mathf.Sin(a)*15,2,Ink);}break;
         case 4:

@@ -102,7 +102,7 @@ public static class CottageTools
 public static class CountryYard
 {
     static System.Random rng = new System.Random(421);
-    static float R(float a, float b) => Mathf.Lerp(a, b, (float)rng.NextDouble());
+    static float RandomRange(float a, float b) => Mathf.Lerp(a, b, (float)rng.NextDouble());
     static float Height(float x, float z)
     {
         // Terrain is flat inside a radius of 6 and reaches full relief at 20, so the work yard and
@@ -130,7 +130,7 @@ public static class CountryYard
         Texture2D t = new Texture2D(128, 128, TextureFormat.RGB24, true);
         for (int z = 0; z < 128; z++) for (int x = 0; x < 128; x++)
         {
-            float n = .83f + .13f * Mathf.PerlinNoise(x * .2f, z * .2f) + R(0, .07f);
+            float n = .83f + .13f * Mathf.PerlinNoise(x * .2f, z * .2f) + RandomRange(0, .07f);
             t.SetPixel(x, z, new Color(n, n, n));
         }
         t.Apply();
@@ -161,21 +161,21 @@ public static class CountryYard
         foreach (Vector3 root in trees)
         {
             Vector3 basePoint = root + Vector3.up * Height(root.x, root.z);
-            float height = R(3.5f, 5.3f);
+            float height = RandomRange(3.5f, 5.3f);
             Limb(basePoint, basePoint + new Vector3(.12f, height * .72f, 0), .15f, bark);
             for (int k = 0; k < 6; k++)
             {
-                float angle = R(0, Mathf.PI * 2), reach = R(.35f, 1.15f);
-                Vector3 tip = basePoint + new Vector3(Mathf.Cos(angle) * reach, height * R(.65f, .95f), Mathf.Sin(angle) * R(.4f, 1.2f));
+                float angle = RandomRange(0, Mathf.PI * 2), reach = RandomRange(.35f, 1.15f);
+                Vector3 tip = basePoint + new Vector3(Mathf.Cos(angle) * reach, height * RandomRange(.65f, .95f), Mathf.Sin(angle) * RandomRange(.4f, 1.2f));
                 Limb(basePoint + Vector3.up * height * .45f, tip, .065f, bark);
-                Foliage(tip, new Vector3(R(1.5f, 2.1f), R(1.3f, 1.9f), R(1.5f, 2.2f)), foliage[rng.Next(4)]);
+                Foliage(tip, new Vector3(RandomRange(1.5f, 2.1f), RandomRange(1.3f, 1.9f), RandomRange(1.5f, 2.2f)), foliage[rng.Next(4)]);
             }
             Foliage(basePoint + Vector3.up * height, new Vector3(1.9f, 1.6f, 1.8f), foliage[2]);
         }
         for (int i = 0; i < 22; i++)
         {
-            float x = R(-14, 14), z = R(4.8f, 15);
-            Foliage(new Vector3(x, Height(x, z) + .35f, z), new Vector3(R(.6f, 1.4f), R(.5f, 1.0f), R(.7f, 1.3f)), foliage[rng.Next(4)]);
+            float x = RandomRange(-14, 14), z = RandomRange(4.8f, 15);
+            Foliage(new Vector3(x, Height(x, z) + .35f, z), new Vector3(RandomRange(.6f, 1.4f), RandomRange(.5f, 1.0f), RandomRange(.7f, 1.3f)), foliage[rng.Next(4)]);
         }
         Grass(foliage);
         Props();
@@ -199,14 +199,14 @@ public static class CountryYard
             // so callers pass points that are already at ground level.
             foreach (Vector3 basePoint in trees)
             {
-                float height = R(3.5f, 5.3f);
+                float height = RandomRange(3.5f, 5.3f);
                 Limb(basePoint, basePoint + new Vector3(.12f, height * .72f, 0), .15f, bark);
                 for (int k = 0; k < 6; k++)
                 {
-                    float angle = R(0, Mathf.PI * 2), reach = R(.35f, 1.15f);
-                    Vector3 tip = basePoint + new Vector3(Mathf.Cos(angle) * reach, height * R(.65f, .95f), Mathf.Sin(angle) * R(.4f, 1.2f));
+                    float angle = RandomRange(0, Mathf.PI * 2), reach = RandomRange(.35f, 1.15f);
+                    Vector3 tip = basePoint + new Vector3(Mathf.Cos(angle) * reach, height * RandomRange(.65f, .95f), Mathf.Sin(angle) * RandomRange(.4f, 1.2f));
                     Limb(basePoint + Vector3.up * height * .45f, tip, .065f, bark);
-                    Foliage(tip, new Vector3(R(1.5f, 2.1f), R(1.3f, 1.9f), R(1.5f, 2.2f)), foliage[rng.Next(4)]);
+                    Foliage(tip, new Vector3(RandomRange(1.5f, 2.1f), RandomRange(1.3f, 1.9f), RandomRange(1.5f, 2.2f)), foliage[rng.Next(4)]);
                 }
                 Foliage(basePoint + Vector3.up * height, new Vector3(1.9f, 1.6f, 1.8f), foliage[2]);
             }
@@ -253,7 +253,7 @@ public static class CountryYard
             // whose UVs run 0..1 over it.
             float px = (x / 2047f - .5f) * 80, pz = (z / 2047f - .5f) * 80;
             float n = Mathf.PerlinNoise(px * .9f + 25, pz * .9f + 25);
-            float grain = R(-.035f, .035f);
+            float grain = RandomRange(-.035f, .035f);
             Color earth = Color.Lerp(new Color(.28f, .37f, .20f), new Color(.43f, .47f, .28f), n);
             Color road = RoadEarth(n);
             // An elliptical yard with semi-axes of roughly sqrt(20) ≈ 4.5 on x and sqrt(12) ≈ 3.5
@@ -287,7 +287,7 @@ public static class CountryYard
         o.name = "Irregular foliage"; UnityEngine.Object.Destroy(o.GetComponent<Collider>());
         // The built-in sphere mesh is shared, so it is copied before its vertices are moved.
         Mesh distorted = UnityEngine.Object.Instantiate(o.GetComponent<MeshFilter>().sharedMesh);
-        Vector3[] vv = distorted.vertices; float seed = R(0, 100);
+        Vector3[] vv = distorted.vertices; float seed = RandomRange(0, 100);
         for (int i = 0; i < vv.Length; i++)
         {
             // Each vertex is scaled by 0.77..1.2 according to noise, which gives every clump a
@@ -301,13 +301,13 @@ public static class CountryYard
         var v = new List<Vector3>(); var normals = new List<Vector3>(); var uv = new List<Vector2>(); var tri = new List<int>();
         for (int i = 0; i < 110; i++)
         {
-            float th = R(0, 6.283f), y = R(-.85f, 1), s = Mathf.Sqrt(1 - y * y);
+            float th = RandomRange(0, 6.283f), y = RandomRange(-.85f, 1), s = Mathf.Sqrt(1 - y * y);
             // The 110 leaf cards lie on a shell of radius 0.44..0.55, just outside the deformed
             // unit sphere. They inherit its scale because they are parented with
             // worldPositionStays false.
-            Vector3 dir = new Vector3(Mathf.Cos(th) * s, y, Mathf.Sin(th) * s), c = dir * R(.44f, .55f);
+            Vector3 dir = new Vector3(Mathf.Cos(th) * s, y, Mathf.Sin(th) * s), c = dir * RandomRange(.44f, .55f);
             Vector3 right = Vector3.Cross(dir, Vector3.up).normalized, up = Vector3.Cross(dir, right).normalized;
-            float w = R(.065f, .12f), h = w * .48f; int k = v.Count;
+            float w = RandomRange(.065f, .12f), h = w * .48f; int k = v.Count;
             // Each leaf is a diamond, 2w tall and 0.96w wide, facing outward along dir.
             v.Add(c - up * w); v.Add(c + right * h); v.Add(c + up * w); v.Add(c - right * h);
             for (int a = 0; a < 4; a++) normals.Add(dir);
@@ -328,15 +328,15 @@ public static class CountryYard
             var v = new List<Vector3>(); var tri = new List<int>();
             for (int i = 0; i < 420; i++)
             {
-                float x = R(-18, 18), z = R(-15, 20);
+                float x = RandomRange(-18, 18), z = RandomRange(-15, 20);
                 // Skips points inside the yard ellipse and on the southern path, so grass does not
                 // grow through work areas.
                 if (x * x / 24 + z * z / 17 < 1.2f || (z < 0 && Mathf.Abs(x) < 1.1f)) continue;
-                Vector3 p = new Vector3(x, Height(x, z), z); float h = R(.09f, .24f);
+                Vector3 p = new Vector3(x, Height(x, z), z); float h = RandomRange(.09f, .24f);
                 for (int k = 0; k < 3; k++)
                 {
-                    float th = R(0, 6.28f); Vector3 offset = new Vector3(Mathf.Cos(th), 0, Mathf.Sin(th)) * .035f; int b = v.Count;
-                    v.Add(p - offset); v.Add(p + offset); v.Add(p + Vector3.up * h + offset * R(-2, 2));
+                    float th = RandomRange(0, 6.28f); Vector3 offset = new Vector3(Mathf.Cos(th), 0, Mathf.Sin(th)) * .035f; int b = v.Count;
+                    v.Add(p - offset); v.Add(p + offset); v.Add(p + Vector3.up * h + offset * RandomRange(-2, 2));
                     // Each tuft blade is listed with both windings so it shows from either side.
                     tri.AddRange(new[] { b, b + 1, b + 2, b + 2, b + 1, b });
                 }
@@ -368,11 +368,11 @@ public static class CountryYard
         mix.GetComponent<Renderer>().sharedMaterial = mixed; UnityEngine.Object.Destroy(mix.GetComponent<Collider>());
         for (int i = 0; i < 28; i++)
         {
-            float x = R(-5, 5), z = R(-4, 4);
+            float x = RandomRange(-5, 5), z = RandomRange(-4, 4);
             // Gravel stays out of the central rectangle around the foundation strips.
             if (Mathf.Abs(x) < 2.4f && Mathf.Abs(z) < 1.9f) continue;
             GameObject g = GameObject.CreatePrimitive(PrimitiveType.Sphere); g.name = "Yard gravel";
-            g.transform.position = new Vector3(x, .01f, z); g.transform.localScale = new Vector3(R(.03f, .08f), .025f, R(.04f, .09f));
+            g.transform.position = new Vector3(x, .01f, z); g.transform.localScale = new Vector3(RandomRange(.03f, .08f), .025f, RandomRange(.04f, .09f));
             g.GetComponent<Renderer>().sharedMaterial = mixed; UnityEngine.Object.Destroy(g.GetComponent<Collider>());
         }
     }

@@ -122,36 +122,36 @@ namespace Brickwork
                 Add(parts, "屋脊瓦 " + (i + 1), new Vector3(0, WallPlan.RoofHeight(0) + .078f, z - .135f), new Vector3(0, WallPlan.RoofHeight(0) + .062f, z + .135f), .018f, support.ToArray());
                 parts[parts.Count - 1].kind = 3; parts[parts.Count - 1].width = .42f;
             }
-            for (var sign = 0; sign < 2; sign++)
-                for (var depth = 0; depth < 2; depth++)
+            for (var end = 0; end < 2; end++)
+                for (var slope = 0; slope < 2; slope++)
                 {
-                    var z = (sign == 0 ? -1 : 1) * 1.71f;
-                    var y = depth == 0 ? -1 : 1;
+                    var z = (end == 0 ? -1 : 1) * 1.71f;
+                    var sign = slope == 0 ? -1 : 1;
                     var support = new List<int>();
                     // Ids 0-284 cover every frame part, tile and ridge tile, so barge boards come
                     // only after the rest of the roof.
                     for (var j = 0; j < 285; j++) support.Add(j);
-                    Add(parts, "博风板 " + (sign + 1) + "-" + (depth + 1), new Vector3(0, WallPlan.RoofHeight(0) + .015f, z), new Vector3(y * 2.27f, WallPlan.RoofHeight(2.27f) + .015f, z), .025f, support.ToArray());
-                    // The loop variable named depth chooses which slope the board runs down (x
-                    // toward ±2.27). sign chooses the gable end.
-                    parts[parts.Count - 1].kind = 4; parts[parts.Count - 1].width = .16f; parts[parts.Count - 1].endSign = sign == 0 ? -1 : 1;
+                    Add(parts, "博风板 " + (end + 1) + "-" + (slope + 1), new Vector3(0, WallPlan.RoofHeight(0) + .015f, z), new Vector3(sign * 2.27f, WallPlan.RoofHeight(2.27f) + .015f, z), .025f, support.ToArray());
+                    // slope chooses which slope the board runs down (x toward ±2.27); end chooses
+                    // the gable end.
+                    parts[parts.Count - 1].kind = 4; parts[parts.Count - 1].width = .16f; parts[parts.Count - 1].endSign = end == 0 ? -1 : 1;
                 }
             for (var side = 0; side < 2; side++)
-                for (var depth = 0; depth < 2; depth++)
+                for (var slope = 0; slope < 2; slope++)
                     for (var i = 0; i < TileRows; i++)
                     {
-                        var edge = side == 0 ? 0 : TileColumns - 1;
-                        // Here depth selects the slope, through the tile block offset depth * 112.
-                        // side selects the first or last column of tiles.
-                        var base0 = parts[TileStart + depth * TileRows * TileColumns + i * TileColumns + edge];
-                        // 285 + side*2 + depth matches the barge board built with sign = side on
+                        var column = side == 0 ? 0 : TileColumns - 1;
+                        // slope selects the tile block, offset slope * 112; side selects the first
+                        // or last column of tiles.
+                        var slopeTile = parts[TileStart + slope * TileRows * TileColumns + i * TileColumns + column];
+                        // 285 + side*2 + slope matches the barge board built with end = side on
                         // the same slope.
-                        var support = new List<int> { 285 + side * 2 + depth, base0.id };
+                        var support = new List<int> { 285 + side * 2 + slope, slopeTile.id };
                         // From the second tile on, each edge tile also waits for the one just
                         // added, so a gable edge is laid from the eave upward.
                         if (i > 0) support.Add(parts.Count - 1);
-                        var a0 = base0.a; var b0 = base0.b; a0.z = b0.z = (side == 0 ? -1 : 1) * 1.65f; a0.y += .022f; b0.y += .022f;
-                        Add(parts, "山墙边瓦 " + (side + 1) + "-" + (depth + 1) + " 第" + (i + 1) + "片", a0, b0, .018f, support.ToArray());
+                        var a0 = slopeTile.a; var b0 = slopeTile.b; a0.z = b0.z = (side == 0 ? -1 : 1) * 1.65f; a0.y += .022f; b0.y += .022f;
+                        Add(parts, "山墙边瓦 " + (side + 1) + "-" + (slope + 1) + " 第" + (i + 1) + "片", a0, b0, .018f, support.ToArray());
                         parts[parts.Count - 1].kind = 5; parts[parts.Count - 1].width = .2f; parts[parts.Count - 1].endSign = side == 0 ? -1 : 1;
                     }
             for (var end = 0; end < 2; end++)

@@ -103,18 +103,18 @@ public sealed class RoofWorkshop {
         tile.AddComponent<RoofMarker>().Id = id;
       }
     } else {
-      var timber = WorkshopArt.Box(p.name, (p.a + p.b) / 2,
+      var beam = WorkshopArt.Box(p.name, (p.a + p.b) / 2,
         new Vector3(p.edgeRafter ? p.width : p.thickness, p.edgeRafter ? p.depth : p.thickness,
                     Vector3.Distance(p.a, p.b)), material, root.transform);
-      timber.transform.rotation = RoofPlan.TimberRotation(p);
-      if (collider) timber.AddComponent<RoofMarker>().Id = id;
-      else UnityEngine.Object.Destroy(timber.GetComponent<Collider>());
+      beam.transform.rotation = RoofPlan.TimberRotation(p);
+      if (collider) beam.AddComponent<RoofMarker>().Id = id;
+      else UnityEngine.Object.Destroy(beam.GetComponent<Collider>());
     }
     // Only ids below 5 get bearing pads and straps, placed at the two gable lines z = ±1.4375.
     if (id < 5 && collider) {
       // Bearing pads and fixing straps mark both ends of the member on the gables.
-      foreach (float x in new[] { -1.4375f, 1.4375f }) {
-        var center = new Vector3(p.a.x, p.a.y, x);
+      foreach (float z in new[] { -1.4375f, 1.4375f }) {
+        var center = new Vector3(p.a.x, p.a.y, z);
         UnityEngine.Object.Destroy(WorkshopArt.Box("Levelled bearing", center - Vector3.up * .075f, new Vector3(.14f, .03f, .16f), pad, root.transform).GetComponent<Collider>());
         UnityEngine.Object.Destroy(WorkshopArt.Box("Fixing strap", center + Vector3.up * .065f, new Vector3(.14f, .008f, .025f), metal, root.transform).GetComponent<Collider>());
         foreach (int side in new[] { -1, 1 }) UnityEngine.Object.Destroy(WorkshopArt.Box("Strap leg", center + new Vector3(side * .066f, -.01f, 0), new Vector3(.008f, .15f, .025f), metal, root.transform).GetComponent<Collider>());
@@ -166,7 +166,7 @@ public sealed class RoofWorkshop {
       blocker.SetActive(false);
       camera.transform.position = anchor - Vector3.forward * Mathf.Sign(anchor.z) * 3f + Vector3.up;
       camera.transform.LookAt(anchor);
-      if (Distance(id, (Vector2)camera.WorldToScreenPoint(anchor)) != float.MaxValue)
+      if (Distance(id, camera.WorldToScreenPoint(anchor)) != float.MaxValue)
         throw new Exception("Far ridge end must not be picked through the roof");
       Debug.Log("RIDGE_CAP_PICK_OK: enlarged label, visibility and opposite-end rejection");
     } finally {
@@ -174,7 +174,7 @@ public sealed class RoofWorkshop {
       camera.transform.SetPositionAndRotation(pos, rot);
     }
   }
-  float Distance(int id) => Distance(id, (Vector2)Input.mousePosition);
+  float Distance(int id) => Distance(id, Input.mousePosition);
   float Distance(int id, Vector2 mouse) {
     var p = RoofPlan.Parts[id];
     bool capLabel = p.kind == 6;
@@ -247,8 +247,8 @@ public sealed class RoofWorkshop {
     if (id < 0 || id >= RoofPlan.Parts.Count || id == active || Installed.Contains(id) || !RoofPlan.Enabled(id) || !RoofPlan.Supported(id, bricks, Installed)) return false;
     // Timbers and verge boards are never laid by workers.
     var p = RoofPlan.Parts[id]; if (p.kind < 2 || p.kind == 4) return false;
-    Installed.Add(id); var f = Create(id, timber, true); built.Add(id, f);
-    if (!silent) { f.AddComponent<TilePlacementMotion>().Begin(f.transform.position, f.transform.rotation); sound.TileTap(); }
+    Installed.Add(id); var piece = Create(id, timber, true); built.Add(id, piece);
+    if (!silent) { piece.AddComponent<TilePlacementMotion>().Begin(piece.transform.position, piece.transform.rotation); sound.TileTap(); }
     committed(id); return true;
   }
   public bool Begin(int id) {
@@ -278,7 +278,7 @@ public sealed class RoofWorkshop {
     // PlaceWorkerTile and are not awarded here.
     if (p.kind >= 2 && p.kind != 4 && SiteDay.Active) SiteDay.Active.state.PlayerTile("cottage", id);
     committed(id);
-    tell(id < 5 ? "檩条已嵌入预留槽。可切回砌墙，继续补砌山墙。" : Installed.Count == 309 ? "屋面完成！挂瓦条、两坡瓦片和屋脊瓦都已安装。" : "已固定：" + p.name + "。可继续选择亮色构件。");
+    tell(id < 5 ? "檩条已嵌入预留槽。可切回砌墙，继续补砌山墙。" : Installed.Count == RoofPlan.ActiveCount ? "屋面完成！挂瓦条、两坡瓦片和屋脊瓦都已安装。" : "已固定：" + p.name + "。可继续选择亮色构件。");
   }
   public void Cancel() { if (pending) UnityEngine.Object.Destroy(pending); pending = null; active = -1; progress = 0; }
   public bool Remove(int id) {
@@ -289,7 +289,7 @@ public sealed class RoofWorkshop {
   /// <summary>
   /// A gable brick cannot be removed while any installed member lists it as a wall support.
   /// </summary>
-  public bool AllowsBrickRemoval(int key) { foreach (var root in Installed) foreach (var support in RoofPlan.Parts[root].wallSupports) if (support == key) return false; return true; }
+  public bool AllowsBrickRemoval(int key) { foreach (var member in Installed) foreach (var support in RoofPlan.Parts[member].wallSupports) if (support == key) return false; return true; }
   public void Restore(HashSet<int> valid) {
     Cancel(); foreach (var o in built.Values) UnityEngine.Object.Destroy(o); built.Clear(); Installed.Clear();
     foreach (var id in valid) { Installed.Add(id); built.Add(id, Create(id, timber, true)); }

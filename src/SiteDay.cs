@@ -595,10 +595,10 @@ namespace Brickwork
                     day.TickWorker(0);
                     Check(Mathf.Abs(day.worker.position.y - ground) < .001f && !day.workerScaffold.gameObject.activeSelf,
                           "Low-course feet must rest on cottage grade or villa pit bottom without scaffold");
-                    foreach (Transform renderer_owner in day.worker)
-                        if (renderer_owner.name == "积木鞋")
+                    foreach (Transform child in day.worker)
+                        if (child.name == "积木鞋")
                         {
-                            var shoes = renderer_owner.GetComponent<Renderer>().bounds;
+                            var shoes = child.GetComponent<Renderer>().bounds;
                             Check(shoes.min.y >= ground - .001f, "Worker shoes buried below site ground");
                         }
                 }

@@ -239,7 +239,7 @@ namespace Brickwork
                 WallPlan.Cell c = WallPlan.Beam(wallIndex);
                 list.Add(new VillaWorkshop.CastDestination {
                     id = destination, name = to.name,
-                    at = new Vector3(c.x, 0.22f + WallPlan.BeamRow(wallIndex) * 0.075f + 0.0375f, c.z),
+                    at = new Vector3(c.x, WallPlan.BaseY + WallPlan.BeamRow(wallIndex) * WallPlan.Course + 0.0375f, c.z),
                     size = new Vector3(to.length, to.height, to.width),
                     ready = WallPlan.BeamBearingsReady(placed, wallIndex)
                 });
@@ -450,9 +450,9 @@ namespace Brickwork
                 carriedLintel.transform.rotation = Quaternion.identity;
                 ready = aimed.ready;
             }
-            else if (new Plane(Vector3.up, Vector3.zero).Raycast(ray, out float hit))
+            else if (new Plane(Vector3.up, Vector3.zero).Raycast(ray, out float enter))
             {
-                Vector3 point = ray.GetPoint(hit); yard = new Vector2(point.x, point.z);
+                Vector3 point = ray.GetPoint(enter); yard = new Vector2(point.x, point.z);
                 FormworkPlan.Piece preview = new FormworkPlan.Piece {
                     shape = FormworkPlan.Rect(spec.length, spec.width),
                     yardPosition = yard, yardAngle = carriedAngle };
@@ -690,7 +690,7 @@ namespace Brickwork
             while (workerRunning && workerBricks > 0 && built < 200 && !ReadyPurlin())
             {
                 int next = -1;
-                for (int r = 0; r < 44 && next < 0; r++)
+                for (int r = 0; r < WallPlan.Rows && next < 0; r++)
                     for (int s = 0; s < WallPlan.Slots(r); s++)
                         if (!placed.Contains(WallPlan.Key(r, s)) && !WallPlan.Automatic(r, s) &&
                             WallPlan.CanPlace(placed, roof.Installed, r, s)) { next = WallPlan.Key(r, s); break; }
@@ -724,7 +724,7 @@ namespace Brickwork
                 SetCottageTool(-1);
                 CheckCottageOffer();
                 if (!lintelOffer || placed.Count != 0) throw new System.Exception("Offer must be available with zero bricks");
-                for (int row = 0; row < 44 && placed.Count < 800; row++)
+                for (int row = 0; row < WallPlan.Rows && placed.Count < 800; row++)
                     for (int slot = 0; slot < WallPlan.Slots(row) && placed.Count < 800; slot++)
                         if (WallPlan.CanPlace(placed, roof.Installed, row, slot))
                         {
@@ -798,7 +798,7 @@ namespace Brickwork
                     previous = placed.Count; QuickBuildWalls();
                     if (placed.Count - previous > 1000) throw new System.Exception("Quick wall quota exceeded");
                 } while (placed.Count > previous);
-                for (int r = 0; r < 44; r++)
+                for (int r = 0; r < WallPlan.Rows; r++)
                     for (int s = 0; s < WallPlan.Slots(r); s++)
                         if (!placed.Contains(WallPlan.Key(r, s)) && WallPlan.CanPlace(placed, roof.Installed, r, s))
                             throw new System.Exception("Quick build left an available brick");
@@ -964,7 +964,7 @@ namespace Brickwork
             try
             {
                 if (CampaignComplete()) throw new System.Exception("Empty cottage completed");
-                for (int row = 0; row < 44; row++)
+                for (int row = 0; row < WallPlan.Rows; row++)
                     for (int slot = 0; slot < WallPlan.Slots(row); slot++)
                         placed.Add(WallPlan.Key(row, slot));
                 foreach (RoofPlan.Part part in RoofPlan.Parts)
@@ -1025,7 +1025,7 @@ namespace Brickwork
         List<WorkerBrick> WorkerCandidates(bool all = false)
         {
             List<WorkerBrick> bricks = new List<WorkerBrick>();
-            for (int row = 0; row < 44; row++)
+            for (int row = 0; row < WallPlan.Rows; row++)
                 for (int slot = 0; slot < WallPlan.Slots(row); slot++)
                 {
                     int id = WallPlan.Key(row, slot);
@@ -1038,7 +1038,7 @@ namespace Brickwork
         }
         void FillWorkerAutomaticBricks()
         {
-            for (int row = 0; row < 44; row++)
+            for (int row = 0; row < WallPlan.Rows; row++)
                 for (int slot = 0; slot < WallPlan.Slots(row); slot++)
                     if (!placed.Contains(WallPlan.Key(row, slot)) && WallPlan.Automatic(row, slot) &&
                         WallPlan.CanPlace(placed, roof.Installed, row, slot))
@@ -1066,7 +1066,7 @@ namespace Brickwork
         public void DrawSiteStatus(int coins = -1)
         {
             SiteStatusHUD.Draw(siteDay ? siteDay.state.day : 1,
-                "主体结构\n" + (placed.Count + roof.Installed.Count) + "/" + (WallPlan.Total + 309),
+                "主体结构\n" + (placed.Count + roof.Installed.Count) + "/" + (WallPlan.Total + RoofPlan.ActiveCount),
                 coins >= 0 ? coins : craftState.coins,
                 siteDay ? siteDay.state.experience : 0);
         }
@@ -1122,14 +1122,14 @@ namespace Brickwork
         /// Row 10 sits at .22 + .75 + .0375 = 1.0075.
         /// </summary>
         Vector3 Centre(int r, int s)
-        { return new Vector3(WallPlan.Get(r, s).x, .22f + r * .075f + .0375f, WallPlan.Get(r, s).z); }
+        { return new Vector3(WallPlan.Get(r, s).x, WallPlan.BaseY + r * WallPlan.Course + .0375f, WallPlan.Get(r, s).z); }
         Quaternion Rotation(int r, int s)
         { return Quaternion.Euler(0, WallPlan.Get(r, s).Turn ? 90 : 0, 0); }
         /// <summary>
         /// Brick length is the cell width minus a 10 mm joint. Height is .065 and depth .115.
         /// </summary>
         Vector3 Size(int r, int s)
-        { return new Vector3(WallPlan.CellWidth(r, s) - .01f, 0.065000005f, .115f); }
+        { return new Vector3(WallPlan.CellWidth(r, s) - WallPlan.Joint, WallPlan.Course - WallPlan.Joint, WallPlan.Depth); }
         /// <summary>
         /// Rows below 32 are plain courses, and their meshes are shared by width, with the key
         /// being the width in micrometres (for example 0.105 m gives 105000). Gable rows from 32 up
@@ -1137,7 +1137,7 @@ namespace Brickwork
         /// </summary>
         Mesh BrickMesh(int r, int s)
         {
-            if (r < 32)
+            if (r < WallPlan.BaseRows)
             {
                 int key = Mathf.RoundToInt(Size(r, s).x * 1000000);
                 Mesh mesh;
@@ -1168,7 +1168,7 @@ namespace Brickwork
             Mesh mesh = BrickMesh(r, s);
             brick.GetComponent<MeshFilter>().sharedMesh = mesh;
             BoxCollider oldCollider = brick.GetComponent<BoxCollider>();
-            if (r < 32)
+            if (r < WallPlan.BaseRows)
             {
                 oldCollider.size = Size(r, s);
                 return;
@@ -1316,10 +1316,10 @@ namespace Brickwork
                 foreach (int id in availableBricks)
                 {
                     int r = id / 100, s = id % 100;
-                    Vector3 centr = Centre(r, s);
-                    Vector3 sc = view.WorldToScreenPoint(centr); float d = Vector2.Distance(new Vector2(sc.x, sc.y), Input.mousePosition);
+                    Vector3 centre = Centre(r, s);
+                    Vector3 sc = view.WorldToScreenPoint(centre); float d = Vector2.Distance(sc, Input.mousePosition);
                     // Ignore bricks currently hidden behind an already-present brick.
-                    Vector3 toBrick = centr - view.transform.position;
+                    Vector3 toBrick = centre - view.transform.position;
                     RaycastHit coveringHit;
                     bool occluded = Physics.Raycast(view.transform.position, toBrick.normalized,
                         out coveringHit, toBrick.magnitude - .02f) && coveringHit.collider.GetComponent<BrickMarker>();
@@ -1346,9 +1346,9 @@ namespace Brickwork
         {
             x = 0; Plane plane = new Plane(Vector3.up, Centre(row, wet % 100) - Vector3.up * .034f);
             Ray ray = view.ScreenPointToRay(Input.mousePosition);
-            if (!plane.Raycast(ray, out float hit)) return false;
+            if (!plane.Raycast(ray, out float enter)) return false;
             int slot = wet % 100;
-            Vector3 local = Quaternion.Inverse(Rotation(row, slot)) * (ray.GetPoint(hit) - Centre(row, slot));
+            Vector3 local = Quaternion.Inverse(Rotation(row, slot)) * (ray.GetPoint(enter) - Centre(row, slot));
             if (Mathf.Abs(local.z) > .14f || Mathf.Abs(local.x) > Size(row, slot).x / 2 + .08f) return false;
             x = Mathf.Clamp01(local.x / Size(row, slot).x + .5f); return true;
         }
@@ -1363,7 +1363,7 @@ namespace Brickwork
                 Tell(string.Format("今天已砌满{0}块，请到任务中选择明天再来。", SiteDayState.DailyLimit));
                 return;
             }
-            bool bricklayer = !OverUI() && !Input.GetMouseButton(1) && !Input.GetMouseButton(2) && row < 44;
+            bool bricklayer = !OverUI() && !Input.GetMouseButton(1) && !Input.GetMouseButton(2) && row < WallPlan.Rows;
             ghost.SetActive(bricklayer && phase != Phase.Press && (wet >= 0 || target >= 0));
             int slot = wet >= 0 ? wet % 100 : target;
             if (ghost.activeSelf)
@@ -1478,10 +1478,10 @@ namespace Brickwork
             brick.transform.localScale = Vector3.one;
             ShapeBrick(brick, r, s);
             BrickMarker marker = brick.AddComponent<BrickMarker>(); marker.Row = r; marker.Slot = s;
-            GameObject joint = WorkshopArt.Box("Bed joint", Centre(r, s) - Vector3.up * 0.065000005f / 2, new Vector3(WallPlan.CellWidth(r, s), .01f, .1104f), mortarMat, group.transform);
+            GameObject joint = WorkshopArt.Box("Bed joint", Centre(r, s) - Vector3.up * (WallPlan.Course - WallPlan.Joint) / 2, new Vector3(WallPlan.CellWidth(r, s), .01f, .1104f), mortarMat, group.transform);
             // Render the wet joint only; collision belongs to the actual solid brick.
             Destroy(joint.GetComponent<Collider>());
-            if (r >= 32) {
+            if (r >= WallPlan.BaseRows) {
                 Vector3 jointSize = joint.transform.localScale;
                 joint.transform.localScale = Vector3.one;
                 joint.GetComponent<MeshFilter>().sharedMesh = WorkshopArt.GableBrick(
@@ -1491,8 +1491,8 @@ namespace Brickwork
             // is clipped 5 mm below the roof line, but is never shorter than 1 mm.
             if (s > 0) {
                 Vector3 headPosition = Centre(r, s) - Vector3.right * (WallPlan.CellWidth(r, s) / 2);
-                float headHeight = 0.065000005f;
-                if (r >= 32) {
+                float headHeight = WallPlan.Course - WallPlan.Joint;
+                if (r >= WallPlan.BaseRows) {
                     float bottom = Centre(r, s).y - headHeight / 2;
                     float top = Mathf.Min(bottom + headHeight,
                         WallPlan.RoofHeight(headPosition.x) - .005f);
@@ -1502,7 +1502,7 @@ namespace Brickwork
                 GameObject head = WorkshopArt.Box("Head joint", headPosition,
                     new Vector3(.01f, headHeight, .1104f), mortarMat, group.transform);
                 Destroy(head.GetComponent<Collider>());
-                if (r >= 32) {
+                if (r >= WallPlan.BaseRows) {
                     Vector3 headSize = head.transform.localScale;
                     head.transform.localScale = Vector3.one;
                     head.GetComponent<MeshFilter>().sharedMesh = WorkshopArt.GableBrick(
@@ -1545,7 +1545,7 @@ namespace Brickwork
             lineMaterial.SetColor("_BaseColor", new Color(.32f, .62f, .72f));
             Material accentMaterial = new Material(lineMaterial);
             accentMaterial.SetColor("_BaseColor", new Color(.95f, .64f, .20f));
-            const float floor = .22f, eaves = floor + 2.4f;
+            const float floor = WallPlan.BaseY, eaves = floor + 2.4f;
             Vector3[] corners = {
                 new Vector3(-2, floor, -1.5f), new Vector3(2, floor, -1.5f),
                 new Vector3(2, floor, 1.5f), new Vector3(-2, floor, 1.5f) };
@@ -1569,8 +1569,8 @@ namespace Brickwork
             }
             for (int w = 0; w < 2; w++)
             {
-                float z = w == 0 ? -1.502f : 1.502f, bottom = floor + (w == 0 ? 0 : 0.90000004f),
-                      top = floor + WallPlan.BeamRow(w) * .075f;
+                float z = w == 0 ? -1.502f : 1.502f, bottom = floor + (w == 0 ? 0 : 12 * WallPlan.Course),
+                      top = floor + WallPlan.BeamRow(w) * WallPlan.Course;
                 Vector3 a = new Vector3(-.5f, bottom, z), b = new Vector3(.5f, bottom, z),
                         c = new Vector3(.5f, top, z), d = new Vector3(-.5f, top, z);
                 OutlineLine(a, b, accentMaterial); OutlineLine(b, c, accentMaterial); OutlineLine(c, d, accentMaterial); OutlineLine(d, a, accentMaterial);
@@ -1586,7 +1586,7 @@ namespace Brickwork
         /// </summary>
         void RebuildGuides(int automaticBudget = int.MaxValue)
         {
-            for (int r = 0; r < 44; r++)
+            for (int r = 0; r < WallPlan.Rows; r++)
                 for (int s = 0; s < WallPlan.Slots(r); s++)
                     if (automaticBudget > 0 && !placed.Contains(WallPlan.Key(r, s)) && WallPlan.Automatic(r, s) && WallPlan.CanPlace(placed, roof.Installed, r, s)) { placed.Add(WallPlan.Key(r, s)); Spawn(r, s, false); automaticBudget--; }
             WallPlan.PruneAutomatic(placed);
@@ -1598,7 +1598,7 @@ namespace Brickwork
             // The built-in lintel meshes show only when WallPlan reports the beam finished.
             for (int w = 0; w < 2; w++) lintels[w].SetActive(WallPlan.BeamReady(placed, w));
             RefreshCottageDelivery();
-            for (int r = 0; r < 44; r++)
+            for (int r = 0; r < WallPlan.Rows; r++)
                 for (int s = 0; s < WallPlan.Slots(r); s++)
                     if (!placed.Contains(WallPlan.Key(r, s)) && WallPlan.CanPlace(placed, roof.Installed, r, s) && !WallPlan.Automatic(r, s))
                     {
@@ -1697,7 +1697,7 @@ namespace Brickwork
             do
             {
                 next = placed.Count;
-                for (int r = 0; r < 44 && placed.Count - originalPlaced < budget; r++)
+                for (int r = 0; r < WallPlan.Rows && placed.Count - originalPlaced < budget; r++)
                     for (int s = 0; s < WallPlan.Slots(r) && placed.Count - originalPlaced < budget; s++)
                     {
                         int id = WallPlan.Key(r, s);
@@ -1739,7 +1739,7 @@ namespace Brickwork
                 if (ReadyPurlin()) {
                     // Forcing a manual piece early should hit the support gate.
                     SetInstantBricks(true);
-                    for (int r = 32; r < 44; r++)
+                    for (int r = WallPlan.BaseRows; r < WallPlan.Rows; r++)
                         for (int s = 0; s < WallPlan.Slots(r); s++)
                             if (!WallPlan.CanPlace(placed, roof.Installed, r, s) && InstantBrick(r, s))
                                 throw new System.Exception("Instant mode bypassed purlin gate");
@@ -1750,7 +1750,7 @@ namespace Brickwork
                         previous = placed.Count; QuickBuildWalls();
                         if (placed.Count - previous > 1000) throw new System.Exception("Ready purlin batch exceeded 1000 bricks");
                     } while (placed.Count > previous);
-                    for (int r = 0; r < 44; r++)
+                    for (int r = 0; r < WallPlan.Rows; r++)
                         for (int s = 0; s < WallPlan.Slots(r); s++)
                             if (!placed.Contains(WallPlan.Key(r, s)) && WallPlan.CanPlace(placed, roof.Installed, r, s))
                                 throw new System.Exception("Stopped with available bricks beside ready purlin");
@@ -1951,17 +1951,17 @@ namespace Brickwork
                 RoofPlan.ReadSave(previous, WallPlan.Validate(previous));
                 Debug.Log("EXISTING_HOUSE_SAVE_COMPATIBLE");
             }
-            for (int r = 0; r < 32; r++)
+            for (int r = 0; r < WallPlan.BaseRows; r++)
                 for (int s = 0; s < WallPlan.Slots(r); s++)
                 {
                     placed.Add(WallPlan.Key(r, s)); Spawn(r, s, false);
                 }
             RebuildGuides(int.MaxValue);
             int rounds = 0, manual = 0; bool cancelChecked = false;
-            while (placed.Count < WallPlan.Total || roof.Installed.Count < 309)
+            while (placed.Count < WallPlan.Total || roof.Installed.Count < RoofPlan.ActiveCount)
             {
                 int before = placed.Count + roof.Installed.Count;
-                for (int r = 32; r < 44; r++)
+                for (int r = WallPlan.BaseRows; r < WallPlan.Rows; r++)
                     for (int s = 0; s < WallPlan.Slots(r); s++)
                         if (!placed.Contains(WallPlan.Key(r, s)) && WallPlan.CanPlace(placed, roof.Installed, r, s))
                         {
@@ -2000,7 +2000,7 @@ namespace Brickwork
             if (rounds < 2 || manual >= 220) throw new System.Exception("Alternation or automatic pieces not exercised");
             Debug.Log("EMBEDDED_WORKFLOW_OK: rounds=" + rounds + ", manual gable bricks=" + manual);
             SetRoofMode(true);
-            if (roof.Installed.Count != 309) throw new System.Exception("Roof incomplete");
+            if (roof.Installed.Count != RoofPlan.ActiveCount) throw new System.Exception("Roof incomplete");
             if (roof.Remove(0)) throw new System.Exception("Loaded frame dismantled");
             if (roof.AllowsBrickRemoval(RoofPlan.Parts[0].wallSupports[0])) throw new System.Exception("Wall bearing removed");
             roof.Remove(RoofPlan.Parts.Count - 1);
@@ -2012,17 +2012,17 @@ namespace Brickwork
             save.roof.AddRange(roof.Installed);
             WallSave roundtrip = JsonUtility.FromJson<WallSave>(JsonUtility.ToJson(save));
             HashSet<int> valid = WallPlan.Validate(roundtrip);
-            if (RoofPlan.Validate(roundtrip.roof, valid).Count != 309) throw new System.Exception("Roof roundtrip failed");
+            if (RoofPlan.Validate(roundtrip.roof, valid).Count != RoofPlan.ActiveCount) throw new System.Exception("Roof roundtrip failed");
             roof.Restore(RoofPlan.Validate(roundtrip.roof, valid)); RefreshRoof();
             if (RoofPlan.Validate(null, valid).Count != 0) throw new System.Exception("Old save compatibility failed");
-            tellTestDone();
+            TellRoofTestDone();
             yield return new WaitForSeconds(1);
             CaptureTestView(Path.Combine(UnityEngine.Application.persistentDataPath, "roof-test.png"));
             yield return new WaitForSeconds(1);
             Debug.Log("BRICKWORK_ROOF_TEST_OK: " + RoofPlan.Parts.Count + " members, support gating, cancel, undo, save roundtrip");
             UnityEngine.Application.Quit(0);
         }
-        void tellTestDone() { Tell("屋面完成：挂瓦条、两坡瓦片和屋脊瓦。"); }
+        void TellRoofTestDone() { Tell("屋面完成：挂瓦条、两坡瓦片和屋脊瓦。"); }
 
         IEnumerator SmokeTest()
         {

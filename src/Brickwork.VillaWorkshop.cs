@@ -95,7 +95,7 @@ namespace Brickwork
 
         void DrawCheatPanel()
         {
-            if (!Brickwork.GameplayTuning.Current.showCheatTools) return;
+            if (!GameplayTuning.Current.showCheatTools) return;
             GUI.Box(CottageTools.Panel, "");
             if (GUI.Button(CottageTools.Close, "×"))
             {
@@ -105,7 +105,7 @@ namespace Brickwork
             GUILayout.BeginArea(new Rect(CottageTools.Panel.x + 16, 58, 308, CottageTools.Panel.height - 65));
             GUILayout.Label("作弊 / 测试工具", new GUIStyle(GUI.skin.label) { fontSize = 23 });
             if (siteDay) siteDay.DrawTomorrowButton();
-            if (GUILayout.Button("快速砌墙 · 本次最多 1000 块")) AutoBrickTenPercent();
+            if (GUILayout.Button("快速砌墙 · 本次最多 1000 块")) AutoLayBricks();
             bool old = GUI.enabled;
             // The first-floor skip is enabled only with live materials, floor stage 0, an
             // unfinished but supported first slab and, if a site day exists, no curing time left
@@ -233,7 +233,7 @@ namespace Brickwork
                 if (Save()) GameMenu.ReturnToMenu();
                 GUIUtility.ExitGUI();
             }
-            Brickwork.PanelColorControls.Draw();
+            PanelColorControls.Draw();
             GUILayout.EndScrollView();
             GUILayout.EndArea();
         }
@@ -308,10 +308,10 @@ namespace Brickwork
                 // elsewhere, and step 3 is the pour. A step counts once the part has moved past
                 // it, so a finished part pays both.
                 if (p.craft == Craft.Concrete)
-                    foreach (int seventhStep in new[] { 1, 3 })
-                        rewards.Add("villa:concrete:" + p.id + ":" + seventhStep,
-                            p.done || p.step > seventhStep, seventhStep == 1 && IsFloorSlab(p) ? 400 : 200,
-                            p.go.name + (seventhStep == 1 ? "支模" : "浇筑"));
+                    foreach (int rewardStep in new[] { 1, 3 })
+                        rewards.Add("villa:concrete:" + p.id + ":" + rewardStep,
+                            p.done || p.step > rewardStep, rewardStep == 1 && IsFloorSlab(p) ? 400 : 200,
+                            p.go.name + (rewardStep == 1 ? "支模" : "浇筑"));
                 else
                     rewards.Add("villa:trade:" + p.stage + ":" + (p.brick ? "masonry" : p.craft.ToString()), p.done, 200,
                         p.craft == Craft.Coat ? "刷墙" :
@@ -393,7 +393,7 @@ namespace Brickwork
                 if (p.brick && !p.small && !Omitted(p) && (all || (!p.done && p.id != working && Available(p, 0))))
                     result.Add(new WorkerBrick
                     {
-                        id = p.id, wall = p.wallSide, row = p.stage * 48 + Mathf.FloorToInt(((p.centre.y - (p.stage == 0 ? 0.24f : 3.33f))) / CourseHeight),
+                        id = p.id, wall = p.wallSide, row = p.stage * 48 + Mathf.FloorToInt((p.centre.y - (p.stage == 0 ? 0.24f : 3.33f)) / CourseHeight),
                         position = p.centre, floor = p.stage == 0 ? 0.24f : 3.33f
                     });
             return result;
@@ -421,12 +421,12 @@ namespace Brickwork
         /// <summary>
         /// Lays two storeys course by course. The first storey uses 45 rows from 0.24, the second
         /// 43 rows from 3.33, each row 0.063 high. It adds columns, toothing, ring beams and the
-        /// slab after each storey. The slab becomes previousSill, which the next storey's first
+        /// slab after each storey. The slab becomes lowerSlab, which the next storey's first
         /// course depends on.
         /// </summary>
         void BuildMasonry()
         {
-            Part previousSill = null;
+            Part lowerSlab = null;
             for (int storey = 0; storey < 2; storey++)
             {
                 float bottom = storey == 0 ? 0.24f : 3.33f;
@@ -470,7 +470,7 @@ namespace Brickwork
                             // opening top, sized to the full lintel span.
                             if (Mathf.Abs(y0 - opening.yMax) < 0.001f)
                                 BondBrick(side, storey, opening.xMin - 0.25f, opening.xMax + 0.25f,
-                                    y0, y0 + 0.126f, 0, false, true, previousSill);
+                                    y0, y0 + 0.126f, 0, false, true, lowerSlab);
                         }
                         foreach (var run in runs)
                         {
@@ -485,7 +485,7 @@ namespace Brickwork
                                 float xEnd = Mathf.Min(run.y, x + (stagger && nextStaggered ? 0.0625f : firstLength));
                                 for (int lane = 0; lane < (stagger ? 1 : 2); lane++)
                                 {
-                                    BondBrick(side, storey, x, xEnd, y0, y1, lane, stagger, false, previousSill);
+                                    BondBrick(side, storey, x, xEnd, y0, y1, lane, stagger, false, lowerSlab);
                                     // The first-storey row 44 is built so that row 45 bricks have
                                     // support, then retired because the ring beam takes its
                                     // height.
@@ -500,7 +500,7 @@ namespace Brickwork
                 var newBricks = parts.GetRange(firstPart, parts.Count - firstPart).FindAll(p => !p.retired);
                 int beamRow = storey == 0 ? 44 : 43;
                 float beamBottom = bottom + beamRow * CourseHeight;
-                float column = storey == 0 ? 3.33f : 6.33f, slabBottom = column - FloorSlabThickness;
+                float columnTop = storey == 0 ? 3.33f : 6.33f, slabBottom = columnTop - FloorSlabThickness;
                 for (int x = -1; x <= 1; x += 2)
                     for (int z = -1; z <= 1; z += 2)
                         Box("四角构造柱", new Vector3(x * 3.375f, (bottom + beamBottom) / 2, z * 2.375f),
@@ -523,23 +523,23 @@ namespace Brickwork
                 }
                 foreach (int side in new[] { -1, 1 })
                 {
-                    Box("楼层圈梁", new Vector3(0, (beamBottom + column) / 2, side * 2.38f),
-                        new Vector3(7, column - beamBottom, .24f), concrete, storey);
-                    Box("楼层圈梁", new Vector3(side * 3.38f, (beamBottom + column) / 2, 0),
-                        new Vector3(.24f, column - beamBottom, 4.52f), concrete, storey);
+                    Box("楼层圈梁", new Vector3(0, (beamBottom + columnTop) / 2, side * 2.38f),
+                        new Vector3(7, columnTop - beamBottom, .24f), concrete, storey);
+                    Box("楼层圈梁", new Vector3(side * 3.38f, (beamBottom + columnTop) / 2, 0),
+                        new Vector3(.24f, columnTop - beamBottom, 4.52f), concrete, storey);
                 }
                 Box(storey == 0 ? "一层顶楼板" : "二层顶楼板", new Vector3(0, slabBottom + .06f, 0),
                     new Vector3(6.52f, FloorSlabThickness, 4.52f), concrete, storey);
                 // Takes the slab, the last part added, as the next storey's base support. It
                 // depends on every non-retired brick of this storey.
-                previousSill = parts[parts.Count - 1];
-                previousSill.supports.AddRange(newBricks);
+                lowerSlab = parts[parts.Count - 1];
+                lowerSlab.supports.AddRange(newBricks);
             }
             for (int iy = 0; iy < 6; iy++)
                 for (int ix = 0; ix < 14; ix++)
                 {
                     float fx = -3.25f + ix * .5f, fy = 3.49f + iy * .5f;
-                    if (!Opening(fx, fy)) FinishPanel(new Vector3(fx, fy, -2.507f), new Vector3(.5f, .5f, .012f));
+                    if (!FrontOpening(fx, fy)) FinishPanel(new Vector3(fx, fy, -2.507f), new Vector3(.5f, .5f, .012f));
                     if (!RearOpening(fx, fy)) FinishPanel(new Vector3(fx, fy, 2.507f), new Vector3(.5f, .5f, .012f));
                 }
             foreach (int side in new[] { -1, 1 })

@@ -182,7 +182,7 @@ namespace Brickwork
                 int a = faces[i], b = faces[i - i % 3 + (i + 1) % 3];
                 // An edge that no neighbour runs back along is open.
                 if (edges.Contains((Key(top[b]), Key(top[a])))) continue;
-                if (openEaves && (Mathf.Abs(top[a].x) > 3.499f && Mathf.Abs(top[b].x - top[a].x) < .001f || Mathf.Abs(top[a].z) > 2.499f && Mathf.Abs(top[b].z - top[a].z) < .001f)) continue;
+                if (openEaves && EaveEdge(top[a], top[b])) continue;
                 triangles.AddRange(new[] { a, b + n, b, a, a + n, b + n });
             }
             mesh.SetVertices(vertices); mesh.SetUVs(0, uvs); mesh.SetTriangles(triangles, 0);

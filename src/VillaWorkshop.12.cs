@@ -121,18 +121,16 @@ public partial class VillaWorkshop : MonoBehaviour {
     // Predicates of the self-test. In the finished preview every part counts as finished; omitted
     // layers never do, though they are kept done so nothing waits on them.
     bool Finished(Part p) => preview || !Omitted(p) && IsFinished(p);
-    bool Fin(Part p) => Finished(p);
     bool NormalMasonry(Part p) => !Omitted(p) && p.brick && !p.small;
     bool FacadeCladding(Part p) => p.craft == Craft.Stone;
     // Upper-storey plaster panels.
-    bool Fac(Part p) => p.craft == Craft.Coat;
-    bool Fc(Part p) => IsFloorSlab(p);
+    bool PlasterPanel(Part p) => p.craft == Craft.Coat;
     // Bedding and waterproof layers, which no longer gate the tiles.
-    bool Gate(Part p) => p.craft == Craft.Bed || p.craft == Craft.Waterproof;
-    bool Fl(Part p) => !p.supports.Exists(Gate);
+    bool BedOrWaterproof(Part p) => p.craft == Craft.Bed || p.craft == Craft.Waterproof;
+    bool NoBedOrWaterproofSupport(Part p) => !p.supports.Exists(BedOrWaterproof);
     // Facade work still to do, and facade work that can be done now.
-    bool Fw(Part p) => AutoFinishTarget(p, false) && !IsFinished(p);
-    bool Fx(Part p) => AutoFinishTarget(p, false) && Available(p, 0);
+    bool FacadeWorkLeft(Part p) => AutoFinishTarget(p, false) && !IsFinished(p);
+    bool FacadeWorkReady(Part p) => AutoFinishTarget(p, false) && Available(p, 0);
     /// <summary>
     /// An edge along an eave: both ends on the same outer roof line, |x| = 3.5 or |z| = 2.5.
     /// </summary>

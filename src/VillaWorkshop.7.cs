@@ -7,7 +7,7 @@ namespace Brickwork {
 public partial class VillaWorkshop : MonoBehaviour {
     void AttachGutterArt(Part p, CraftArt art) {
         EnsureCraftArt(gutterArtSource);
-        CraftArt concrete = craftArt[gutterArtSource];
+        CraftArt gutterArt = craftArt[gutterArtSource];
         // 天沟混凝土上浇筑的是支撑和外排脚手架；不能整片保留木模或把这些临时构件改名为模板。
         for (int i = 0; i < 4; i++) {
             // Each holder groups the support piece from both art sets under the work root so they
@@ -16,18 +16,18 @@ public partial class VillaWorkshop : MonoBehaviour {
             GameObject holder = new GameObject("楼板支撑与天沟脚手架 " + i);
             holder.transform.SetParent(p.workRoot.transform);
             art.props[i].transform.SetParent(holder.transform, true);
-            concrete.props[i].transform.SetParent(holder.transform, true);
+            gutterArt.props[i].transform.SetParent(holder.transform, true);
             art.props[i] = holder;
         }
-        foreach (GameObject o in concrete.forms) {
+        foreach (GameObject o in gutterArt.forms) {
             o.transform.SetParent(p.workRoot.transform, true);
             art.forms.Add(o);
         }
-        foreach (GameObject bar in concrete.bars) {
+        foreach (GameObject bar in gutterArt.bars) {
             bar.transform.SetParent(p.workRoot.transform, true);
             art.bars.Add(bar);
         }
-        foreach (GameObject fill in concrete.fills) {
+        foreach (GameObject fill in gutterArt.fills) {
             fill.transform.SetParent(p.workRoot.transform, true);
             art.fills.Add(fill);
             // The pour region is taken from the fill's world bounds after reparenting, which keeps
@@ -142,9 +142,9 @@ public partial class VillaWorkshop : MonoBehaviour {
     /// </summary>
     int Stage {
         get {
-            int courses = stages.Length;
-            foreach (Part p in parts) if (!p.done) courses = Mathf.Min(courses, p.stage);
-            return courses;
+            int lowest = stages.Length;
+            foreach (Part p in parts) if (!p.done) lowest = Mathf.Min(lowest, p.stage);
+            return lowest;
         }
     }
     void Start() {
@@ -168,8 +168,8 @@ public partial class VillaWorkshop : MonoBehaviour {
         guide = WorkshopArt.Lit("Available construction", new Color(.38f,.65f,.49f), .85f);
         Texture2D marble = new Texture2D(128,128, TextureFormat.RGB24, true);
         for (int i = 0; i < 128; i++) for (int j = 0; j < 128; j++) {
-            float v = UnityEngine.Mathf.PerlinNoise(j*.028f,i*.04f);
-            float vein = .85f + FloorSlabThickness * v - .15f * UnityEngine.Mathf.Pow(UnityEngine.Mathf.Abs(UnityEngine.Mathf.Sin(j*.09f+i*.04f+v*12)), 18);
+            float v = Mathf.PerlinNoise(j*.028f,i*.04f);
+            float vein = .85f + .12f * v - .15f * Mathf.Pow(Mathf.Abs(Mathf.Sin(j*.09f+i*.04f+v*12)), 18);
             marble.SetPixel(j,i,new Color(vein,vein,vein*.98f));
         }
         marble.Apply(); stone.SetTexture("_BaseMap", marble);
@@ -207,7 +207,7 @@ public partial class VillaWorkshop : MonoBehaviour {
         if (stage >= 0) parts.Add(new Part{go=o,material=mat,stage=stage});
         return o;
     }
-    bool Opening(float x, float y) {
+    bool FrontOpening(float x, float y) {
         // Front wall openings in wall-local x and height: the door is x from .5 to 2.5 below 2.74,
         // plus the ground and upper window cells.
         return x >= .5f && x < 2.5f && y < 2.74f || x >= -2.5f && x < -1.5f && y >= 1.24f && y < 2.24f || y >= 4.24f && y < 5.24f && (x >= -2.5f && x < -1.5f || x >= 1.5f && x < 2.5f);
@@ -243,7 +243,6 @@ public partial class VillaWorkshop : MonoBehaviour {
     /// </summary>
     float RoofY(float x, float z) { return 6.67f + Mathf.Min(3.5f - Mathf.Abs(x), 2.5f - Mathf.Abs(z)) * .58f; }
     void Surface(string name, float x0, float x1, float z0, float z1, float lift, Material mat, int stage) {
-        RoofSide(new Vector3((x0 + x1) / 2, 0, (z0 + z1) / 2));
         GameObject o = new GameObject(name); o.transform.SetParent(transform, false);
         Mesh mesh = new Mesh();
         mesh.vertices = new[] {
@@ -302,18 +301,18 @@ public partial class VillaWorkshop : MonoBehaviour {
             // 斜脊沿 45 度对角线推进至墙角，脊瓦把两坡合拢。
             for (int i=0;i<10;i++) { float a=i/10f,b=(i+1)/10f;
                 Beam("斜脊瓦",new Vector3(side*(3.5f-2.5f*a),6.75f+1.45f*a,end*(2.5f-2.5f*a)),
-                    new Vector3(side*(3.5f-2.5f*b),6.75f+1.45f*b,end*(2.5f-2.5f*b)),FloorSlabThickness,tile,4); }
+                    new Vector3(side*(3.5f-2.5f*b),6.75f+1.45f*b,end*(2.5f-2.5f*b)),.12f,tile,4); }
         // 于四个外立面安装干挂石材。
         for (int side=0;side<4;side++) for (int level=0;level<6;level++)
             for (int i=0;i<(side<2?14:10);i++) { float x=(side<2?-3.25f:-2.25f)+i*.5f,y=.49f+level*.5f;
                 // Panels whose cell centre falls inside an opening are skipped; sides 2 and 3 use
                 // x as the z position along the end walls.
-                if (side==0&&Opening(x,y)) continue; if (side==1&&RearOpening(x,y)) continue;
+                if (side==0&&FrontOpening(x,y)) continue; if (side==1&&RearOpening(x,y)) continue;
                 Vector3 outside=side<2?new Vector3(x,y,side==0?-2.57f:2.57f):new Vector3(side==2?-3.57f:3.57f,y,x);
-                Vector3 scale=side<2?new Vector3(.488f,.488f,DrainRadius):new Vector3(DrainRadius,.488f,.488f);
+                Vector3 scale=side<2?new Vector3(.488f,.488f,.04f):new Vector3(.04f,.488f,.488f);
                 Vector3 offset=side<2?new Vector3(0,0,side==0?.07f:-.07f):new Vector3(side==2?.07f:-.07f,0,0);
-                Box("干挂竖龙骨",outside+offset,side<2?new Vector3(.045f,.5f,.045f):new Vector3(.045f,.5f,.045f),steel,5);
-                Box("不锈钢挂件",outside+offset*.5f+Vector3.up*.18f,side<2?new Vector3(.16f,DrainGap,.09f):new Vector3(.09f,DrainGap,.16f),steel,5);
+                Box("干挂竖龙骨",outside+offset,new Vector3(.045f,.5f,.045f),steel,5);
+                Box("不锈钢挂件",outside+offset*.5f+Vector3.up*.18f,side<2?new Vector3(.16f,.035f,.09f):new Vector3(.09f,.035f,.16f),steel,5);
                 Box("大理石干挂板",outside,scale,stone,6);
             }
         // 窗洞包边与每片 500mm 石材扣合；侧条保持 45mm 板缝，和相邻板紧连。
@@ -321,8 +320,8 @@ public partial class VillaWorkshop : MonoBehaviour {
         Box("大门上口收边",new Vector3(1.5f,2.74f,-2.46f),new Vector3(2,.045f,.24f),stone,6);
         foreach (float wy in new[]{1.24f,2.24f}) Box("窗洞收边",new Vector3(-2,wy,-2.46f),new Vector3(1,.045f,.24f),stone,6);
         foreach (float cx in new[]{-2.25f,-.75f,.75f,2.25f}) {
-            foreach (float px in new[]{-.25f,.25f}) Box("后窗石材侧收边",new Vector3(cx+px,1.74f,2.46f),new Vector3(DrainGap,1,.24f),stone,6);
-            foreach (float wy in new[]{1.24f,2.24f}) Box("后窗石材上下收边",new Vector3(cx,wy,2.46f),new Vector3(.5f,DrainGap,.24f),stone,6);
+            foreach (float px in new[]{-.25f,.25f}) Box("后窗石材侧收边",new Vector3(cx+px,1.74f,2.46f),new Vector3(.035f,1,.24f),stone,6);
+            foreach (float wy in new[]{1.24f,2.24f}) Box("后窗石材上下收边",new Vector3(cx,wy,2.46f),new Vector3(.5f,.035f,.24f),stone,6);
         }
         // Ids are first set to insertion order so that the sort can break ties stably by build
         // order. They are then reassigned to the sorted index, so a part's id is its index in

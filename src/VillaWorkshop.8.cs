@@ -77,7 +77,7 @@ namespace Brickwork
             GUI.Box(new Rect(16, Screen.height - 80, Screen.width - 32, 64), "");
             GUI.Label(new Rect(30, Screen.height - 73, Screen.width - 60, 25), preview ? "完工预览 · 点击返回施工继续任务" : notice);
             // The hold percentage appears only while hold is positive; hold divided by
-            // BrickPressSeconds gives the fraction, so 0.6 s of a 1.2 s press reads 50%.
+            // BrickPressSeconds gives the fraction, so 0.2 s of a 0.4 s press reads 50%.
             GUI.Label(new Rect(30, Screen.height - 47, Screen.width - 60, 25),
                 "砌砖三步 · 构件点击定位/固定 · G轮廓 · Esc取消  |  右键旋转  |  Shift+右键平移  |  滚轮缩放  |  Home复位" + (hold > 0 ? $"  施工 {hold / BrickPressSeconds:P0}" : ""));
         }

@@ -33,7 +33,7 @@ public partial class VillaWorkshop : MonoBehaviour {
                 Mesh m=p.go.GetComponent<MeshFilter>().sharedMesh; Vector3[] v=m.vertices; int[] t=m.triangles;
                 for(int i=0;i<t.Length;i+=3) Require(RoofSide(v[t[i]])==RoofSide(v[t[i+1]])&&RoofSide(v[t[i]])==RoofSide(v[t[i+2]]),"Tile bends across roof ridge");
                 }
-            foreach(Part p in parts.FindAll(Fac)){
+            foreach(Part p in parts.FindAll(PlasterPanel)){
                 float lo=(p.workBounds.min.y-3.24f)/.5f,hi=(p.workBounds.max.y-3.24f)/.5f;
                 Require(Mathf.Abs(lo-Mathf.Round(lo))<.001f&&Mathf.Abs(hi-Mathf.Round(hi))<.001f,"Adjacent facade rows are misaligned");
                 }
@@ -55,7 +55,7 @@ public partial class VillaWorkshop : MonoBehaviour {
                 int[] t=m.triangles;for(int i=0;i<t.Length;i+=3){Vector3 c=(v[t[i]]+v[t[i+1]]+v[t[i+2]])/3f;Require(c.y<=RoofY(c.x,c.z)+.0001f,"Concrete triangle crosses above roof ridge");}}
             Debug.Log("ROOF_HEIGHT_BOUNDS_OK");
             Part sample=parts.FindAll(p=>p.go.name=="陶土瓦")[10]; Require(sample.renderer.bounds.size.x>.25f,"Tiles have open lateral gaps");
-            foreach(Part floorSlab in parts.FindAll(Fc)){
+            foreach(Part floorSlab in parts.FindAll(IsFloorSlab)){
                 Require(Mathf.Abs(floorSlab.size.y-FloorSlabThickness)<.0001f,"Slab must be 12 cm thick");
                 EnsureCraftArt(floorSlab);
                 var sources=masonry.FindAll(floorSlab.supports.Contains);
@@ -91,8 +91,8 @@ public partial class VillaWorkshop : MonoBehaviour {
             bulkTesting=false;
 
             preview=true;Refresh();Physics.SyncTransforms();
-            foreach(float x in new[]{-2.25f,-.75f,.75f,2.25f})Require(!Physics.Raycast(new Vector3(x,1.74f,3.5f),Vector3.back,SoilCompactSeconds),"Rear window blocked");
-            foreach(Vector3 o in new[]{new Vector3(-2,1.74f,-3.5f),new Vector3(1.5f,1.5f,-3.5f),new Vector3(-2,4.74f,-3.5f),new Vector3(2,4.74f,-3.5f)})Require(!Physics.Raycast(o,Vector3.forward,SoilCompactSeconds),"Front opening blocked");
+            foreach(float x in new[]{-2.25f,-.75f,.75f,2.25f})Require(!Physics.Raycast(new Vector3(x,1.74f,3.5f),Vector3.back,1.2f),"Rear window blocked");
+            foreach(Vector3 o in new[]{new Vector3(-2,1.74f,-3.5f),new Vector3(1.5f,1.5f,-3.5f),new Vector3(-2,4.74f,-3.5f),new Vector3(2,4.74f,-3.5f)})Require(!Physics.Raycast(o,Vector3.forward,1.2f),"Front opening blocked");
 
             viewLayer=1;Refresh();
             Require(parts.TrueForAll(Finished),"Complete preview lost layers in inspection mode");
@@ -112,12 +112,12 @@ public partial class VillaWorkshop : MonoBehaviour {
 
             ResetConstructionTest();
             int normalBefore=masonry.FindAll(NormalMasonry).Count;
-            Require(AutoBrickTenPercent()==Mathf.CeilToInt(normalBefore*.1f),"10 percent quota wrong");
+            Require(AutoLayBricks()==Mathf.CeilToInt(normalBefore*.1f),"10 percent quota wrong");
             foreach(Part p in masonry) if(p.small) Require(p.done==SupportsReady(p),"Small fragments not automatic");
             Require(parts.FindAll(p=>!p.brick&&p.done&&!Omitted(p)).Count==0,"Auto bricks installed a component");
             int safety=0;
-            while(safety++<20){if(AutoBrickTenPercent()==0)break;}
-            Require(AutoBrickTenPercent()==0,"Auto build did not stop at structural gate");
+            while(safety++<20){if(AutoLayBricks()==0)break;}
+            Require(AutoLayBricks()==0,"Auto build did not stop at structural gate");
             Require(Valid(Snapshot()),"Auto build save invalid");
 
             SetInstant(true);Part cheat=masonry.Find(p=>!p.done);Require(cheat!=null&&InstantPart(cheat.id),"Cheat component failed");
@@ -240,7 +240,7 @@ public partial class VillaWorkshop : MonoBehaviour {
                 craftArt[upperGutter].starters.Count==16&&craftArt[upperGutter].starters.TrueForAll(g=>g.activeSelf),"Combined upper pour or sixteen starter bars missing");
             foreach(GameObject bar in craftArt[upperGutter].starters){
                 Bounds b=bar.GetComponent<Renderer>().bounds;
-                Require(Mathf.Abs(b.min.y-6.33f)<.001f&&
+                Require(Mathf.Abs(b.min.y-UpperSlabTop)<.001f&&
                     Mathf.Abs(b.size.y-.5f)<.001f,
                     "Upper starters must extend 50 cm");
             }
@@ -300,12 +300,12 @@ public partial class VillaWorkshop : MonoBehaviour {
             Require(roofBed.members.TrueForAll(p=>!p.renderer.enabled)&&!StartConcreteEntry(roofBed),
                 "Removed bedding still visible or selectable");
             Part directTile=parts.Find(p=>p.go.name=="陶土瓦"&&!p.supports.Exists(IsTile));
-            Require(directTile!=null&&!directTile.supports.Exists(Gate)&&directTile.supports.Exists(Fin),
+            Require(directTile!=null&&!directTile.supports.Exists(BedOrWaterproof)&&directTile.supports.Exists(Finished),
                 "Tiles must unlock directly after concrete roof");
             Require(WorkerTileCandidates().Exists(w=>w.id==directTile.id),
                 "Worker tiles still require bedding");
             directTiling=Snapshot();
-            Require(parts.TrueForAll(Fl),"Waterproof still gates construction");
+            Require(parts.TrueForAll(NoBedOrWaterproofSupport),"Waterproof still gates construction");
             Require(parts.FindAll(p=>p.go.name=="层间腰线 · 上下沿整体安装").TrueForAll(Decoration),"Waist bands remain structural");
             Require(parts.FindAll(Omitted).TrueForAll(p=>!Finished(p)),"Waterproof still selectable");
 
@@ -343,10 +343,10 @@ public partial class VillaWorkshop : MonoBehaviour {
             ExerciseStep();Require(marble.done&&!RemovePart(clip.id),"Stone support removable");
             viewLayer=2;CaptureConstruction("villa-facade-frame.png");viewLayer=0;
             int cladded=parts.FindAll(FacadeCladding).Count;
-            int marbleSlots=parts.FindAll(Fw).Count;
+            int marbleSlots=parts.FindAll(FacadeWorkLeft).Count;
             int first=AutoFinishWork(false);
             Require(first==Mathf.Min(1000,marbleSlots),"Automatic marble first batch cap");
-            while(parts.Exists(Fx)){int next=AutoFinishWork(false);
+            while(parts.Exists(FacadeWorkReady)){int next=AutoFinishWork(false);
                 Require(next>0&&next<=1000,"Marble continuation batch cap");}
             Require(AutoFinishWork(false)==0,"Repeated auto marble added work");
             Require(parts.FindAll(FacadeCladding).Count==cladded&&Valid(Snapshot()),

@@ -56,7 +56,7 @@ namespace Brickwork { public partial class VillaWorkshop:MonoBehaviour{
   notice="作弊完成二楼楼板与天沟：支模、浇筑、养护和拆模已跳过，材料归还材料场。";if(!testing)Save();return true;}
  void ReturnFloorMaterialsToYard(){
   if(!LiveMaterials)return;
-  int returned=0;foreach(var p in materials.pieces)if(p.placed){p.placed=false;p.yardSet=false;p.yardHeight=0;returned++;}
+  foreach(var p in materials.pieces)if(p.placed){p.placed=false;p.yardSet=false;p.yardHeight=0;}
   // Once the first slab is finished, the returned stock is arranged for the upper floor.
   if(IsFinished(FirstFloorConcrete))materials.floor=1;
   FormworkPlan.ActiveFloor=materials.floor;FormworkPlan.ArrangeNewStock(materials);FormworkPlan.SettleYard(materials);SyncManualMaterials();
@@ -139,7 +139,7 @@ namespace Brickwork { public partial class VillaWorkshop:MonoBehaviour{
  /// </summary>
  void SpreadMortar(float x){if(working<0||phase!=BrickPhase.Mortar)return;spreadMin=Mathf.Min(spreadMin,Mathf.Clamp01(x-.2875f));spreadMax=Mathf.Max(spreadMax,Mathf.Clamp01(x+.2875f));Part p=parts[working];bool along=p.alongX;float span=along?p.size.x:p.size.z;Vector3 local=p.size;local.y=.012f;if(along)local.x=span*Mathf.Max(.03f,spreadMax-spreadMin);else local.z=span*Mathf.Max(.03f,spreadMax-spreadMin);wetBed.SetActive(true);wetBed.transform.localScale=local;wetBed.transform.position=p.centre-Vector3.up*(p.cell.size.y/2-.006f)+(along?Vector3.right:Vector3.forward)*(((spreadMin+spreadMax)/2)-.5f)*span;if(spreadMax-spreadMin>=.95f){phase=BrickPhase.Place;notice="砂浆铺好了。松开鼠标，再单击放砖。";}}
  bool PlaceBrick(){if(working<0||phase!=BrickPhase.Place)return false;phase=BrickPhase.Press;press=0;Part p=parts[working];p.go.transform.position=p.centre+Vector3.up*.022f;Refresh();sound.Play(false,false);return true;}
- void PressBrick(float seconds){if(working<0||phase!=BrickPhase.Press)return;press=Mathf.Clamp01(press+seconds/BrickPressSeconds);Part p=parts[working];p.go.transform.position=p.centre+Vector3.up*.022f*(1-press);if(press>=1){int done=working;Complete(done);CancelMasonry();sound.Play(false,!masonry.Exists(q=>!Omitted(q)&&q.brick&&!q.done));notice="已压实。可继续向上砌，也可以换一面墙。";}}
+ void PressBrick(float seconds){if(working<0||phase!=BrickPhase.Press)return;press=Mathf.Clamp01(press+seconds/BrickPressSeconds);Part p=parts[working];p.go.transform.position=p.centre+Vector3.up*.022f*(1-press);if(press>=1){Complete(working);CancelMasonry();sound.Play(false,!masonry.Exists(q=>!Omitted(q)&&q.brick&&!q.done));notice="已压实。可继续向上砌，也可以换一面墙。";}}
  /// <summary>
  /// The removal package grows until no more changes occur. Any finished small part resting on a
  /// part already in the package is added, so its supports are removed with it.
@@ -173,7 +173,7 @@ namespace Brickwork { public partial class VillaWorkshop:MonoBehaviour{
   if(hover<0||!InWorkPackage(parts[hover])||!Available(parts[hover],0)){hold=0;return;}
   if(parts[hover].brick){float x;if(Input.GetMouseButtonDown(0)&&BeginMortar(hover)&&PointerAlongBrick(out x))SpreadMortar(x);}else if(Input.GetMouseButtonDown(0))SelectCraft(parts[hover]);
  }
- int AutoBrickTenPercent(){CancelCraft();CancelMasonry();preview=false;viewLayer=0;
+ int AutoLayBricks(){CancelCraft();CancelMasonry();preview=false;viewLayer=0;
   // Outside isolated tests the cap of 1000 means every reachable brick is laid. In tests 10% is
   // laid, rounded up, so 57 bricks gives 6.
   int target=testing&&!liveIntegrationTest?Mathf.CeilToInt(masonry.FindAll(p=>!Omitted(p)&&p.brick&&!p.small).Count*.1f):1000,done=0;

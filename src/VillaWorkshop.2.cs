@@ -34,10 +34,10 @@ namespace Brickwork
             preview = false;
             viewLayer = 0;
             decorationWork = !roof;
-            // guard counts completed parts and caps one call at 1000. Finishing one part can make
+            // completed counts completed parts and caps one call at 1000. Finishing one part can make
             // others available, so the whole list is passed over again until a pass completes
             // nothing.
-            int guard = 0;
+            int completed = 0;
             // bulkTesting is restored in finally even if completion throws, and the scene
             // refreshes once at the end instead of after every part.
             bool previous = bulkTesting;
@@ -50,20 +50,20 @@ namespace Brickwork
                     progress = false;
                     foreach (var p in parts)
                     {
-                        if (guard >= 1000) break;
-                        if (AutoFinishTarget(p, roof) && CompleteCraft(p)) { guard++; progress = true; }
+                        if (completed >= 1000) break;
+                        if (AutoFinishTarget(p, roof) && CompleteCraft(p)) { completed++; progress = true; }
                     }
-                } while (progress && guard < 1000);
+                } while (progress && completed < 1000);
             }
             finally { bulkTesting = previous; Refresh(); }
             // Targets left unfinished mean either the cap was hit or their supports are not ready.
             // The notice tells the player which.
             bool remaining = parts.Exists(p => AutoFinishTarget(p, roof) && !IsFinished(p));
-            notice = (roof ? "自动铺瓦" : "自动挂大理石") + $"：本次完成 {guard} 件。" +
-                (remaining ? (guard >= 1000 ? "已达到本次 1000 件上限，可再次点击继续。"
+            notice = (roof ? "自动铺瓦" : "自动挂大理石") + $"：本次完成 {completed} 件。" +
+                (remaining ? (completed >= 1000 ? "已达到本次 1000 件上限，可再次点击继续。"
                 : roof ? "剩余部分需先完成混凝土屋顶或下排瓦片。" : "剩余部分需先完成主体结构或对应支承。")
                 : (roof ? "屋面瓦、脊瓦及封口全部完成。" : "龙骨、挂件、石板及收边全部完成。"));
-            return guard;
+            return completed;
         }
 
         private bool CompleteCraft(Part root)
@@ -233,7 +233,7 @@ namespace Brickwork
                     gx = u < 0.5f ? b.min.x + 0.28f : b.max.x - 0.28f;
                 else
                     gz = v < 0.5f ? b.min.z + 0.28f : b.max.z - 0.28f;
-                return new Vector3(gx, b.max.y + DrainRadius, gz);
+                return new Vector3(gx, b.max.y + 0.04f, gz);
             }
             if (p.craft == Craft.Backfill || p.craft == Craft.Concrete || p == roofBed ||
                 (p.stage == 3 && b.size.y < b.size.x && b.size.y < b.size.z) ||
@@ -249,7 +249,7 @@ namespace Brickwork
                     else z = Mathf.Lerp(-Mathf.Max(0f, Mathf.Abs(x) - 1f), Mathf.Max(0f, Mathf.Abs(x) - 1f), v);
                 }
                 return new Vector3(x, p.go.name.Contains("坡屋面") ||
-                    p.go.name.Contains("屋面") || p.craft == Craft.Tile || p.craft == Craft.Bed ? RoofY(x, z) + 0.09f : b.max.y + DrainRadius, z);
+                    p.go.name.Contains("屋面") || p.craft == Craft.Tile || p.craft == Craft.Bed ? RoofY(x, z) + 0.09f : b.max.y + 0.04f, z);
             }
             bool horizontal = b.size.x >= b.size.z;
             return new Vector3(horizontal ? Mathf.Lerp(b.min.x, b.max.x, u) : c.x,
@@ -265,16 +265,16 @@ namespace Brickwork
             // Spreads the nine pour points evenly around the gutter perimeter (2 × (width +
             // depth)), each at the middle of its ninth. Example: width 4, depth 2 gives a
             // perimeter of 12, so index 0 sits 0.667 along the first side.
-            float cell = (index + 0.5f) / 9f * 2f * (width + depth); Vector3 local;
-            // Walks the rectangle's edges in order, subtracting each edge's length from cell until
+            float along = (index + 0.5f) / 9f * 2f * (width + depth); Vector3 point;
+            // Walks the rectangle's edges in order, subtracting each edge's length from along until
             // the remainder falls on the current edge. The last branch takes what is left after
             // both widths and one depth.
-            if (cell < width) local = new Vector3(minX + cell, 0, minZ);
-            else if ((cell -= width) < depth) local = new Vector3(maxX, 0, minZ + cell);
-            else if ((cell -= depth) < width) local = new Vector3(maxX - cell, 0, maxZ);
-            else local = new Vector3(minX, 0, maxZ - (cell - width));
-            local.y = b.max.y + DrainRadius;
-            return local;
+            if (along < width) point = new Vector3(minX + along, 0, minZ);
+            else if ((along -= width) < depth) point = new Vector3(maxX, 0, minZ + along);
+            else if ((along -= depth) < width) point = new Vector3(maxX - along, 0, maxZ);
+            else point = new Vector3(minX, 0, maxZ - (along - width));
+            point.y = b.max.y + 0.04f;
+            return point;
         }
 
         private Vector2 ScreenPoint(Vector3 p)
@@ -478,9 +478,9 @@ namespace Brickwork
                 GUI.Label(new Rect(r.x + 12, r.y + 38, 244, 44), "对准墙面，按住左键刷墙");
                 var bar = new Rect(r.x + 12, r.y + 94, 244, 28);
                 GUI.Box(bar, GUIContent.none);
-                var progressColour = GUI.color; GUI.color = new Color(.55f, .75f, .58f);
+                var previousColour = GUI.color; GUI.color = new Color(.55f, .75f, .58f);
                 GUI.DrawTexture(new Rect(bar.x + 2, bar.y + 2, (bar.width - 4) * tileProgress, bar.height - 4), Texture2D.whiteTexture);
-                GUI.color = progressColour; GUI.Label(bar, "刷墙进度 " + tileProgress.ToString("P0"));
+                GUI.color = previousColour; GUI.Label(bar, "刷墙进度 " + tileProgress.ToString("P0"));
                 return;
             }
             if (IsDrain(p))
@@ -534,7 +534,7 @@ namespace Brickwork
             {
                 bool done = (p.mask & (1 << i)) != 0;
                 GUI.enabled = !done;
-                GUI.backgroundColor = done ? new Color(BrickPressSeconds, 1f, 0.55f) : Color.white;
+                GUI.backgroundColor = done ? new Color(0.4f, 1f, 0.55f) : Color.white;
                 // Buttons are laid out three per row, 82 px apart horizontally and 42 px
                 // vertically.
                 float y = 90 + (i / 3) * 42;
@@ -583,7 +583,7 @@ namespace Brickwork
             {
                 var b = DrainButton(p);
                 GUI.Box(b, "按住安装 " + drainProgress.ToString("P0"));
-                var old = GUI.color; GUI.color = new Color(BrickPressSeconds, 1f, .55f);
+                var old = GUI.color; GUI.color = new Color(.4f, 1f, .55f);
                 GUI.DrawTexture(new Rect(b.x, b.yMax + 3, b.width * drainProgress, 6), Texture2D.whiteTexture);
                 GUI.color = old;
                 return;
@@ -597,7 +597,7 @@ namespace Brickwork
                 var points = HandlePoints(p);
                 for (int i = 0; i < points.Length; ++i)
                 {
-                    GUI.color = (p.mask & (1 << i)) != 0 ? new Color(BrickPressSeconds, 1f, 0.55f) : new Color(1f, 0.8f, 0.3f);
+                    GUI.color = (p.mask & (1 << i)) != 0 ? new Color(0.4f, 1f, 0.55f) : new Color(1f, 0.8f, 0.3f);
                     GUI.Box(new Rect(points[i].x - 13, points[i].y - 13, 32, 26), p == backfill ? SoilZoneLabel(i) : (i + 1).ToString());
                 }
             }

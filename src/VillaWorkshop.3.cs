@@ -30,10 +30,9 @@ namespace Brickwork
                 Destroy(manualFloorView.gameObject);
                 manualFloorView = null;
             }
-            Guid key;
             // Only a 32-digit hex key with no dashes (format "N") names a save file. Any other key
             // quietly skips the restore.
-            if (!Guid.TryParseExact(floorFormworkKey, "N", out key)) return;
+            if (!Guid.TryParseExact(floorFormworkKey, "N", out _)) return;
             string path = FormworkWorkshop.BridgeSavePath(floorFormworkKey);
             if (!File.Exists(path)) return;
             // UseVillaSite is a static switch that validation and drawing read. It is set for this
@@ -123,28 +122,28 @@ namespace Brickwork
         {
             GameObject host = new GameObject("第二关真实一层现场");
             host.transform.SetParent(parent);
-            VillaWorkshop zone = host.AddComponent<VillaWorkshop>();
-            zone.enabled = false;
-            zone.concrete = WorkshopArt.Lit("Villa concrete", new Color(0.53f, 0.54f, 0.52f), 0.85f);
-            zone.plaster = WorkshopArt.Lit("Warm ivory plaster", new Color(0.88f, 0.86f, 0.76f), 0.85f);
-            zone.steel = WorkshopArt.Lit("Villa steel", new Color(0.32f, 0.36f, 0.38f), 0.85f);
-            zone.InitMasonry();
-            zone.BuildMasonry();
-            zone.FinishMasonrySetup();
+            VillaWorkshop workshop = host.AddComponent<VillaWorkshop>();
+            workshop.enabled = false;
+            workshop.concrete = WorkshopArt.Lit("Villa concrete", new Color(0.53f, 0.54f, 0.52f), 0.85f);
+            workshop.plaster = WorkshopArt.Lit("Warm ivory plaster", new Color(0.88f, 0.86f, 0.76f), 0.85f);
+            workshop.steel = WorkshopArt.Lit("Villa steel", new Color(0.32f, 0.36f, 0.38f), 0.85f);
+            workshop.InitMasonry();
+            workshop.BuildMasonry();
+            workshop.FinishMasonrySetup();
             // Renderer bounds are captured here while the part objects still exist. They are
             // destroyed further down.
-            foreach (Part part in zone.parts) { part.renderer = part.go.GetComponent<Renderer>(); part.workBounds = part.renderer.bounds; }
-            List<Part> down = zone.parts.FindAll(p => p.stage == 0 && !p.brick && !p.lintel);
+            foreach (Part part in workshop.parts) { part.renderer = part.go.GetComponent<Renderer>(); part.workBounds = part.renderer.bounds; }
+            List<Part> down = workshop.parts.FindAll(p => p.stage == 0 && !p.brick && !p.lintel);
             Part slab = down.Find(p => p.go.name == "一层顶楼板");
             // The named slab is moved to the front of the list before grouping. The list order is
             // what Group receives.
             down.Remove(slab); down.Insert(0, slab);
-            zone.Group(down, "一层圈梁构造柱楼板");
-            zone.BuildFoundation();
+            workshop.Group(down, "一层圈梁构造柱楼板");
+            workshop.BuildFoundation();
             // Marking the backfill done before refreshing shows every soil zone as placed and
             // compacted.
-            zone.backfill.done = true; zone.RefreshFoundation();
-            foreach (GameObject soil in zone.soilZones) soil.AddComponent<BoxCollider>();
+            workshop.backfill.done = true; workshop.RefreshFoundation();
+            foreach (GameObject soil in workshop.soilZones) soil.AddComponent<BoxCollider>();
             // One root per wall side, from 0 to 3. Only stage 0 parts that are not retired are
             // merged.
             for (int side = 0; side < 4; side++)
@@ -154,10 +153,10 @@ namespace Brickwork
                 // Meshes are grouped by shared material so that each material becomes one combined
                 // mesh.
                 var groups = new Dictionary<Material, List<CombineInstance>>();
-                foreach (Part part in zone.masonry)
+                foreach (Part part in workshop.masonry)
                 {
                     if (part.stage != 0 || part.retired || part.wallSide != side) continue;
-                    zone.EnsureBed(part);
+                    workshop.EnsureBed(part);
                     foreach (GameObject item in new[] { part.go, part.bed })
                     {
                         if (!item) continue;
@@ -185,13 +184,13 @@ namespace Brickwork
             }
             // The combined copies are world-space, so the source parts, beds and the workshop
             // itself are no longer needed.
-            foreach (Part part in zone.parts)
+            foreach (Part part in workshop.parts)
             {
                 part.go.SetActive(false); Destroy(part.go);
                 if (part.bed) Destroy(part.bed);
             }
-            foreach (GameObject item in zone.upperFinish) Destroy(item);
-            Destroy(zone.wetBed); Destroy(zone.sound); Destroy(zone);
+            foreach (GameObject item in workshop.upperFinish) Destroy(item);
+            Destroy(workshop.wetBed); Destroy(workshop.sound); Destroy(workshop);
         }
         void ResetCompaction()
         {
@@ -278,13 +277,13 @@ namespace Brickwork
                 }
 
             Material earth = WorkshopArt.Lit("Foundation excavation soil", new Color(0.43f, 0.32f, 0.21f), 0.85f);
-            ArtBox("基坑底土", new Vector3(0, -0.64f, 0), new Vector3(10, FloorSlabThickness, 8), earth, transform);
+            ArtBox("基坑底土", new Vector3(0, -0.64f, 0), new Vector3(10, 0.12f, 8), earth, transform);
             foreach (int side in new[] { -1, 1 })
             {
                 ArtBox("基坑土壁", new Vector3(side * 5, -0.32f, 0), new Vector3(0.02f, 0.52f, 8), earth, transform);
                 ArtBox("基坑土壁", new Vector3(0, -0.32f, side * 4), new Vector3(10, 0.52f, 0.02f), earth, transform);
             }
-            FoundationRing("混凝土垫层 · 120mm", 0.6f, PitBottom, FloorSlabThickness, concrete);
+            FoundationRing("混凝土垫层 · 120mm", 0.6f, PitBottom, 0.12f, concrete);
             for (int row = 0; row < 8; row++)
             {
                 // The footing steps in: two rows at 0.48, two at 0.36, then 0.24. Each row sits
@@ -303,7 +302,7 @@ namespace Brickwork
                     // shortened by it.
                     bool runsX = endWall == (row % 2 == 0);
                     float length = (endWall ? 6.76f : 4.76f) + (runsX ? rowWidth : -rowWidth);
-                    int courses = Mathf.RoundToInt(rowWidth / FloorSlabThickness);
+                    int courses = Mathf.RoundToInt(rowWidth / 0.12f);
                     // Rounding the count up keeps each brick at 0.24 or less. For example, a
                     // length of 7.0 gives 30 bricks at a pitch of about 0.2333.
                     int count = Mathf.CeilToInt(length / 0.24f);
@@ -312,7 +311,7 @@ namespace Brickwork
                         for (int brick = 0; brick < count; brick++)
                         {
                             float along = -length / 2 + (brick + 0.5f) * pitch;
-                            float across = (endWall ? 2.38f : 3.38f) + (course + 0.5f) * FloorSlabThickness - rowWidth / 2;
+                            float across = (endWall ? 2.38f : 3.38f) + (course + 0.5f) * 0.12f - rowWidth / 2;
                             Vector3 position = endWall
                                 ? new Vector3(along, rowBottom + 0.025f, (side == 0 ? -1 : 1) * across)
                                 : new Vector3((side == 2 ? -1 : 1) * across, rowBottom + 0.025f, along);
@@ -356,13 +355,13 @@ namespace Brickwork
             for (int zone = 0; zone < 6; zone++)
                 AddSoilZone($"室内 {zone + 1}", -3.26f + (zone % 3 + 0.5f) * 6.52f / 3,
                     zone / 3 == 0 ? -1.13f : 1.13f, 2.1733334f, 2.26f, soil);
-            int oddZone = 0;
+            int outerZone = 0;
             foreach (int side in new[] { -1, 1 })
                 for (int index = 0; index < 5; index++)
-                    AddSoilZone($"室外 {++oddZone}", -4 + index * 2, side * 3.25f, 2, 1.5f, soil);
+                    AddSoilZone($"室外 {++outerZone}", -4 + index * 2, side * 3.25f, 2, 1.5f, soil);
             foreach (int side in new[] { -1, 1 })
                 for (int index = 0; index < 3; index++)
-                    AddSoilZone($"室外 {++oddZone}", side * 4.25f, -2.5f + (index + 0.5f) * 5 / 3f, 1.5f, 1.6666666f, soil);
+                    AddSoilZone($"室外 {++outerZone}", side * 4.25f, -2.5f + (index + 0.5f) * 5 / 3f, 1.5f, 1.6666666f, soil);
             foreach (GameObject zone in soilZones) MapSoilTexture(zone);
             RefreshFoundation();
         }
@@ -388,7 +387,7 @@ namespace Brickwork
                 {
                     float x = column / (float)(size - 1) * 10 - 5, z = row / (float)(size - 1) * 8 - 4;
                     float broad = Mathf.PerlinNoise(x * 0.9f + 25, z * 0.9f + 25);
-                    float grain = (float)random.NextDouble() * 0.07f - DrainGap;
+                    float grain = (float)random.NextDouble() * 0.07f - 0.035f;
                     Color pixel = CountryYard.RoadEarth(broad) + new Color(grain, grain, grain, 0);
                     if (random.NextDouble() < 0.08) pixel = Color.Lerp(pixel, new Color(0.73f, 0.69f, 0.59f), 0.35f);
                     texture.SetPixel(column, row, pixel);
@@ -504,12 +503,12 @@ namespace Brickwork
         }
         float SlopeY(int side, float x, float z)
         {
-            float ridge = 6.67f;
+            float eave = 6.67f;
             // Height rises by 0.58 for each unit of distance from the edge of the chosen side. For
             // example, with side 2 at x = -3.5, the result is 6.67.
             float span = side == 2 ? 3.5f + x : side == 1 ? 2.5f - z :
                 side == 0 ? 2.5f + z : 3.5f - x;
-            return ridge + span * 0.58f;
+            return eave + span * 0.58f;
         }
         /// <summary>
         /// Clips a polygon against a single line and keeps the points where dot(p, normal) &lt;=

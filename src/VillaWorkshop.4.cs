@@ -41,12 +41,12 @@ namespace Brickwork
                             new Vector2(a0, b0), new Vector2(a0, b1),
                             new Vector2(a1, b1), new Vector2(a1, b0) };
                         // The first two clips cut along the hip diagonals and the third along the
-                        // axis; the offsets leave a DrainGap shoulder at the hips and move the
+                        // axis; the offsets leave a 0.035 shoulder at the hips and move the
                         // axis cut just past the ridge so the slopes meet without a slit.
                         for (int boundary = 0; boundary < 3; boundary++)
                             polygon = ClipTile(polygon, inward[boundary],
                                 boundary == 2 ? surface < 2 ? -0.025f : -1.025f
-                                : (surface < 2 ? 1f : -1f) - DrainGap);
+                                : (surface < 2 ? 1f : -1f) - 0.035f);
                         // A grid cell lying fully outside this slope clips down to fewer than
                         // three points and is dropped.
                         if (polygon.Count < 3) continue;
@@ -88,7 +88,7 @@ namespace Brickwork
 
             var weldedVertices = new List<Vector3>();
             var weldedUvs = new List<Vector2>();
-            int[] original = new int[vertices.Count];
+            int[] remap = new int[vertices.Count];
             var lookup = new Dictionary<Vector3Int, int>();
             for (int i = 0; i < vertices.Count; i++)
             {
@@ -105,11 +105,11 @@ namespace Brickwork
                     weldedVertices.Add(p);
                     weldedUvs.Add(uvs[i]);
                 }
-                original[i] = weldedIndex;
+                remap[i] = weldedIndex;
             }
             // Indices are remapped in place after welding, so the triangle list never holds an
             // index into the unwelded list.
-            for (int i = 0; i < indices.Count; i++) indices[i] = original[indices[i]];
+            for (int i = 0; i < indices.Count; i++) indices[i] = remap[indices[i]];
             vertices = weldedVertices;
             uvs = weldedUvs;
 
@@ -214,11 +214,11 @@ namespace Brickwork
         {
             float z = sign * 2.15f;
             float band = 3.515f;
-            float platformZ = 3.065f;
+            float platformY = 3.065f;
             var path = new[] { new Vector3(3.9f, 6.39f, z), new Vector3(3.9f, 6.10f, z),
                 new Vector3(UpperDrainX, 6.10f, z), new Vector3(UpperDrainX, band, z),
-                new Vector3(BandDrainX, band, z), new Vector3(BandDrainX, platformZ, z),
-                new Vector3(LowerDrainX, platformZ, z), new Vector3(LowerDrainX, 0.35f, z) };
+                new Vector3(BandDrainX, band, z), new Vector3(BandDrainX, platformY, z),
+                new Vector3(LowerDrainX, platformY, z), new Vector3(LowerDrainX, 0.35f, z) };
             // Mirroring only x keeps z at sign * 2.15, so both pipes stay on their own side while
             // descending the opposite facade.
             if (sign > 0) for (int i = 0; i < path.Length; i++) path[i].x = -path[i].x;
@@ -339,32 +339,32 @@ namespace Brickwork
             int sign = side == 0 || side == 2 ? -1 : 1;
             // Bays split the run evenly, e.g. 7.8 over 4 bays gives standards every 1.95.
             float length = alongX ? 7.8f : 5.7f;
-            float outer = alongX ? 2.85f : 3.85f, member = outer + 0.3f;
+            float nearLine = alongX ? 2.85f : 3.85f, farLine = nearLine + 0.3f;
             int bays = alongX ? 4 : 3;
-            System.Func<float, float, float, Vector3> P = (along, y, offset) =>
+            System.Func<float, float, float, Vector3> at = (along, y, offset) =>
                 alongX ? new Vector3(along, y, sign * offset) : new Vector3(sign * offset, y, along);
             for (int bay = 0; bay <= bays; bay++)
             {
                 float along = -length / 2f + length * bay / bays;
-                foreach (float offset in new[] { outer, member })
+                foreach (float offset in new[] { nearLine, farLine })
                 {
-                    ArtBeam("落地立杆", P(along, FoundationGrade, offset), P(along, 6.28f, offset), 0.055f, steel, root.transform);
-                    ArtBox("脚手架底座", P(along, FoundationGrade + 0.025f, offset), new Vector3(0.18f, 0.05f, 0.18f), steel, root.transform);
+                    ArtBeam("落地立杆", at(along, FoundationGrade, offset), at(along, 6.28f, offset), 0.055f, steel, root.transform);
+                    ArtBox("脚手架底座", at(along, FoundationGrade + 0.025f, offset), new Vector3(0.18f, 0.05f, 0.18f), steel, root.transform);
                 }
                 // Ledgers sit at 1.7, 3.2 and 4.7 only; the step to 6.2 reaches past the 6.3
                 // limit.
                 for (float y = 1.7f; y < 6.3f; y += 1.5f)
-                    ArtBeam("横向拉杆", P(along, y, outer), P(along, y, member), 0.045f, steel, root.transform);
+                    ArtBeam("横向拉杆", at(along, y, nearLine), at(along, y, farLine), 0.045f, steel, root.transform);
                 // The last row of standards has no following bay to tie to.
                 if (bay == bays) continue;
                 float next = along + length / bays;
                 foreach (float y in new[] { 1.7f, 3.2f, 4.7f, 6.2f })
-                    foreach (float offset in new[] { outer, member })
-                        ArtBeam("纵向水平杆", P(along, y, offset), P(next, y, offset), 0.045f, steel, root.transform);
-                // Braces rise one 1.5 lift across each bay on the inner line, from 0.3 up to 4.8.
+                    foreach (float offset in new[] { nearLine, farLine })
+                        ArtBeam("纵向水平杆", at(along, y, offset), at(next, y, offset), 0.045f, steel, root.transform);
+                // Braces rise one 1.5 lift across each bay on the far line, from 0.3 up to 4.8.
                 for (float y = 0.3f; y < 5f; y += 1.5f)
-                    ArtBeam("剪刀撑", P(along, y, member), P(next, y + 1.5f, member), DrainGap, steel, root.transform);
-                ArtBeam("顶部承托横梁", P(along, 6.24f, outer - 0.1f), P(along, 6.24f, member + 0.1f), 0.1f, formWood, root.transform);
+                    ArtBeam("剪刀撑", at(along, y, farLine), at(next, y + 1.5f, farLine), 0.035f, steel, root.transform);
+                ArtBeam("顶部承托横梁", at(along, 6.24f, nearLine - 0.1f), at(along, 6.24f, farLine + 0.1f), 0.1f, formWood, root.transform);
             }
             return root;
         }

@@ -73,7 +73,7 @@ namespace Brickwork
                 EnsureRoofCapTargets();
                 Require(roofCapTargets.Count > 0 && roofCapTargets.Count < 20,
                     "Roof hint cache must contain only the few end caps");
-                foreach (VillaWorkshop.Part p in parts)
+                foreach (Part p in parts)
                     Require(roofCapTargets.Contains(p) == IsRoofCap(p),
                         "Roof hint cache omitted or added a target");
                 // Compares a 30-pass scan of every part by name against a 30-pass scan of only the
@@ -82,14 +82,14 @@ namespace Brickwork
                 Stopwatch watch = Stopwatch.StartNew();
                 int oldResult = 0;
                 for (int i = 0; i < 30; i++)
-                    foreach (VillaWorkshop.Part p in parts)
+                    foreach (Part p in parts)
                         if (p.go.name == "正脊端部封口" || p.go.name == "斜脊檐口封头")
                             oldResult++;
                 double oldMs = watch.Elapsed.TotalMilliseconds;
                 watch.Restart();
                 int newResult = 0;
                 for (int i = 0; i < 30; i++)
-                    foreach (VillaWorkshop.Part p in roofCapTargets)
+                    foreach (Part p in roofCapTargets)
                         if (IsRoofCap(p))
                             newResult++;
                 Require(oldResult == newResult, "Roof hint candidates changed");
@@ -131,7 +131,7 @@ namespace Brickwork
                 Require(!InstallCast(castStock, 1), "Floating lintel installation");
                 // Marking every ground-floor brick done gives the lintel its bearing, so the same
                 // install can then succeed.
-                foreach (VillaWorkshop.Part masonryPart in masonry)
+                foreach (Part masonryPart in masonry)
                     if (masonryPart.stage == 0 && masonryPart.brick)
                         masonryPart.done = true;
                 Require(InstallCast(castStock, 1) && castSlots[1].done
@@ -142,8 +142,8 @@ namespace Brickwork
                 // matching pair wins. Slot numbers start at 1, so a matching value of 0 means no
                 // pair exists.
                 int matching = 0, target = 0;
-                foreach (KeyValuePair<int, VillaWorkshop.Part> a in castSlots)
-                    foreach (KeyValuePair<int, VillaWorkshop.Part> b in castSlots)
+                foreach (KeyValuePair<int, Part> a in castSlots)
+                    foreach (KeyValuePair<int, Part> b in castSlots)
                         if (a.Key != b.Key && a.Value.stage == 0 && b.Value.stage == 0
                                 && !a.Value.done && !b.Value.done && CastMatches(a.Key, b.Key))
                         {
@@ -181,7 +181,7 @@ namespace Brickwork
                     "Tasks reopen after installation");
                 // Finishing every ground-floor slot and the backfill is the gate for the
                 // first-floor automatic ring forms.
-                foreach (KeyValuePair<int, VillaWorkshop.Part> item in castSlots)
+                foreach (KeyValuePair<int, Part> item in castSlots)
                     if (item.Value.stage == 0)
                         item.Value.done = true;
                 backfill.done = true;
@@ -192,7 +192,7 @@ namespace Brickwork
                     "Floor bypassed player formwork");
                 // Each cheat check is wrapped in Snapshot/ApplySnapshot. The cheat's advance must
                 // not carry into the later manual-formwork checks.
-                VillaWorkshop.SaveData beforeCheat = Snapshot();
+                SaveData beforeCheat = Snapshot();
                 Require(CheatFirstFloor() && IsFinished(FirstFloorConcrete)
                             && materials.floor == 1
                             && !materials.pieces.Exists(p => p.placed),
@@ -222,11 +222,11 @@ namespace Brickwork
             try
             {
                 materialWorkshop.TestReturnVilla(4);
-                VillaWorkshop.SaveData data = Snapshot();
+                SaveData data = Snapshot();
                 Require(Valid(data), "Integrated state snapshot");
                 // A JSON round trip through JsonUtility proves the save data survives
                 // serialisation. After it, 60 placed pieces must remain.
-                ApplySnapshot(JsonUtility.FromJson<VillaWorkshop.SaveData>(
+                ApplySnapshot(JsonUtility.FromJson<SaveData>(
                     JsonUtility.ToJson(data)));
                 Require(manualFloorReady
                             && materials.pieces.FindAll(p => p.placed).Count == 60,
@@ -278,7 +278,7 @@ namespace Brickwork
                 OpenVillaTool(6);
                 materialWorkshop.TestUpperScaffoldAiming();
                 materialWorkshop.TestReturnVilla(4);
-                foreach (VillaWorkshop.Part part in masonry)
+                foreach (Part part in masonry)
                     if (part.stage == 1)
                         part.done = true;
                 ReconcileSmall();
@@ -290,7 +290,7 @@ namespace Brickwork
                             && automaticUpperRing.GetComponentsInChildren<Renderer>().Length > 30,
                     "Reference forms missing");
                 Require(!CompleteCraft(upperGutter), "Upper slab bypassed player formwork");
-                VillaWorkshop.SaveData beforeUpperCheat = Snapshot();
+                SaveData beforeUpperCheat = Snapshot();
                 int upperMaterialCount = materials.pieces.Count;
                 Require(CheatSecondFloor() && IsFinished(upperGutter)
                             && materials.pieces.Count == upperMaterialCount
@@ -323,7 +323,7 @@ namespace Brickwork
                 materialWorkshop.TestUpperDatums();
                 materialWorkshop.TestSupportRemovalAndOverlap();
                 materialWorkshop.TestReturnVilla(4);
-                VillaWorkshop.SaveData upper = Snapshot();
+                SaveData upper = Snapshot();
                 Require(Valid(upper), "Upper-floor snapshot");
                 ApplySnapshot(upper);
                 Require(materials.floor == 1
@@ -410,7 +410,7 @@ namespace Brickwork
             ApplySnapshot(before);
             // The roof is the top-level concrete part on stage 2. Its pour must jump from step 3
             // to 5, skipping levelling.
-            Part roof = parts.Find(p => p.owner == null && p.craft == VillaWorkshop.Craft.Concrete
+            Part roof = parts.Find(p => p.owner == null && p.craft == Craft.Concrete
                                         && p.stage == 2);
             Require(SkipLevelling(roof), "Roof levelling still enabled");
             BuildPrerequisites(roof, null);
@@ -425,7 +425,7 @@ namespace Brickwork
             siteDay.state.NextDay(false);
             RefreshCuring();
             Require(CompleteCraft(roof), "Cured roof stripping rejected");
-            Part tile = parts.Find(p => p.craft == VillaWorkshop.Craft.Tile && p.owner == null);
+            Part tile = parts.Find(p => p.craft == Craft.Tile && p.owner == null);
             BuildPrerequisites(tile, null);
             activeCraft = null;
             Require(SelectCraft(tile), "Tile selection failed");
@@ -455,14 +455,14 @@ namespace Brickwork
             Refresh();
             Require(structureReady && decorationWork,
                 "Mainline did not automatically unlock decoration");
-            List<Part> faces = parts.FindAll(p => p.craft == VillaWorkshop.Craft.Coat
+            List<Part> faces = parts.FindAll(p => p.craft == Craft.Coat
                                                   && !Omitted(p));
             // Every paint section must be at most about 0.8 m in height and in its larger
             // horizontal size.
             Require(faces.Count > 0 && faces.TrueForAll(
                         p => p.size.y <= .801f && Mathf.Max(p.size.x, p.size.z) <= .801f),
                 "Painting faces not split into consistent small sections");
-            Part paint = parts.Find(p => p.craft == VillaWorkshop.Craft.Coat && Available(p, 0));
+            Part paint = parts.Find(p => p.craft == Craft.Coat && Available(p, 0));
             Require(paint != null && SelectCraft(paint), "Painting selection failed");
             FocusCraft(paint);
             AdvanceCoat(paint, .45f);
@@ -510,7 +510,7 @@ namespace Brickwork
                 "Paint incremental totals differ");
             for (int i = 0; i < outlineDone.Length; i++)
                 Require(outlineDone[i] == beforeOutlines[i], "Paint outline totals differ");
-            Part marble = parts.Find(p => p.craft == VillaWorkshop.Craft.Stone && !p.done);
+            Part marble = parts.Find(p => p.craft == Craft.Stone && !p.done);
             // Stone cannot go in before its rail and clips, so the direct placement must fail.
             Require(marble != null && !PlaceWorkerMarble(marble.id),
                 "Worker installed stone without rail and clips");
@@ -643,7 +643,7 @@ namespace Brickwork
             // Any floor value other than 1 counts as the first floor.
             return materials.floor != 1 ? "一层楼板" : "二层楼板"; } }
         bool PlayerFloor(Part p) { return p == FirstFloorConcrete || p == upperGutter; }
-        VillaWorkshop.Part CurrentFloorConcrete { get {
+        Part CurrentFloorConcrete { get {
             return materials.floor != 1 ? FirstFloorConcrete : upperGutter; } }
 
         public bool MaterialCanEdit(FormworkPlan.Kind kind, out string why)

@@ -315,7 +315,7 @@ public partial class VillaWorkshop : MonoBehaviour
             // Bricks, group members and finished parts never appear in the task list, though they
             // are still counted above.
             if(p.brick||p.owner!=null||IsFinished(p)) continue;
-            if(decorationWork?true:craftCategory==0?(p.craft==Craft.Backfill||p.craft==Craft.Concrete):p.stage>=3&&p.stage<=4)(ready?taskCandidates:blockedCandidates).Add(p);
+            if(decorationWork||(craftCategory==0?(p.craft==Craft.Backfill||p.craft==Craft.Concrete):p.stage>=3&&p.stage<=4))(ready?taskCandidates:blockedCandidates).Add(p);
         }
         // Blocked tasks are appended after ready ones, so ready tasks always come first in the
         // list.

@@ -186,14 +186,14 @@ namespace Brickwork
                 // placed from the top down.
                 Part upper = stone.Find(q => q != panel && Side(q.centre) == side && Mathf.Abs((xAxis ? q.centre.x : q.centre.z) - along) < 0.01f && Mathf.Abs(q.centre.y - (panel.centre.y - 0.5f)) < 0.01f);
                 if (upper != null) AddDependency(panel, upper);
-                clip.go.transform.position = panel.centre + Vector3.down * 0.18f + (side == 0 ? Vector3.forward : side == 1 ? Vector3.back : side == 2 ? Vector3.right : Vector3.left) * DrainGap;
-                clip.go.transform.localScale = xAxis ? new Vector3(0.34f, DrainGap, 0.09f) : new Vector3(0.09f, DrainGap, 0.34f);
+                clip.go.transform.position = panel.centre + Vector3.down * 0.18f + (side == 0 ? Vector3.forward : side == 1 ? Vector3.back : side == 2 ? Vector3.right : Vector3.left) * 0.035f;
+                clip.go.transform.localScale = xAxis ? new Vector3(0.34f, 0.035f, 0.09f) : new Vector3(0.09f, 0.035f, 0.34f);
                 clip.centre = clip.go.transform.position;
                 clip.size = clip.go.transform.localScale;
                 clip.workBounds = clip.renderer.bounds;
                 for (int end = -1; end <= 1; end += 2)
                 {
-                    GameObject cap = WorkshopArt.Box("石板上部限位扣", panel.centre + Vector3.up * 0.18f + (xAxis ? Vector3.right : Vector3.forward) * end * 0.14f + (side == 0 ? Vector3.forward : side == 1 ? Vector3.back : side == 2 ? Vector3.right : Vector3.left) * DrainRadius, new Vector3(0.045f, 0.045f, 0.045f), steel, transform);
+                    GameObject cap = WorkshopArt.Box("石板上部限位扣", panel.centre + Vector3.up * 0.18f + (xAxis ? Vector3.right : Vector3.forward) * end * 0.14f + (side == 0 ? Vector3.forward : side == 1 ? Vector3.back : side == 2 ? Vector3.right : Vector3.left) * 0.04f, new Vector3(0.045f, 0.045f, 0.045f), steel, transform);
                     Destroy(cap.GetComponent<Collider>()); clip.workVisuals.Add(cap); cap.SetActive(false);
                 }
             }
@@ -205,14 +205,14 @@ namespace Brickwork
                 }
             foreach (Part p in parts)
                 if (p.stage == 1 && !p.brick && !p.lintel && p.members == null) { p.supports.Clear(); AddDependency(p, decks[0]); }
-            List<Part> waterproof = parts.FindAll(p => p.go.name == "屋面防水层");
+            List<Part> waterproofLayers = parts.FindAll(p => p.go.name == "屋面防水层");
             foreach (Part p in parts.FindAll(p => p.stage == 3))
             {
                 p.craft = p.go.name.Contains("防水") ? Craft.Waterproof : Craft.Install;
                 if (p.go.name == "屋面防水层") AddGroupDependencies(p, roofRoot); else AddGroupDependencies(p, gutterRoot);
             }
             List<Part> beds = new List<Part>();
-            foreach (Part t in waterproof)
+            foreach (Part t in waterproofLayers)
             {
                 GameObject go = Instantiate(t.go, transform);
                 go.name = "瓦下砂浆结合层";
@@ -261,9 +261,9 @@ namespace Brickwork
             {
                 float length = ridge.size.z;
                 // The ridge box is swapped for a tile mesh spanning its former z length plus
-                // DrainGap; scale and size are reset to one so the mesh dimensions are not scaled
+                // 0.035; scale and size are reset to one so the mesh dimensions are not scaled
                 // again.
-                Mesh mesh = RoofTileMesh.Create(0.28f, length + DrainGap, true);
+                Mesh mesh = RoofTileMesh.Create(0.28f, length + 0.035f, true);
                 ridge.go.GetComponent<MeshFilter>().sharedMesh = mesh;
                 ridge.go.transform.localScale = Vector3.one;
                 ridge.size = Vector3.one;
@@ -376,7 +376,7 @@ namespace Brickwork
             foreach (float y in floors)
                 Outline(new[] { new Vector3(-3.50f, y, -2.50f), new Vector3(3.50f, y, -2.50f), new Vector3(3.50f, y, 2.50f), new Vector3(-3.50f, y, 2.50f), new Vector3(-3.50f, y, -2.50f) });
             // The four hip lines run from each wall corner up to the eave at 6.67, then to a ridge
-            // end at (±1, 8.12, 0); line 321 joins the two ridge ends.
+            // end at (±1, 8.12, 0); the last outline joins the two ridge ends.
             foreach (int sx in new[] { -1, 1 })
                 foreach (int sz in new[] { -1, 1 })
                     Outline(new[] { new Vector3(sx * 3.50f, 0.24f, sz * 2.50f), new Vector3(sx * 3.50f, 6.67f, sz * 2.50f), new Vector3(sx, 8.12f, 0f) });

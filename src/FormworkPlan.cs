@@ -109,12 +109,12 @@ public static class FormworkPlan {
         edges.Add(new Edge { a = a, b = b, normal = new Vector2(side.y, -side.x), label = "模板 #" + other.id });
       }
     }
-    var read = new Piece { shape = p.shape, position = p.position, angle = p.angle };
+    var snapped = new Piece { shape = p.shape, position = p.position, angle = p.angle };
     Vector2 previous = Vector2.zero;
     // Two passes at most: the first snaps to the nearest edge, and the second may snap once more
     // across it, for example into a corner.
     for (int it = 0; it < 2; it++) {
-      var polygon = World(read);
+      var polygon = World(snapped);
       // Just above SnapRange, so a correction of exactly 0.15 m still snaps.
       float best = 0.15001f; Vector2 correction = Vector2.zero; Edge chosen = null;
       foreach (var edge in edges) {
@@ -137,11 +137,11 @@ public static class FormworkPlan {
         if (Mathf.Abs(delta) < best) { best = Mathf.Abs(delta); correction = edge.normal * delta; chosen = edge; }
       }
       if (chosen == null) break;
-      read.position += correction; previous = chosen.normal;
+      snapped.position += correction; previous = chosen.normal;
       message += (message.Length > 0 ? " + " : "") + chosen.label;
     }
     if (message.Length > 0) message = "已吸附 " + message + " · 净缝 10 mm";
-    return read.position;
+    return snapped.position;
   }
   /// Upgrades a version-1 save: the copy with every piece unplaced must be
   /// valid, then placed pieces that no longer check out are returned to stock.
@@ -162,9 +162,9 @@ public static class FormworkPlan {
     // within a pass does not matter.
     do {
       changed = false;
-      foreach (var source_piece in source.pieces) {
-        if (!source_piece.placed || CheckPlacement(source, source_piece).valid) continue;
-        source_piece.placed = false; returned++; changed = true;
+      foreach (var sourcePiece in source.pieces) {
+        if (!sourcePiece.placed || CheckPlacement(source, sourcePiece).valid) continue;
+        sourcePiece.placed = false; returned++; changed = true;
       }
     } while (changed);
     return source;
@@ -179,11 +179,11 @@ public static class FormworkPlan {
       // A large rectangle is clipped by every edge of the panel, each pushed out by YardStackGap
       // plus 1 mm, to give the panel grown by about 6 mm on each side. The panel must be convex
       // for this to work.
-      var yard = Rect(16f, 16f);
+      var grown = Rect(16f, 16f);
       for (int i = 0; i < occupied.Count; i++) {
         var delta = occupied[(i + 1) % occupied.Count] - occupied[i];
         var n = delta.normalized;
-        yard = Clip(yard, new Vector2(n.y, -n.x),
+        grown = Clip(grown, new Vector2(n.y, -n.x),
           Vector2.Dot(occupied[i], new Vector2(n.y, -n.x)) + YardStackGap + 0.001f);
       }
       var next = new List<List<Vector2>>();
@@ -192,10 +192,10 @@ public static class FormworkPlan {
         // Peels the region off one grown-panel edge at a time, keeping each piece that lies
         // outside that edge. What is left at the end is inside the grown panel and is dropped, so
         // only uncovered area stays in regions.
-        for (int i = 0; i < yard.Count && rest.Count >= 3; i++) {
-          var delta = yard[(i + 1) % yard.Count] - yard[i];
+        for (int i = 0; i < grown.Count && rest.Count >= 3; i++) {
+          var delta = grown[(i + 1) % grown.Count] - grown[i];
           var n = delta.normalized; var normal = new Vector2(n.y, -n.x);
-          float d = Vector2.Dot(yard[i], normal);
+          float d = Vector2.Dot(grown[i], normal);
           var outside = Clip(rest, -normal, -d);
           // Slivers under 0.1 mm² are dropped so that rounding leftovers do not pile up into false
           // gaps.
@@ -220,8 +220,7 @@ public static class FormworkPlan {
   public static float TargetDepth => 2f * WallZ - 0.02f;
   public static float Bottom(Kind k) {
     if (k == Kind.Scaffold) return UpperFloor ? 3.33f : (UseVillaSite ? -0.06f : 0f);
-    float l = SlabSoffit;
-    return l - (k == Kind.Panel ? 0.02f : k == Kind.Secondary ? 0.05f : 0.13f);
+    return SlabSoffit - (k == Kind.Panel ? 0.02f : k == Kind.Secondary ? 0.05f : 0.13f);
   }
   public static float Thickness(Kind k) {
     switch (k) {
@@ -297,7 +296,7 @@ public static class FormworkPlan {
     if (state.coins < Prices[(int)kind]) return null;
     var p = new Piece { id = state.nextId++, kind = kind };
     if (kind == Kind.Scaffold) p.shape = Rect(0.8f, 1.15f);
-    else p.shape = Rect(kind == Kind.Panel ? 2.4f : 2.4f, kind == Kind.Panel ? 1.2f : 0.05f);
+    else p.shape = Rect(2.4f, kind == Kind.Panel ? 1.2f : 0.05f);
     state.coins -= Prices[(int)kind]; state.pieces.Add(p); state.purchasedVolume += Volume(p);
     return p;
   }
@@ -305,8 +304,8 @@ public static class FormworkPlan {
     if (shape.Count < 3) return false;
     var e = Extent(shape);
     return k == Kind.Panel
-      ? Area(shape) >= (CottageSite ? YardStackGap : 0.015f) && Mathf.Min(e.x, e.y) >= 0.05f
-      : e.x >= 0.15f;
+      ? Area(shape) >= (CottageSite ? 0.005f : MinimumPanelArea) && Mathf.Min(e.x, e.y) >= 0.05f
+      : e.x >= MinimumTimberLength;
   }
   public static bool Cut(State state, int id, Vector2 normal, float distance, out List<Piece> children) {
     children = new List<Piece>();
@@ -414,8 +413,8 @@ public static class FormworkPlan {
     reason = "已取回材料，原尺寸保留，可再次切割或安装"; return true;
   }
   public static float Coverage(State state) {
-    float a = 0, target = TargetWidth * TargetDepth; var tw = Rect(TargetWidth, TargetDepth);
-    foreach (var p in state.pieces) if (p.placed && p.kind == Kind.Panel) a += Area(Intersect(World(p), tw));
+    float a = 0, target = TargetWidth * TargetDepth; var targetRect = Rect(TargetWidth, TargetDepth);
+    foreach (var p in state.pieces) if (p.placed && p.kind == Kind.Panel) a += Area(Intersect(World(p), targetRect));
     return Mathf.Clamp01(a / target);
   }
 
@@ -582,8 +581,7 @@ public static class FormworkPlan {
       }
       if (p.kind != Kind.Scaffold) spots.Add(new Vector2(VillaLiveSite ? 7.2f : 5.1f, p.kind == Kind.Primary ? -0.4f : p.kind == Kind.Secondary ? -1.3f : -2.5f));
       for (float z=2.8f; z>=-3.1f; z-=0.65f) for (float x=VillaLiveSite ? 6.2f : 4.1f; x<=YardRight-0.55f; x+=0.9f) spots.Add(new Vector2(x,z));
-      // The variable z is used here as the x coordinate, stepping along the front and back rows.
-      for (float z=-3.1f; z<=YardRight-0.55f; z+=0.65f) { spots.Add(new Vector2(z,-3.1f)); spots.Add(new Vector2(z,3.1f)); }
+      for (float x=-3.1f; x<=YardRight-0.55f; x+=0.65f) { spots.Add(new Vector2(x,-3.1f)); spots.Add(new Vector2(x,3.1f)); }
       foreach (var spot in spots) {
         string ignored;
         // The first spot that StoreInYard accepts is used. A piece that fits no spot stays with

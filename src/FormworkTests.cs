@@ -36,7 +36,7 @@ namespace Brickwork
             }
             // The repair below only proves something if pieces 49 and 50 really fail placement in
             // the loaded layout first.
-            foreach (var support in new[]{49,50}) Require(!FormworkPlan.CheckPlacement(s, s.pieces.Find(p => p.id == support),-1).valid, "reference missing support no longer detected");
+            foreach (var id in new[]{49,50}) Require(!FormworkPlan.CheckPlacement(s, s.pieces.Find(p => p.id == id),-1).valid, "reference missing support no longer detected");
             Install(s, FormworkPlan.Kind.Secondary, new Vector2(1.17f,0.657741f));
             var piece = FormworkPlan.Buy(s, FormworkPlan.Kind.Secondary);
             // The 0.2 cut offset is from the piece centre, and the first returned piece is the one
@@ -54,31 +54,29 @@ namespace Brickwork
             // passing its own check.
             Require(FormworkPlan.Valid(s) && FormworkPlan.Coverage(s) > .995f, "reference layout does not complete target"); return s;
         }
-        static void Require(bool c,string m)
+        static void Require(bool condition,string message)
         {
-            if(!c)throw new Exception("Formwork: "+m);
+            if(!condition)throw new Exception("Formwork: "+message);
         }
         public static FormworkPlan.State VillaExample()
         {
             // These coordinates only fit the villa site; Run sets the flag before calling this.
             Require(FormworkPlan.UseVillaSite, "Villa example requires villa site");
-            // scaffoldY supplies the x coordinates and scaffoldX the y, and the loop variables
-            // follow that order.
-            var s=new FormworkPlan.State(); var scaffoldY=new[]{-2.45f,-.85f,.85f,2.45f};
-            var scaffoldX=new[]{-1.2f,1.2f};
-            foreach (var x in scaffoldY)
-                foreach (var y in scaffoldX) Install(s,FormworkPlan.Kind.Scaffold,new Vector2(x,y));
+            var s=new FormworkPlan.State(); var scaffoldXs=new[]{-2.45f,-.85f,.85f,2.45f};
+            var scaffoldYs=new[]{-1.2f,1.2f};
+            foreach (var x in scaffoldXs)
+                foreach (var y in scaffoldYs) Install(s,FormworkPlan.Kind.Scaffold,new Vector2(x,y));
             var lengthwise=new[]{-2.75f,-2.15f,-1.15f,-.55f,.55f,1.15f,2.15f,2.75f };
             var crossX=new[]{-2.2f,0f,2.2f};
             foreach (var x in lengthwise)
                 foreach (var y in new[]{-1.1f,1.1f}) Install(s,FormworkPlan.Kind.Primary,new Vector2(x,y),90);
             // The target is split into 3 columns and 4 rows; .02 and .03 reserve two and three 10
             // mm joints, which is why positions step by size plus .01.
-            float localX=(FormworkPlan.TargetWidth-.02f)/3;
-            float localY=(FormworkPlan.TargetDepth-.03f)/4;
+            float panelLength=(FormworkPlan.TargetWidth-.02f)/3;
+            float panelWidth=(FormworkPlan.TargetDepth-.03f)/4;
             for(int row = 0; row < 4; row++)
                 foreach(var y in new[]{-.3f,.3f})
-                    foreach (var x in crossX) Install(s,FormworkPlan.Kind.Secondary,new Vector2(x,(row-1.5f)*(localY+.01f)+y));
+                    foreach (var x in crossX) Install(s,FormworkPlan.Kind.Secondary,new Vector2(x,(row-1.5f)*(panelWidth+.01f)+y));
             for(int column = 0; column < 3; column++)
                 for(int row = 0; row < 4; row++)
                 {
@@ -86,10 +84,9 @@ namespace Brickwork
                 // The offset is measured from the sheet centre, so the half length 1.2 is
                 // subtracted. The extra .0015 is part of the size the final coverage check depends
                 // on.
-                Require(FormworkPlan.Cut(s,p.id,Vector2.right,localX-1.2f+.0015f,out var pieces), "villa panel length cut");
-                var q=pieces[0];
-                Require(FormworkPlan.Cut(s,q.id,Vector2.up,localY-.6f+.0015f,out pieces), "villa panel width cut");
-                Require(FormworkPlan.Place(s,pieces[0].id,new Vector2((column-1)*(localX+.01f),(row-1.5f)*(localY+.01f)),0,out var reason), reason);
+                Require(FormworkPlan.Cut(s,p.id,Vector2.right,panelLength-1.2f+.0015f,out var pieces), "villa panel length cut");
+                Require(FormworkPlan.Cut(s,pieces[0].id,Vector2.up,panelWidth-.6f+.0015f,out pieces), "villa panel width cut");
+                Require(FormworkPlan.Place(s,pieces[0].id,new Vector2((column-1)*(panelLength+.01f),(row-1.5f)*(panelWidth+.01f)),0,out var reason), reason);
                 }
             // Gap-inclusive coverage is used because the 10 mm joints leave strips of target
             // uncovered.
@@ -101,15 +98,15 @@ namespace Brickwork
         {
             // Hold progress builds per target. Changing the target or releasing resets it, and
             // after a completed hold nothing fires again until the next release.
-            var release=new FormworkPlan.PlacementPress();
-            Require(!release.Advance(1,.3f), "early removal");
-            Require(!release.Advance(2,.2f), "changed target retained removal progress");
-            release.Release(false);
-            Require(!release.Advance(2,.3f), "released removal retained progress");
-            Require(release.Advance(2,.16f), "completed hold did not remove");
-            Require(!release.Advance(2,1) && !release.Advance(3,1), "held removal repeated into placement");
-            release.Release(false);
-            Require(release.Advance(3,.46f), "next press did not rearm");
+            var press=new FormworkPlan.PlacementPress();
+            Require(!press.Advance(1,.3f), "early removal");
+            Require(!press.Advance(2,.2f), "changed target retained removal progress");
+            press.Release(false);
+            Require(!press.Advance(2,.3f), "released removal retained progress");
+            Require(press.Advance(2,.16f), "completed hold did not remove");
+            Require(!press.Advance(2,1) && !press.Advance(3,1), "held removal repeated into placement");
+            press.Release(false);
+            Require(press.Advance(3,.46f), "next press did not rearm");
             var s=Example(true);
             // The placed pieces are serialized so the same snapshot can be compared after yard
             // setup.
@@ -145,13 +142,13 @@ namespace Brickwork
             // QuarterTurn adds 90 modulo 360 without snapping, so 15 gives 105.
             Require(FormworkPlan.QuarterTurn(0)==90 && FormworkPlan.QuarterTurn(270)==0 && FormworkPlan.QuarterTurn(15)==105, "quarter turn rotation");
             // This clone is the undo snapshot restored after the discard.
-            var determinismBefore=FormworkPlan.Clone(s);
+            var undoSnapshot=FormworkPlan.Clone(s);
             Require(FormworkPlan.Discard(s,panel.id), "discard stock");
             // Once the bottom panel is discarded, the panel stacked on it drops to height 0.
             Require(second.yardHeight==0 && FormworkPlan.Valid(s), "stock did not settle or volume ledger lost");
             // pieces[0] is the first scaffold installed by Example, which other pieces rest on.
             Require(!FormworkPlan.Discard(s,s.pieces[0].id), "discarded installed support");
-            s=determinismBefore;
+            s=undoSnapshot;
             Require(FormworkPlan.Valid(s) && s.pieces.Exists(p=>p.id==panel.id), "discard undo");
             var scaffold=FormworkPlan.Buy(s,FormworkPlan.Kind.Scaffold);
             Require(FormworkPlan.Place(s,scaffold.id,new Vector2(1.7f,1.2f),0,out reason), reason);
@@ -224,31 +221,31 @@ namespace Brickwork
         {
             YardRules();
             FitRules();
-            var s=new FormworkPlan.State(); string r;
+            var s=new FormworkPlan.State(); string reason;
             var loose=FormworkPlan.Buy(s,FormworkPlan.Kind.Primary);
             // A timber with nothing under it must be refused.
-            Require(!FormworkPlan.Place(s,loose.id,Vector2.zero,0,out r),"floating timber accepted");
+            Require(!FormworkPlan.Place(s,loose.id,Vector2.zero,0,out reason),"floating timber accepted");
             s=Example(false);
-            var unsupportedTarget=s.pieces.Find(p=>p.kind==FormworkPlan.Kind.Scaffold);
-            Require(!FormworkPlan.Retrieve(s,unsupportedTarget.id,out r),"loaded scaffold removable");
-            var s2=FormworkPlan.Buy(s,FormworkPlan.Kind.Scaffold);
-            Require(!FormworkPlan.Place(s,s2.id,unsupportedTarget.position,0,out r),"overlapping frames accepted");
+            var loadedScaffold=s.pieces.Find(p=>p.kind==FormworkPlan.Kind.Scaffold);
+            Require(!FormworkPlan.Retrieve(s,loadedScaffold.id,out reason),"loaded scaffold removable");
+            var spareScaffold=FormworkPlan.Buy(s,FormworkPlan.Kind.Scaffold);
+            Require(!FormworkPlan.Place(s,spareScaffold.id,loadedScaffold.position,0,out reason),"overlapping frames accepted");
             // At (3.5,0) the frame crosses the edge of the allowed area.
-            Require(!FormworkPlan.Place(s,s2.id,new Vector2(3.5f,0),0,out r),"frame partly outside yard accepted");
+            Require(!FormworkPlan.Place(s,spareScaffold.id,new Vector2(3.5f,0),0,out reason),"frame partly outside yard accepted");
             var panel=FormworkPlan.Buy(s,FormworkPlan.Kind.Panel);
-            Require(FormworkPlan.Place(s,panel.id,Vector2.zero,0,out r),"four quadrant panel refused");
+            Require(FormworkPlan.Place(s,panel.id,Vector2.zero,0,out reason),"four quadrant panel refused");
             // A single panel covers between 16% and 17% of the target.
             Require(FormworkPlan.Coverage(s)>.16f && FormworkPlan.Coverage(s)<.17f,"target coverage wrong");
             var overlap=FormworkPlan.Buy(s,FormworkPlan.Kind.Panel);
-            Require(!FormworkPlan.Place(s,overlap.id,Vector2.zero,0,out r),"overlapping panels accepted");
-            Require(FormworkPlan.Retrieve(s,panel.id,out r),"top panel retrieval");
+            Require(!FormworkPlan.Place(s,overlap.id,Vector2.zero,0,out reason),"overlapping panels accepted");
+            Require(FormworkPlan.Retrieve(s,panel.id,out reason),"top panel retrieval");
             var secondary=s.pieces.Find(p=>p.kind==FormworkPlan.Kind.Secondary);
-            Require(FormworkPlan.Retrieve(s,secondary.id,out r),"unloaded secondary retrieval");
+            Require(FormworkPlan.Retrieve(s,secondary.id,out reason),"unloaded secondary retrieval");
             // With one secondary removed, the panel lacks support in two quadrants.
-            Require(!FormworkPlan.Place(s,panel.id,Vector2.zero,0,out r),"missing two quadrants accepted");
-            Require(FormworkPlan.Place(s,secondary.id,secondary.position,secondary.angle,out r),"secondary replace");
+            Require(!FormworkPlan.Place(s,panel.id,Vector2.zero,0,out reason),"missing two quadrants accepted");
+            Require(FormworkPlan.Place(s,secondary.id,secondary.position,secondary.angle,out reason),"secondary replace");
             var orphan=FormworkPlan.Buy(s,FormworkPlan.Kind.Primary);
-            Require(!FormworkPlan.Place(s,orphan.id,new Vector2(-.3f,.8f),90,out r),"single-side timber accepted");
+            Require(!FormworkPlan.Place(s,orphan.id,new Vector2(-.3f,.8f),90,out reason),"single-side timber accepted");
             s=Example(true);
             // The whole layout is rotated 31 degrees about the origin, and its support
             // relationships must survive.
@@ -260,7 +257,7 @@ namespace Brickwork
             Require(!FormworkPlan.Cut(cut,full.id,Vector2.right,8,out var pieces) && cut.pieces.Count==1,"outside cut consumed material");
             Require(FormworkPlan.Cut(cut,full.id,FormworkPlan.Rotate(Vector2.right,37),.12f,out pieces) && pieces.Count==2,"diagonal board cut");
             Require(pieces[0].parent==full.id && pieces[1].parent==full.id,"offcut provenance");
-            var waste=pieces[0]; Require(FormworkPlan.Cut(cut,waste.id,Vector2.up,0,out pieces),"recut polygon offcut");
+            Require(FormworkPlan.Cut(cut,pieces[0].id,Vector2.up,0,out pieces),"recut polygon offcut");
             Require(FormworkPlan.Valid(cut),"polygon volume conservation");
             var timber=FormworkPlan.Buy(cut,FormworkPlan.Kind.Primary);
             Require(Mathf.Abs(FormworkPlan.Extent(timber.shape).x-2.4f)<.0001f,"timber stock length");
@@ -366,8 +363,8 @@ namespace Brickwork
     public class FormworkPieceView:MonoBehaviour { public int id; }
     /// <summary>
     /// The mesh is destroyed together with this component so generated meshes are not leaked. The
-    /// bool cast uses Unity's destroyed-object check.
+    /// check uses Unity's destroyed-object test.
     /// </summary>
-    public class FormworkOwnedMesh:MonoBehaviour { public Mesh mesh; void OnDestroy(){if((bool)mesh)Destroy(mesh);} }
+    public class FormworkOwnedMesh:MonoBehaviour { public Mesh mesh; void OnDestroy(){if(mesh)Destroy(mesh);} }
     public class FormworkBinView:MonoBehaviour{}
 }

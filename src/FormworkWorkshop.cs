@@ -100,8 +100,8 @@ namespace Brickwork {
                             // Each vertex is brought into the lintel root's space. It must lie
                             // within half the length and width and between 0 and the height of the
                             // spec.
-                            var world = root.InverseTransformPoint(f.transform.TransformPoint(v));
-                            if (Mathf.Abs(world.x) > spec.length/2 || Mathf.Abs(world.z) > spec.width/2 || world.y < 0 || world.y > spec.height) throw new System.Exception("Rebar outside lintel " + id);
+                            var local = root.InverseTransformPoint(f.transform.TransformPoint(v));
+                            if (Mathf.Abs(local.x) > spec.length/2 || Mathf.Abs(local.z) > spec.width/2 || local.y < 0 || local.y > spec.height) throw new System.Exception("Rebar outside lintel " + id);
                         }
                     // A tiny pour of 1 % is enough to start concrete. The cage must then hide
                     // right away and must not be rebuilt on reload.
@@ -149,7 +149,7 @@ namespace Brickwork {
         /// </summary>
         bool HandleSawBench() {
             if (!IntegratedSite || tab == 2 || SelectedPiece == null || OverUI() || Input.GetMouseButton(1) || Input.GetMouseButton(2)) return false;
-            if (!Physics.Raycast(view.ScreenPointToRay(Input.mousePosition), out var ray, 100) || !ray.collider.GetComponentInParent<CottageSawBenchMarker>()) return false;
+            if (!Physics.Raycast(view.ScreenPointToRay(Input.mousePosition), out var hit, 100) || !hit.collider.GetComponentInParent<CottageSawBenchMarker>()) return false;
             var p = SelectedPiece; candidate = null; ClearMarks();
             // Scaffold is refused on the bench. The press is cancelled so that a held button does
             // not carry over into a placement.
@@ -376,12 +376,12 @@ namespace Brickwork {
         bool CastActionButton(string text, int key, float duration) {
             // The button is disabled while a release is pending, and the caller's GUI.enabled is
             // put back afterwards.
-            bool was = GUI.enabled; GUI.enabled = was && !castNeedsRelease;
-            float shown = castActionKey == key ? castActionProgress : 0; bool held = CastHeldButton(text + "  " + shown.ToString("P0"), key); GUI.enabled = was;
+            bool wasEnabled = GUI.enabled; GUI.enabled = wasEnabled && !castNeedsRelease;
+            float shown = castActionKey == key ? castActionProgress : 0; bool held = CastHeldButton(text + "  " + shown.ToString("P0"), key); GUI.enabled = wasEnabled;
             bool done = false;
             if (Event.current.type == EventType.Repaint && lastCastActionFrame != Time.frameCount) {
                 lastCastActionFrame = Time.frameCount;
-                if (held && was && !castNeedsRelease) {
+                if (held && wasEnabled && !castNeedsRelease) {
                     if (castActionKey != key) { castActionKey = key; castActionProgress = 0; }
                     // Progress advances by deltaTime / duration each frame. With duration 1 at 60
                     // fps, the action completes after about 60 frames.
@@ -427,8 +427,8 @@ namespace Brickwork {
             }
             // Without the frame ghost, only lintel colliders handled below take the click. A miss
             // falls through to normal placement.
-            if (OverUI() || Input.GetMouseButton(1) || Input.GetMouseButton(2) || !Physics.Raycast(view.ScreenPointToRay(Input.mousePosition), out var ray2, 100)) return false;
-            var hitObj = ray2.collider.GetComponentInParent<LintelTarget>();
+            if (OverUI() || Input.GetMouseButton(1) || Input.GetMouseButton(2) || !Physics.Raycast(view.ScreenPointToRay(Input.mousePosition), out var lintelHit, 100)) return false;
+            var hitObj = lintelHit.collider.GetComponentInParent<LintelTarget>();
             if (!hitObj) return false;
             var job = LintelCasting.Find(state, hitObj.job); if (job == null) return false;
             var selectedPiece = SelectedPiece;
@@ -440,7 +440,7 @@ namespace Brickwork {
                 if (selectedPiece.kind != FormworkPlan.Kind.Panel) { notice = "过梁四面需要模板，请从库存选择模板。"; placementPress.Cancel(); hold = 0; return true; }
                 if (!typing && Input.GetKeyDown(KeyCode.Q)) lintelFlip = !lintelFlip;
                 var spec = LintelCasting.Definition(job.id);
-                Vector2 local = FormworkPlan.Rotate(new Vector2(ray2.point.x, ray2.point.z) - job.position, -job.angle);
+                Vector2 local = FormworkPlan.Rotate(new Vector2(lintelHit.point.x, lintelHit.point.z) - job.position, -job.angle);
                 int side = hitObj.side;
                 // Side -1 is the base collider. The face is chosen by whichever axis is nearer its
                 // edge relative to its half size. For example, 0.5 of 0.75 along x against 0.1 of
@@ -453,10 +453,10 @@ namespace Brickwork {
                 // End boards take the orientation worked out from the lintel width. Long sides use
                 // the Q toggle.
                 bool flip = side >= 2 && canOrient ? orientedEnd : lintelFlip;
-                float start = LintelCasting.Size(selectedPiece, flip).x;
+                float boardLength = LintelCasting.Size(selectedPiece, flip).x;
                 // For long sides the start is measured from the left end and snapped to
                 // neighbouring boards. For end boards start is stored as 0.
-                float pos = local.x + spec.length / 2 - start / 2; if (side < 2) pos = LintelCasting.SnapSideBoard(state, job, selectedPiece, side, flip, local.x + spec.length / 2);
+                float pos = local.x + spec.length / 2 - boardLength / 2; if (side < 2) pos = LintelCasting.SnapSideBoard(state, job, selectedPiece, side, flip, local.x + spec.length / 2);
                 var board = new LintelCasting.Board { piece = selectedPiece.id, side = side, start = side < 2 ? pos : 0, flip = flip };
                 // Once concrete has gone in, the message is forced to the pour lock even if Fits
                 // returned a different error.
@@ -479,7 +479,7 @@ namespace Brickwork {
             }
             if (Input.GetMouseButtonDown(0)) { activeLintel = job.id; tab = 3; if (IntegratedSite) cottagePanelOpen = true; }
             if (hitObj.piece > 0 && Input.GetMouseButton(0)) {
-                removalPoint = ray2.point;
+                removalPoint = lintelHit.point;
                 if (job.pour > 0) { notice = "浇筑后请在过梁面板中拆模取梁"; placementPress.Cancel(); hold = 0; return true; }
                 // The removed board goes straight into the hand so it can be adjusted and
                 // refitted.
@@ -507,8 +507,8 @@ namespace Brickwork {
             // The outline is drawn twice: level 0 is the bottom edge and level 1 is the top, at
             // spec.height.
             for (int level = 0; level < 2; level++) {
-                var bottom = new GameObject("梁轮廓"); bottom.transform.SetParent(root, false);
-                var lr = bottom.AddComponent<LineRenderer>(); lr.useWorldSpace = false; lr.loop = true; lr.sharedMaterial = mat; lr.widthMultiplier = .006f; lr.positionCount = 4;
+                var outlineObject = new GameObject("梁轮廓"); outlineObject.transform.SetParent(root, false);
+                var lr = outlineObject.AddComponent<LineRenderer>(); lr.useWorldSpace = false; lr.loop = true; lr.sharedMaterial = mat; lr.widthMultiplier = .006f; lr.positionCount = 4;
                 var outline = FormworkPlan.Rect(spec.length, spec.width);
                 for (int i = 0; i < 4; i++) lr.SetPosition(i, new Vector3(outline[i].x, level * spec.height, outline[i].y));
             }
@@ -559,14 +559,14 @@ namespace Brickwork {
                     // Cover is the smaller of 25 mm and a fifth of the smaller section size, plus
                     // 2.5 mm. For a 240 × 120 section that gives min(0.025, 0.024) + 0.0025 =
                     // 0.0265 m.
-                    float outer = Mathf.Min(.025f, Mathf.Min(spec.width, spec.height) * .2f) + .0025f, topY = spec.height - outer, z = spec.width/2 - outer, barLow = outer + .007f, barHigh = topY - .007f, barSide = z - .007f;
+                    float cover = Mathf.Min(.025f, Mathf.Min(spec.width, spec.height) * .2f) + .0025f, topY = spec.height - cover, z = spec.width/2 - cover, barLow = cover + .007f, barHigh = topY - .007f, barSide = z - .007f;
                     foreach (float barY in new[] { barLow, barHigh }) foreach (float barZ in new[] { -barSide, barSide })
                         CastBar(cage, new Vector3(-spec.length/2 + .04f, barY, barZ), new Vector3(spec.length/2 - .04f, barY, barZ), .009f, steel);
                     // Stirrups are spaced 160 mm apart, starting 70 mm in from one end. They stop
                     // 40 mm short of the other end.
                     for (float stirrup = -spec.length/2 + .07f; stirrup < spec.length/2 - .04f; stirrup += .16f) {
-                        foreach (float barZ in new[] { -z, z }) CastBar(cage, new Vector3(stirrup, outer, barZ), new Vector3(stirrup, topY, barZ), .005f, steel);
-                        foreach (float barY in new[] { outer, topY }) CastBar(cage, new Vector3(stirrup, barY, -z), new Vector3(stirrup, barY, z), .005f, steel);
+                        foreach (float barZ in new[] { -z, z }) CastBar(cage, new Vector3(stirrup, cover, barZ), new Vector3(stirrup, topY, barZ), .005f, steel);
+                        foreach (float barY in new[] { cover, topY }) CastBar(cage, new Vector3(stirrup, barY, -z), new Vector3(stirrup, barY, z), .005f, steel);
                     }
                 }
                 // The fill box is made for every job and hidden by SetCastFill until a pour
@@ -579,8 +579,8 @@ namespace Brickwork {
             var spec = LintelCasting.Definition(j.id); fill.gameObject.SetActive(j.pour > 0);
             // The height is floored at 1 mm so that the scale never becomes zero while the box is
             // hidden.
-            float volume = spec.height * Mathf.Max(.001f, j.pour);
-            fill.localPosition = new Vector3(0, volume / 2, 0); fill.localScale = new Vector3(spec.length, volume, spec.width);
+            float fillHeight = spec.height * Mathf.Max(.001f, j.pour);
+            fill.localPosition = new Vector3(0, fillHeight / 2, 0); fill.localScale = new Vector3(spec.length, fillHeight, spec.width);
         }
         /// <summary>
         /// The fill is found by name under the per-job roots, so the whole scene is not rebuilt
@@ -633,13 +633,13 @@ namespace Brickwork {
                 }
                 var lintelY = i == 0 ? 2.08f : 1.95f; var lintelW = i == 0 ? 1.5f : 1.75f;
                 SiteBox("已安装过梁", alongX ? new Vector3(0, lintelY, axis) : new Vector3(axis, lintelY, 0), alongX ? new Vector3(lintelW, .12f, .24f) : new Vector3(.24f, .12f, lintelW), masonry, side);
-                var side2 = i % 2 == 0 ? -1f : 1f;
-                var wallFace = side2 * (alongX ? FormworkPlan.WallZ : FormworkPlan.WallX);
-                var beamFace = wallFace + side2 * .26f;
+                var faceSign = i % 2 == 0 ? -1f : 1f;
+                var wallFace = faceSign * (alongX ? FormworkPlan.WallZ : FormworkPlan.WallX);
+                var beamFace = wallFace + faceSign * .26f;
                 SiteBox("自动圈梁外模", alongX ? new Vector3(0, 2.69f, beamFace) : new Vector3(beamFace, 2.69f, 0), alongX ? new Vector3(half * 2 + .52f, .34f, .02f) : new Vector3(.02f, .34f, half * 2), panel, side);
-                float innerSoffit = wallFace + side2 * .01f;
+                float innerSoffit = wallFace + faceSign * .01f;
                 SiteBox("自动圈梁内侧吊模", alongX ? new Vector3(0, 2.8f, innerSoffit) : new Vector3(innerSoffit, 2.8f, 0), alongX ? new Vector3(half * 2, .12f, .02f) : new Vector3(.02f, .12f, half * 2), panel, side);
-                SiteBox("圈梁外模加固木枋", alongX ? new Vector3(0, 2.69f, beamFace + side2 * .035f) : new Vector3(beamFace + side2 * .035f, 2.69f, 0), alongX ? new Vector3(half * 2 + .52f, .06f, .05f) : new Vector3(.05f, .06f, half * 2), wood, side);
+                SiteBox("圈梁外模加固木枋", alongX ? new Vector3(0, 2.69f, beamFace + faceSign * .035f) : new Vector3(beamFace + faceSign * .035f, 2.69f, 0), alongX ? new Vector3(half * 2 + .52f, .06f, .05f) : new Vector3(.05f, .06f, half * 2), wood, side);
             }
             var posts = Root("自动构造柱模板");
             foreach (float sx in new[] { -1f, 1f }) foreach (float sz in new[] { -1f, 1f }) {
@@ -698,9 +698,9 @@ namespace Brickwork {
             Purchase(FormworkPlan.Kind.Panel, 1);
             if (SelectedPiece != null || tab != 1 || state.pieces.Exists(p => !p.placed && !p.yardSet)) throw new System.Exception("Purchase did not deliver to yard");
             Undo(); if (JsonUtility.ToJson(state) != JsonUtility.ToJson(before)) throw new System.Exception("Purchase undo ledger");
-            int panel = state.pieces.Find(p => p.kind == FormworkPlan.Kind.Panel && !p.placed).id;
-            Select(panel); tab = 2; cutNormal = FormworkPlan.Rotate(Vector2.right, 28); cutAngle = 28; cutDistance = .1f; ExecuteCut();
-            if (!FormworkPlan.Valid(state) || state.pieces.Find(p => p.id == panel) != null) throw new System.Exception("Cut UI operation");
+            int panelId = state.pieces.Find(p => p.kind == FormworkPlan.Kind.Panel && !p.placed).id;
+            Select(panelId); tab = 2; cutNormal = FormworkPlan.Rotate(Vector2.right, 28); cutAngle = 28; cutDistance = .1f; ExecuteCut();
+            if (!FormworkPlan.Valid(state) || state.pieces.Find(p => p.id == panelId) != null) throw new System.Exception("Cut UI operation");
             Undo(); if (JsonUtility.ToJson(state) != JsonUtility.ToJson(before)) throw new System.Exception("Cut undo ledger");
             string diskPath = result + ".json";
             File.WriteAllText(diskPath, JsonUtility.ToJson(state, true));
@@ -798,7 +798,7 @@ namespace Brickwork {
             if (Button("预制过梁")) { tab = 3; hold = 0; }
             GUILayout.Space(7);
             if (FormworkPlan.CottageSite) inventoryKind = (int)FormworkPlan.Kind.Panel;
-            else inventoryKind = GUILayout.SelectionGrid(inventoryKind, new[] { "脚手架", "支撑木条", "龙骨", "模板" }, 2, buttonStyle);
+            else inventoryKind = GUILayout.SelectionGrid(inventoryKind, FormworkPlan.Names, 2, buttonStyle);
             // The same filter is used for the count and the list, so the number matches the
             // buttons below.
             int available = state.pieces.FindAll(p => FormworkPlan.IsStock(p) && (int)p.kind == inventoryKind).Count;
@@ -995,7 +995,7 @@ namespace Brickwork {
             Label(p.kind == FormworkPlan.Kind.Panel ? cutAngle == 0 ? "当前：竖切" : "当前：横切" : "木条按长度截断", true);
             // The cut is tried on a clone, so the preview figures and the valid flag never change
             // the real ledger.
-            var preview = FormworkPlan.Clone(state); bool valid = FormworkPlan.Cut(preview, p.id, cutNormal, cutDistance, out var pieces);
+            var previewState = FormworkPlan.Clone(state); bool valid = FormworkPlan.Cut(previewState, p.id, cutNormal, cutDistance, out var pieces);
             GUILayout.Space(8); GUILayout.Label("切开后，材料还剩什么", sectionStyle);
             FormworkPlan.SplitPreview(p, cutNormal, cutDistance, out var sideA, out var sideB);
             Rect remnantRow = GUILayoutUtility.GetRect(280, 91, GUILayout.ExpandWidth(false));
@@ -1010,7 +1010,7 @@ namespace Brickwork {
                 Label("剩余材料：" + RemnantSize(p.kind, leftoverShape), false);
                 // The shown waste is how much the clone's waste volume rose, converted from m³ to
                 // cm³.
-                Label("进碎料箱：" + ((preview.wasteVolume - state.wasteVolume) * 1000000).ToString("F0") + " cm³", true);
+                Label("进碎料箱：" + ((previewState.wasteVolume - state.wasteVolume) * 1000000).ToString("F0") + " cm³", true);
             } else Label("切线必须穿过材料，且两侧都有材料。", true);
             GUILayout.Space(8); GUI.enabled = valid;
             bool sawPressed = GUILayout.RepeatButton(sawStroke.needsRelease ? "已切好，请先松开鼠标" : cutProgress > 0 ? "锯切中 " + cutProgress.ToString("P0") : "切割", buttonStyle, GUILayout.Height(44));
@@ -1170,7 +1170,7 @@ namespace Brickwork {
             Fill(RightPanel, new Color(.075f, .105f, .095f, .97f));
             GUILayout.BeginArea(new Rect(RightPanel.x + 16, 30, 308, RightPanel.height - 28));
             GUILayout.Label(VillaOwner.FloorTitle + "支模", titleStyle); Label("模板覆盖 " + coverageWithGaps.ToString("P0"), false); Label("脚手架 → 支撑木条 → 龙骨 → 模板", true);
-            inventoryKind = GUILayout.SelectionGrid(inventoryKind, new[] { "脚手架", "支撑木条", "龙骨", "模板" }, 2, buttonStyle);
+            inventoryKind = GUILayout.SelectionGrid(inventoryKind, FormworkPlan.Names, 2, buttonStyle);
             inventoryScroll = GUILayout.BeginScrollView(inventoryScroll);
             foreach (var p in state.pieces) if (FormworkPlan.IsStock(p) && (int)p.kind == inventoryKind && Button("#" + p.id + " · " + Dimensions(p))) { Select(p.id); cottagePanelOpen = false; }
             GUILayout.EndScrollView();
@@ -1300,11 +1300,11 @@ namespace Brickwork {
         /// </summary>
         public static bool TryVisibleMaterialHit(Ray ray, out RaycastHit nearest) {
             nearest = default; float best = float.MaxValue; bool found = false;
-            foreach (var candidate in Physics.RaycastAll(ray, 100f)) {
-                var owner = candidate.collider.GetComponent<Renderer>();
-                if (owner != null && !owner.enabled) continue;
-                if (candidate.distance >= best) continue;
-                nearest = candidate; best = candidate.distance; found = true;
+            foreach (var hit in Physics.RaycastAll(ray, 100f)) {
+                var hitRenderer = hit.collider.GetComponent<Renderer>();
+                if (hitRenderer != null && !hitRenderer.enabled) continue;
+                if (hit.distance >= best) continue;
+                nearest = hit; best = hit.distance; found = true;
             }
             return found;
         }
@@ -1587,8 +1587,8 @@ namespace Brickwork {
             trashCandidate = false;
             // Upstairs, scaffold aimed inside the walls, with 30 cm of margin, is returned as an
             // install point, never as a yard drop.
-            if (item.kind == FormworkPlan.Kind.Scaffold && FormworkPlan.UpperFloor && new Plane(Vector3.up, new Vector3(0, FormworkPlan.Bottom(item.kind), 0)).Raycast(ray, out float floorY)) {
-                var floorPoint = ray.GetPoint(floorY);
+            if (item.kind == FormworkPlan.Kind.Scaffold && FormworkPlan.UpperFloor && new Plane(Vector3.up, new Vector3(0, FormworkPlan.Bottom(item.kind), 0)).Raycast(ray, out float floorDistance)) {
+                var floorPoint = ray.GetPoint(floorDistance);
                 if (Mathf.Abs(floorPoint.x) < FormworkPlan.WallX + .3f && Mathf.Abs(floorPoint.z) < FormworkPlan.WallZ + .3f) { point = new Vector2(floorPoint.x, floorPoint.z); return false; }
             }
             trashCandidate = TryVisibleMaterialHit(ray, out var trashHit) && trashHit.collider.GetComponentInParent<FormworkBinView>();
@@ -1635,7 +1635,7 @@ namespace Brickwork {
             if (!FormworkPlan.Discard(state, discarded)) return;
             undo.Push(before); dirty = true; Select(-1); Rebuild(); notice = "材料 #" + discarded + " 已丢进垃圾桶；撤销可找回。";
         }
-        void RefreshStockVisibility() { if (!stock) return; foreach (Transform child in stock) { var view = child.GetComponent<FormworkPieceView>(); if (view) child.gameObject.SetActive(view.id != selectedId); } }
+        void RefreshStockVisibility() { if (!stock) return; foreach (Transform child in stock) { var tag = child.GetComponent<FormworkPieceView>(); if (tag) child.gameObject.SetActive(tag.id != selectedId); } }
 
         public static string BridgeSavePath(string key) {
             // The key must be a 32-hex-digit GUID in "N" format, so it cannot add path parts to
@@ -1679,7 +1679,7 @@ namespace Brickwork {
         public void TestUpperDatums() {
             foreach (Transform visualPiece in installed) {
                 if (!visualPiece.gameObject.activeSelf) continue;
-                var view = visualPiece.GetComponent<FormworkPieceView>(); var piece = state.pieces.Find(p => p.id == view.id);
+                var tag = visualPiece.GetComponent<FormworkPieceView>(); var piece = state.pieces.Find(p => p.id == tag.id);
                 if (Mathf.Abs(visualPiece.position.y - FormworkPlan.Bottom(piece.kind)) > .0001f) throw new Exception($"Incorrect upper installed height #{piece.id} {piece.kind}: {visualPiece.position.y} expected {FormworkPlan.Bottom(piece.kind)}, active floor {FormworkPlan.ActiveFloor}");
             }
             if (state.floor != 1 || focus.y < 4) throw new Exception("Upper tool camera not focused upstairs");
@@ -1762,7 +1762,7 @@ namespace Brickwork {
             VillaWorkshop.CastDestination destination = null; float best = 85;
             // The slot chosen is the nearest one within 85 px on screen that is in front of the
             // camera.
-            foreach (var candidate in castDestinations) { var sp = view.WorldToScreenPoint(candidate.at); float d = Vector2.Distance(Input.mousePosition, sp); if (sp.z > 0 && d < best) { destination = candidate; best = d; } }
+            foreach (var option in castDestinations) { var sp = view.WorldToScreenPoint(option.at); float d = Vector2.Distance(Input.mousePosition, sp); if (sp.z > 0 && d < best) { destination = option; best = d; } }
             int slot = destination?.id ?? 0;
             // Moving to another slot restarts the hold.
             if (slot != aimedCastSlot) { placementPress.Cancel(); aimedCastSlot = slot; }

@@ -128,7 +128,7 @@ namespace Brickwork {
       s.lintels.Add(j);
       return true;
     }
-    static bool Rectangle(FormworkPlan.Piece p) {
+    static bool IsRectangle(FormworkPlan.Piece p) {
       Vector2 e = FormworkPlan.Extent(p.shape);
       // A four-point shape whose area equals its bounding box is treated as an axis-aligned
       // rectangle; skewed or L-shaped panels are rejected.
@@ -136,7 +136,7 @@ namespace Brickwork {
     }
     public static bool Fits(FormworkPlan.State s, Job j, Board board, FormworkPlan.Piece p, out string reason, bool checkSite = true) {
       reason = "请选择未使用的矩形模板";
-      if (p == null || p.kind != FormworkPlan.Kind.Panel || !Rectangle(p)
+      if (p == null || p.kind != FormworkPlan.Kind.Panel || !IsRectangle(p)
           || board.side < 0 || board.side > 3 || !Finite(board.start)) return false;
       Spec d = Definition(j.id); var size = Size(p,board.flip);
       if (size.y + 1e-5f < d.height) { reason = string.Format("模板高度不足：至少 {0:F0} mm，当前 {1:F0} mm", d.height*1000,size.y*1000); return false; }
@@ -176,7 +176,7 @@ namespace Brickwork {
       if (side >= 2) return j.boards.Exists(b=>b.side==side) ? 1 : 0;
       // Extended sides measure coverage from -0.02 to length+0.02, so side boards must also reach
       // over both end boards.
-      float low = j.extendedSides ? -.02f : 0, high = d.length + (j.extendedSides ? EndThickness : 0), covered = 0, reach = low;
+      float low = j.extendedSides ? -EndThickness : 0, high = d.length + (j.extendedSides ? EndThickness : 0), covered = 0, reach = low;
       var spans = new List<Vector2>();
       foreach (var b in j.boards) {
         if (b.side != side) continue;

@@ -49,20 +49,21 @@ namespace Brickwork
                 FormworkPlan.State st = new FormworkPlan.State();
                 LintelCasting.Job j = new LintelCasting.Job { id = 1, position = new UnityEngine.Vector2(7.5f, 1.5f), extendedSides = true };
                 st.lintels.Add(j);
-                FormworkPlan.Piece base0 = new FormworkPlan.Piece { id = 9001, kind = FormworkPlan.Kind.Panel, shape = FormworkPlan.Rect(2.1f, .2f), lintelId = 1 };
+                FormworkPlan.Piece existing = new FormworkPlan.Piece { id = 9001, kind = FormworkPlan.Kind.Panel, shape = FormworkPlan.Rect(2.1f, .2f), lintelId = 1 };
                 FormworkPlan.Piece infill = new FormworkPlan.Piece { id = 9002, kind = FormworkPlan.Kind.Panel, shape = FormworkPlan.Rect(length, .2f) };
-                st.pieces.Add(base0); st.pieces.Add(infill);
-                j.boards.Add(new LintelCasting.Board { piece = base0.id, side = 0, start = right ? .42f : -.02f });
+                st.pieces.Add(existing); st.pieces.Add(infill);
+                j.boards.Add(new LintelCasting.Board { piece = existing.id, side = 0, start = right ? .42f : -.02f });
                 // The hint is placed on the open part of the face, near 0.1 when the existing
                 // board sits to the right and near 2.4 when it sits to the left, so the snap has
                 // to move the infill against that board.
-                float y = LintelCasting.SnapSideBoard(st, j, infill, 0, false, right ? .1f : 2.4f);
+                float snappedStart = LintelCasting.SnapSideBoard(st, j, infill, 0, false, right ? .1f : 2.4f);
                 string why;
-                LintelCasting.Board test = new LintelCasting.Board { piece = infill.id, side = 0, start = y };
+                LintelCasting.Board test = new LintelCasting.Board { piece = infill.id, side = 0, start = snappedStart };
                 Check(LintelCasting.Fits(st, j, test, infill, out why, true), "long infill snap: " + why);
-                // With the board at 0.42, the infill must end where it starts, so y is 0.42 -
-                // length. With the 2.1 board at -0.02, y is 2.08, where that board ends.
-                Check(UnityEngine.Mathf.Abs(y - (right ? .42f - length : 2.08f)) < .001f, "infill must butt against existing board");
+                // With the board at 0.42, the infill must end where it starts, so snappedStart is
+                // 0.42 - length. With the 2.1 board at -0.02, snappedStart is 2.08, where that board
+                // ends.
+                Check(UnityEngine.Mathf.Abs(snappedStart - (right ? .42f - length : 2.08f)) < .001f, "infill must butt against existing board");
                 j.boards.Add(test);
                 Check(LintelCasting.FaceCoverage(st, j, 0) > .99999f, "infill must close side");
             }

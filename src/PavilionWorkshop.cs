@@ -896,8 +896,8 @@ namespace Brickwork
         }
         void UpdateInsertion(Ray ray,bool cameraMove,bool rotated=false,bool? heldButton=null)
         {
-            // While a press has progressed and the button is down, the target search below is skipped, which keeps the target fixed
-            // even when the pointer leaves it.
+            // While a press has progressed and the button is down, the target search below is
+            // skipped, which keeps the target fixed even when the pointer leaves it.
             bool buttonDown=heldButton ?? Input.GetMouseButton(0),animating=press.progress>0 && buttonDown;
             // Reset crossing members between frames; the last post sets its own positions below.
             AnimateLooseFrame(-1,0);

@@ -34,8 +34,8 @@ namespace Brickwork
             preview = false;
             viewLayer = 0;
             decorationWork = !roof;
-            // completed counts completed parts and caps one call at 1000. Finishing one part can make
-            // others available, so the whole list is passed over again until a pass completes
+            // completed counts the parts finished by this call, at most 1000. Finishing one part can
+            // make others available, so the whole list is passed over again until a pass completes
             // nothing.
             int completed = 0;
             // bulkTesting is restored in finally even if completion throws, and the scene
